@@ -38,9 +38,8 @@ namespace Elnotia.Audio
             }
 
             // Wrap native input stream
-            _bufferedWave = new BufferedWaveProvider(inFormat)
+            _bufferedWave = new BufferedWaveProvider(inFormat, TimeSpan.FromSeconds(1.0))
             {
-                BufferDuration = TimeSpan.FromSeconds(1.0),
                 DiscardOnBufferOverflow = true,
                 ReadFully = false
             };
