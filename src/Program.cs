@@ -16,6 +16,8 @@ public static class Program
     /// </summary>
     public static IServiceCollection AddElnotiaServices(IServiceCollection services)
     {
+        services.AddSingleton<Elnotia.Audio.EventSchedulerService>();
+        services.AddSingleton<Elnotia.Plugins.PluginLoader>();
         return services;
     }
 }
