@@ -16,6 +16,10 @@ public static class Program
     /// </summary>
     public static IServiceCollection AddElnotiaServices(IServiceCollection services)
     {
+        services.AddSingleton<Metadata.ILiveChatService, Metadata.LiveChatService>();
+        services.AddSingleton<Metadata.SongRequestController>();
+        services.AddSingleton<Metadata.ISongReactionService, Metadata.SongReactionService>();
+        services.AddSingleton<UI.Services.ChatToastService>();
         return services;
     }
 }
