@@ -18,6 +18,10 @@ public static class Program
     {
         services.AddSingleton<Elnotia.Audio.EventSchedulerService>();
         services.AddSingleton<Elnotia.Plugins.PluginLoader>();
+        services.AddSingleton<Metadata.ILiveChatService, Metadata.LiveChatService>();
+        services.AddSingleton<Metadata.SongRequestController>();
+        services.AddSingleton<Metadata.ISongReactionService, Metadata.SongReactionService>();
+        services.AddSingleton<UI.Services.ChatToastService>();
         return services;
     }
 }
