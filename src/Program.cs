@@ -16,6 +16,8 @@ public static class Program
     /// </summary>
     public static IServiceCollection AddElnotiaServices(IServiceCollection services)
     {
+        services.AddSingleton<Elnotia.Configuration.IProfileManager, Elnotia.Configuration.ProfileManager>();
+        services.AddSingleton<Elnotia.Configuration.IThemeService, Elnotia.Configuration.ThemeService>();
         return services;
     }
 }
