@@ -22,6 +22,8 @@ public static class Program
         services.AddSingleton<Metadata.SongRequestController>();
         services.AddSingleton<Metadata.ISongReactionService, Metadata.SongReactionService>();
         services.AddSingleton<UI.Services.ChatToastService>();
+        services.AddSingleton<Elnotia.Configuration.IProfileManager, Elnotia.Configuration.ProfileManager>();
+        services.AddSingleton<Elnotia.Configuration.IThemeService, Elnotia.Configuration.ThemeService>();
         return services;
     }
 }
