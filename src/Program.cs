@@ -16,6 +16,13 @@ public static class Program
     /// </summary>
     public static IServiceCollection AddElnotiaServices(IServiceCollection services)
     {
+        services.AddSingleton<Elnotia.Audio.VoiceEffectLoader>();
+        services.AddSingleton<Elnotia.Audio.MicrophoneCaptureService>();
+        services.AddSingleton<Elnotia.Audio.ProcessLoopbackCapture>();
+        services.AddSingleton<Elnotia.Audio.LocalAudioRoutingService>();
+        services.AddSingleton<Elnotia.Audio.VirtualAudioDeviceService>();
+        services.AddSingleton<Elnotia.Encoding.IFFmpegService, Elnotia.Encoding.FFmpegService>();
+        services.AddSingleton<Elnotia.Encoding.MultiFormatTranscoder>();
         return services;
     }
 }

@@ -1,0 +1,9 @@
+namespace Elnotia.Audio;
+
+public enum VoiceEffect
+{
+    None,
+    Robot,
+    Telephone,
+    Echo
+}
