@@ -24,6 +24,13 @@ public static class Program
         services.AddSingleton<UI.Services.ChatToastService>();
         services.AddSingleton<Elnotia.Configuration.IProfileManager, Elnotia.Configuration.ProfileManager>();
         services.AddSingleton<Elnotia.Configuration.IThemeService, Elnotia.Configuration.ThemeService>();
+        services.AddSingleton<Elnotia.Audio.VoiceEffectLoader>();
+        services.AddSingleton<Elnotia.Audio.MicrophoneCaptureService>();
+        services.AddSingleton<Elnotia.Audio.ProcessLoopbackCapture>();
+        services.AddSingleton<Elnotia.Audio.LocalAudioRoutingService>();
+        services.AddSingleton<Elnotia.Audio.VirtualAudioDeviceService>();
+        services.AddSingleton<Elnotia.Encoding.IFFmpegService, Elnotia.Encoding.FFmpegService>();
+        services.AddSingleton<Elnotia.Encoding.MultiFormatTranscoder>();
         return services;
     }
 }
