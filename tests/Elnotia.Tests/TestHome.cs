@@ -1,3 +1,6 @@
+// Tests change process-wide state (HOME, ELNOTIA_* variables), so they run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Elnotia.Tests;
 
 /// <summary>
@@ -5,19 +8,12 @@ namespace Elnotia.Tests;
 /// </summary>
 public sealed class TestHome : IDisposable
 {
-    private static readonly SemaphoreSlim Gate = new(1, 1);
-    public string Path { get; }
+    public string Path { get; } = Directory.CreateTempSubdirectory("elnotia-test-").FullName;
 
-    public TestHome()
-    {
-        Gate.Wait();
-        Path = Directory.CreateTempSubdirectory("elnotia-test-").FullName;
-        Environment.SetEnvironmentVariable("HOME", Path);
-    }
+    public TestHome() => Environment.SetEnvironmentVariable("HOME", Path);
 
     public void Dispose()
     {
         try { Directory.Delete(Path, true); } catch (IOException) { }
-        Gate.Release();
     }
 }
