@@ -16,6 +16,9 @@ public static class Program
     /// </summary>
     public static IServiceCollection AddElnotiaServices(IServiceCollection services)
     {
+        services.AddSingleton<Elnotia.Audio.AudioDuckingMixer>();
+        services.AddSingleton<Elnotia.Audio.DualDeckMixerService>();
+        services.AddSingleton<Elnotia.Audio.DeadAirRecoveryService>();
         return services;
     }
 }

@@ -1,0 +1,11 @@
+namespace Elnotia.Audio
+{
+    public enum BroadcastProcessorPreset
+    {
+        WarmFmRadio,
+        ClubPunchBass,
+        CrispTalkRadio,
+        LateNightSmooth,
+        PristineDigital
+    }
+}
