@@ -31,6 +31,9 @@ public static class Program
         services.AddSingleton<Elnotia.Audio.VirtualAudioDeviceService>();
         services.AddSingleton<Elnotia.Encoding.IFFmpegService, Elnotia.Encoding.FFmpegService>();
         services.AddSingleton<Elnotia.Encoding.MultiFormatTranscoder>();
+        services.AddSingleton<Elnotia.Audio.AudioDuckingMixer>();
+        services.AddSingleton<Elnotia.Audio.DualDeckMixerService>();
+        services.AddSingleton<Elnotia.Audio.DeadAirRecoveryService>();
         return services;
     }
 }
