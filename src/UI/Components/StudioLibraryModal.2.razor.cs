@@ -81,7 +81,6 @@ namespace Elnotia.UI.Components
         }
 
         private bool _isLoadingPlaylists;
-        private string? _selectedSubfolderPath;
         private int _sqliteTrackCount = 0;
         private System.Timers.Timer? _toastTimer;
         private LocalMusicPlayerService CurrentPlayer => CurrentStation!.Player;
@@ -152,18 +151,6 @@ namespace Elnotia.UI.Components
         /// 1, so the current page cannot point past the new last page.
         /// </summary>
         private void OnPageSizeChanged(ChangeEventArgs e) { if (int.TryParse(e.Value?.ToString(), out int val) && val > 0) { PageSize = val; CurrentPage = 1; StateHasChanged(); } }
-
-        // ==========================================
-        // 3. Jingle Dialog State
-        // ==========================================
-        private bool _showJingleDialog;
-        private TimeSpan? _targetShowDuration;
-        
-        // Audition Controls
-        private string? _auditionTrackId;
-        private bool _isAuditionPlaying;
-        private System.Timers.Timer? _auditionTimer;
-        private NAudio.Wave.WaveStream? _auditionReader;
 
         // ==========================================
         // 4. Data Projections & Computed UI Properties

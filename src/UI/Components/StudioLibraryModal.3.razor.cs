@@ -16,6 +16,7 @@ public partial class StudioLibraryModal : ComponentBase, IDisposable
 {
     // Selection & Filtration State
     private bool SortDescending = false;
+    private bool _showCrossfadeDialog = false;
 
     // Explorer State
     private string? _selectedSubfolderPath = null;

@@ -11,9 +11,6 @@ namespace Elnotia.UI.Components
 {
     public partial class StudioLibraryModal : ComponentBase, IDisposable
     {
-        private System.Timers.Timer? _toastTimer;
-        private System.Timers.Timer? _auditionTimer;
-
         /// <summary>
         /// Hours come from TotalHours, so spans over a day do not wrap. For example, 26h 5m 3s
         /// gives "26h 05m 03s", and 5m 3s gives "05m 03s".
@@ -24,7 +21,7 @@ namespace Elnotia.UI.Components
             return $"{span.Minutes:D2}m {span.Seconds:D2}s";
         }
 
-        private async Task AddFolder()
+        private async Task AddMusicFolderAsync()
         {
             try
             {

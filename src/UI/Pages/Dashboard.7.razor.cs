@@ -6,7 +6,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using Elnotia.Configuration;
 using Elnotia.Metadata;
-using Elnotia.System;
 using Microsoft.AspNetCore.Components;
 using Microsoft.JSInterop;
 

@@ -123,7 +123,7 @@ namespace Elnotia.UI.Pages
         /// </summary>
         private IEnumerable<WindowInfo> Windows = Array.Empty<WindowInfo>();
         private IEnumerable<MicrophoneDevice> Devices = Array.Empty<MicrophoneDevice>();
-        private List<(string Id, string Name)> RenderDevices = new();
+        private List<(string id, string name)> RenderDevices = new();
         private readonly WindowEnumerator _enumerator = new();
 
         private int CustomBitrateInput = 128;
@@ -308,7 +308,7 @@ namespace Elnotia.UI.Pages
         private StreamDeckPluginConfig _streamDeckConfig = new();
 
         private string _currentLiveLyric = "";
-        private List<(DateTime Time, string Artist, string Title)> _broadcastTrackLog = new();
+        private List<(DateTime Timestamp, string Title, string Artist)> _broadcastTrackLog = new();
 
         public class TwitchPluginConfig
         {
@@ -386,7 +386,7 @@ namespace Elnotia.UI.Pages
         /// ten, one per band, in the same order as the existing ones. "Flat / Bypass" is all zeros,
         /// which leaves the signal unchanged.
         /// </summary>
-        private readonly Dictionary<string, (float LowDb, float MidDb, float HighDb, float[] Bands)> DjEqPresets = new()
+        private readonly Dictionary<string, (float Low, float Mid, float High, float[] Bands10Db)> DjEqPresets = new()
         {
             { "Flat / Bypass", (0f, 0f, 0f, new float[] { 0f, 0f, 0f, 0f, 0f, 0f, 0f, 0f, 0f, 0f }) },
             { "Club / EDM Bass", (5.5f, -1.5f, 4.0f, new float[] { 6.0f, 5.0f, 3.0f, 0.5f, -2.0f, -1.0f, 1.5f, 3.0f, 4.5f, 5.0f }) },
