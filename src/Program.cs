@@ -16,6 +16,9 @@ public static class Program
     /// </summary>
     public static IServiceCollection AddElnotiaServices(IServiceCollection services)
     {
+        services.AddSingleton<Audio.ILibraryDatabaseService, Audio.LibraryDatabaseService>();
+        services.AddSingleton<Audio.ILibraryIndexService, Audio.LibraryIndexService>();
+        services.AddSingleton<Audio.LocalMusicPlayerService>();
         return services;
     }
 }

@@ -33,3 +33,33 @@ public class LibraryScanCompletedEventArgs : EventArgs
     public string FolderPath { get; init; } = string.Empty;
     public TimeSpan Elapsed { get; init; }
 }
+
+/// <summary>
+/// The SQLite track index that the library scanner fills and the library browser reads.
+/// </summary>
+public interface ILibraryDatabaseService
+{
+    Task InitializeAsync();
+    Task<Dictionary<string, (long LastWriteTicks, long FileSize, string Id, string Title, string Artist, string Album, long DurationMs)>> GetCachedIndexMapAsync(CancellationToken ct = default);
+    Task UpsertBatchAsync(IEnumerable<LibraryTrackRecord> tracks, CancellationToken ct = default);
+    Task RemoveTracksUnderDirectoryAsync(string directoryPath, CancellationToken ct = default);
+    Task<List<LibraryTrackRecord>> GetTracksForFolderAsync(string directoryPath, bool recursive = true, CancellationToken ct = default);
+    Task<List<SubfolderNode>> GetFolderTreeAsync(IEnumerable<string> rootFolders, CancellationToken ct = default);
+    Task<int> GetTotalTrackCountAsync(CancellationToken ct = default);
+}
+
+/// <summary>
+/// Background scanner that indexes a folder into the library database.
+/// </summary>
+public interface ILibraryIndexService
+{
+    bool IsScanning { get; }
+    int ScannedCount { get; }
+    int TotalCount { get; }
+    string CurrentFile { get; }
+    string CurrentFolderPath { get; }
+    event EventHandler<LibraryScanProgressEventArgs>? ProgressChanged;
+    event EventHandler<LibraryScanCompletedEventArgs>? ScanCompleted;
+    Task StartScanAsync(string folderPath, bool recursive = true, Action<List<LocalPlaylistTrack>>? onBatchEnqueued = null);
+    void CancelScan();
+}

@@ -123,7 +123,7 @@ public class LibraryDatabaseService : ILibraryDatabaseService, IDisposable
     /// <summary>
     /// Returns the cached metadata per file path (size, ticks and track fields) for change detection.
     /// </summary>
-    public async Task<Dictionary<string, (long Size, long Ticks, string Id, string Title, string Artist, string Album, long Duration)>> GetCachedIndexMapAsync(CancellationToken ct = default)
+    public async Task<Dictionary<string, (long LastWriteTicks, long FileSize, string Id, string Title, string Artist, string Album, long DurationMs)>> GetCachedIndexMapAsync(CancellationToken ct = default)
     {
         await EnsureInitializedAsync();
         // Paths are keyed case-insensitively, so two stored paths differing only in case collapse
@@ -283,7 +283,7 @@ public class LibraryDatabaseService : ILibraryDatabaseService, IDisposable
             cmd.Parameters.AddWithValue("$dir", directoryPath);
             // The trailing backslash keeps sibling folders out. For "C:\Music" the pattern is
             // "C:\Music\%", which matches C:\Music\Rock but not C:\MusicOld.
-            cmd.Parameters.AddWithValue("$dirPrefix", directoryPath.TrimEnd('\\', '/') + "\\%");
+            cmd.Parameters.AddWithValue("$dirPrefix", directoryPath.TrimEnd('\\', '/') + Path.DirectorySeparatorChar + "%");
             await cmd.ExecuteNonQueryAsync(ct);
         }
         finally
@@ -326,7 +326,7 @@ public class LibraryDatabaseService : ILibraryDatabaseService, IDisposable
             {
                 sbWhere.Append(" AND (directory_path = $dir OR directory_path LIKE $dirPrefix) ");
                 cmd.Parameters.AddWithValue("$dir", directoryPath);
-                cmd.Parameters.AddWithValue("$dirPrefix", directoryPath.TrimEnd('\\', '/') + "\\%");
+                cmd.Parameters.AddWithValue("$dirPrefix", directoryPath.TrimEnd('\\', '/') + Path.DirectorySeparatorChar + "%");
             }
             else
             {
@@ -433,7 +433,7 @@ public class LibraryDatabaseService : ILibraryDatabaseService, IDisposable
                     ORDER BY artist ASC, title ASC;
                 ";
             cmd.Parameters.AddWithValue("$dir", directoryPath);
-            cmd.Parameters.AddWithValue("$dirPrefix", directoryPath.TrimEnd('\\', '/') + "\\%");
+            cmd.Parameters.AddWithValue("$dirPrefix", directoryPath.TrimEnd('\\', '/') + Path.DirectorySeparatorChar + "%");
         }
         else
         {

@@ -1,0 +1,8 @@
+namespace Elnotia.Audio;
+
+public enum LocalPlayerRepeatMode
+{
+    Off,
+    All,
+    One
+}
