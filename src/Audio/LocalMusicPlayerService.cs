@@ -435,13 +435,16 @@ public class LocalMusicPlayerService : IDisposable
         {
             var d = _deck;
             long xf = (long)(CrossfadeDurationSeconds * Rate);
-            if (EnableCrossfade && _outgoing == null && xf > 0 && d.Length - d.Pos <= xf && NextIndex(true) is var n and >= 0)
+            bool canFade = EnableCrossfade && _outgoing == null && xf > 0;
+            if (canFade && d.Length - d.Pos <= xf && NextIndex(true) is var n and >= 0)
             {
                 trackChanged |= StartTrack(n, true);
                 outFrom = done;
                 continue;
             }
             int want = frames - done;
+            // Stop at the crossfade point so the fade starts on the exact frame.
+            if (canFade && d.Length - d.Pos > xf) want = (int)Math.Min(want, d.Length - d.Pos - xf);
             int got = d.Samples.Read(mix.AsSpan(done * 2, want * 2)) / 2;
             for (int i = done; i < done + got; i++, d.Pos++)
             {
