@@ -34,6 +34,9 @@ public static class Program
         services.AddSingleton<Elnotia.Audio.AudioDuckingMixer>();
         services.AddSingleton<Elnotia.Audio.DualDeckMixerService>();
         services.AddSingleton<Elnotia.Audio.DeadAirRecoveryService>();
+        services.AddSingleton<Audio.ILibraryDatabaseService, Audio.LibraryDatabaseService>();
+        services.AddSingleton<Audio.ILibraryIndexService, Audio.LibraryIndexService>();
+        services.AddSingleton<Audio.LocalMusicPlayerService>();
         return services;
     }
 }
