@@ -16,6 +16,7 @@ public class ChatMessage
     public bool IsPoll { get; set; }
     public List<string>? PollOptions { get; set; }
     public string? ClientFingerprint { get; set; }
+    public ToastUiMode UiMode { get; set; } = ToastUiMode.Standard;
 }
 
 public record SpamCheckResult(bool ShouldDrop);
