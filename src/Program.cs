@@ -37,6 +37,8 @@ public static class Program
         services.AddSingleton<Audio.ILibraryDatabaseService, Audio.LibraryDatabaseService>();
         services.AddSingleton<Audio.ILibraryIndexService, Audio.LibraryIndexService>();
         services.AddSingleton<Audio.LocalMusicPlayerService>();
+        services.AddSingleton<Metadata.ISongHistoryService, Metadata.SongHistoryService>();
+        services.AddSingleton<Metadata.IMetadataService, Metadata.MetadataService>();
         return services;
     }
 }

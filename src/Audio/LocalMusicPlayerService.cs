@@ -111,6 +111,22 @@ public class LocalMusicPlayerService : IDisposable
         Raise(wasPlaying, changed);
     }
 
+    /// <summary>
+    /// Stops output and keeps the current track, so Play() starts it again.
+    /// </summary>
+    public void Stop()
+    {
+        bool wasPlaying;
+        lock (_lock)
+        {
+            wasPlaying = IsPlaying;
+            _deck?.Dispose();
+            _outgoing?.Dispose();
+            _deck = _outgoing = null;
+        }
+        Raise(wasPlaying, false);
+    }
+
     public void Seek(TimeSpan position)
     {
         lock (_lock)
