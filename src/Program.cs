@@ -37,6 +37,8 @@ public static class Program
         services.AddSingleton<Audio.ILibraryDatabaseService, Audio.LibraryDatabaseService>();
         services.AddSingleton<Audio.ILibraryIndexService, Audio.LibraryIndexService>();
         services.AddSingleton<Audio.LocalMusicPlayerService>();
+        services.AddSingleton<Server.StreamRelayService>();
+        services.AddSingleton<Server.INetworkDiscoveryService, Server.NetworkDiscoveryService>();
         return services;
     }
 }
