@@ -39,6 +39,8 @@ public static class Program
         services.AddSingleton<Audio.LocalMusicPlayerService>();
         services.AddSingleton<Metadata.ISongHistoryService, Metadata.SongHistoryService>();
         services.AddSingleton<Metadata.IMetadataService, Metadata.MetadataService>();
+        services.AddSingleton<Server.StreamRelayService>();
+        services.AddSingleton<Server.INetworkDiscoveryService, Server.NetworkDiscoveryService>();
         return services;
     }
 }
