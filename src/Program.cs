@@ -16,6 +16,11 @@ public static class Program
     /// </summary>
     public static IServiceCollection AddElnotiaServices(IServiceCollection services)
     {
+        services.AddSingleton<Audio.AiDjBrainService>();
+        services.AddSingleton<Audio.PiperVoiceService>();
+        services.AddSingleton<Audio.VoiceProfileManager>();
+        services.AddSingleton<Audio.KokoroVoiceService>();
+        services.AddSingleton<Updates.IUpdateService, Updates.UpdateService>();
         return services;
     }
 }

@@ -370,7 +370,7 @@ namespace Elnotia.Audio
 
         private static byte[] ResampleWavTo44100StereoPcm16(string wavFilePath)
         {
-            using var reader = new MediaFoundationReader(wavFilePath);
+            using var reader = new WaveFileReader(wavFilePath);
             ISampleProvider sampleProvider = reader.ToSampleProvider();
             
             // Convert to Stereo if source is Mono

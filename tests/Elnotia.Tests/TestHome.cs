@@ -5,12 +5,12 @@ namespace Elnotia.Tests;
 /// </summary>
 public sealed class TestHome : IDisposable
 {
-    private static readonly object Gate = new();
+    private static readonly SemaphoreSlim Gate = new(1, 1); // not Monitor: async tests end on another thread
     public string Path { get; }
 
     public TestHome()
     {
-        Monitor.Enter(Gate);
+        Gate.Wait();
         Path = Directory.CreateTempSubdirectory("elnotia-test-").FullName;
         Environment.SetEnvironmentVariable("HOME", Path);
     }
@@ -18,6 +18,6 @@ public sealed class TestHome : IDisposable
     public void Dispose()
     {
         try { Directory.Delete(Path, true); } catch (IOException) { }
-        Monitor.Exit(Gate);
+        Gate.Release();
     }
 }
