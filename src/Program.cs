@@ -41,6 +41,11 @@ public static class Program
         services.AddSingleton<Metadata.IMetadataService, Metadata.MetadataService>();
         services.AddSingleton<Server.StreamRelayService>();
         services.AddSingleton<Server.INetworkDiscoveryService, Server.NetworkDiscoveryService>();
+        services.AddSingleton<Audio.AiDjBrainService>();
+        services.AddSingleton<Audio.PiperVoiceService>();
+        services.AddSingleton<Audio.VoiceProfileManager>();
+        services.AddSingleton<Audio.KokoroVoiceService>();
+        services.AddSingleton<Updates.IUpdateService, Updates.UpdateService>();
         return services;
     }
 }
