@@ -39,6 +39,9 @@ public static class Program
         services.AddSingleton<Audio.LocalMusicPlayerService>();
         services.AddSingleton<Metadata.ISongHistoryService, Metadata.SongHistoryService>();
         services.AddSingleton<Metadata.IMetadataService, Metadata.MetadataService>();
+        services.AddSingleton<Server.BroadcastHub>();
+        services.AddSingleton<Server.IMultiStationManager, Server.MultiStationManager>();
+        services.AddSingleton<Server.HttpStreamServer>();
         return services;
     }
 }

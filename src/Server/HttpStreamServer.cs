@@ -146,7 +146,7 @@ public class HttpStreamServer
                 isLive = s.IsLive,
                 mount = s.Config.MountPoint,
                 listeners = s.Hub.ActiveClientCount,
-                nowPlaying = s.MetadataService?.CurrentMetadata,
+                nowPlaying = s.MetadataService.CurrentMetadata,
                 reactions = reactions?.Counts,
                 poll,
                 chatEnabled = ChatOpen(s),
@@ -192,8 +192,6 @@ public class HttpStreamServer
         app.MapPost("/api/reaction", (ReactionPost post, string? station) =>
         {
             if (Find(station) is not { } s || string.IsNullOrWhiteSpace(post.Reaction)) return Results.BadRequest();
-            if (s.MetadataService?.CurrentMetadata is { Title: { Length: > 0 } title } m)
-                s.ReactionService.CurrentSongKey = $"{m.Artist} - {title}";
             return Results.Json(s.ReactionService.AddReaction(post.Reaction));
         });
         app.MapGet("/api/history", (string? station) =>

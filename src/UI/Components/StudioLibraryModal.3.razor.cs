@@ -24,7 +24,7 @@ public partial class StudioLibraryModal : ComponentBase, IDisposable
     // Audition (Preview) Audio State
     private WasapiOut? _auditionOut;
     private WaveStream? _auditionReader;
-    private Timer? _auditionTimer;
+    private System.Timers.Timer? _auditionTimer;
     private string? _auditionTrackId;
     private bool _isAuditionPlaying = false;
 
