@@ -1,3 +1,12 @@
+using Elnotia.Audio;
+using Elnotia.Configuration;
+using Elnotia.Encoding;
+using Elnotia.Metadata;
+using Elnotia.Plugins;
+using Elnotia.Server;
+using Elnotia.UI.Services;
+using Elnotia.Updates;
+
 namespace Elnotia;
 
 public static class Program
@@ -5,9 +14,12 @@ public static class Program
     public static void Main(string[] args)
     {
         var builder = WebApplication.CreateBuilder(args);
+        builder.Services.AddRazorComponents().AddInteractiveServerComponents();
         AddElnotiaServices(builder.Services);
         var app = builder.Build();
-        app.MapGet("/", () => "Elnotia");
+        app.UseAntiforgery();
+        app.MapStaticAssets();
+        app.MapRazorComponents<UI.App>().AddInteractiveServerRenderMode();
         app.Run();
     }
 
@@ -16,36 +28,39 @@ public static class Program
     /// </summary>
     public static IServiceCollection AddElnotiaServices(IServiceCollection services)
     {
-        services.AddSingleton<Elnotia.Audio.EventSchedulerService>();
-        services.AddSingleton<Elnotia.Plugins.PluginLoader>();
-        services.AddSingleton<Metadata.ILiveChatService, Metadata.LiveChatService>();
-        services.AddSingleton<Metadata.SongRequestController>();
-        services.AddSingleton<Metadata.ISongReactionService, Metadata.SongReactionService>();
-        services.AddSingleton<UI.Services.ChatToastService>();
-        services.AddSingleton<Elnotia.Configuration.IProfileManager, Elnotia.Configuration.ProfileManager>();
-        services.AddSingleton<Elnotia.Configuration.IThemeService, Elnotia.Configuration.ThemeService>();
-        services.AddSingleton<Elnotia.Audio.VoiceEffectLoader>();
-        services.AddSingleton<Elnotia.Audio.MicrophoneCaptureService>();
-        services.AddSingleton<Elnotia.Audio.ProcessLoopbackCapture>();
-        services.AddSingleton<Elnotia.Audio.LocalAudioRoutingService>();
-        services.AddSingleton<Elnotia.Audio.VirtualAudioDeviceService>();
-        services.AddSingleton<Elnotia.Encoding.IFFmpegService, Elnotia.Encoding.FFmpegService>();
-        services.AddSingleton<Elnotia.Encoding.MultiFormatTranscoder>();
-        services.AddSingleton<Elnotia.Audio.AudioDuckingMixer>();
-        services.AddSingleton<Elnotia.Audio.DualDeckMixerService>();
-        services.AddSingleton<Elnotia.Audio.DeadAirRecoveryService>();
-        services.AddSingleton<Audio.ILibraryDatabaseService, Audio.LibraryDatabaseService>();
-        services.AddSingleton<Audio.ILibraryIndexService, Audio.LibraryIndexService>();
-        services.AddSingleton<Audio.LocalMusicPlayerService>();
-        services.AddSingleton<Metadata.ISongHistoryService, Metadata.SongHistoryService>();
-        services.AddSingleton<Metadata.IMetadataService, Metadata.MetadataService>();
-        services.AddSingleton<Server.StreamRelayService>();
-        services.AddSingleton<Server.INetworkDiscoveryService, Server.NetworkDiscoveryService>();
-        services.AddSingleton<Audio.AiDjBrainService>();
-        services.AddSingleton<Audio.PiperVoiceService>();
-        services.AddSingleton<Audio.VoiceProfileManager>();
-        services.AddSingleton<Audio.KokoroVoiceService>();
-        services.AddSingleton<Updates.IUpdateService, Updates.UpdateService>();
+        services.AddSingleton<EventSchedulerService>();
+        services.AddSingleton<PluginLoader>();
+        services.AddSingleton<ILiveChatService, LiveChatService>();
+        services.AddSingleton<SongRequestController>();
+        services.AddSingleton<ISongReactionService, SongReactionService>();
+        services.AddSingleton<ChatToastService>();
+        services.AddSingleton<IProfileManager, ProfileManager>();
+        services.AddSingleton<IThemeService, ThemeService>();
+        services.AddSingleton<VoiceEffectLoader>();
+        services.AddSingleton<MicrophoneCaptureService>();
+        services.AddSingleton<ProcessLoopbackCapture>();
+        services.AddSingleton<LocalAudioRoutingService>();
+        services.AddSingleton<VirtualAudioDeviceService>();
+        services.AddSingleton<IFFmpegService, FFmpegService>();
+        services.AddSingleton<MultiFormatTranscoder>();
+        services.AddSingleton<AudioDuckingMixer>();
+        services.AddSingleton<DualDeckMixerService>();
+        services.AddSingleton<DeadAirRecoveryService>();
+        services.AddSingleton<ILibraryDatabaseService, LibraryDatabaseService>();
+        services.AddSingleton<ILibraryIndexService, LibraryIndexService>();
+        services.AddSingleton<LocalMusicPlayerService>();
+        services.AddSingleton<ISongHistoryService, SongHistoryService>();
+        services.AddSingleton<IMetadataService, MetadataService>();
+        services.AddSingleton<StreamRelayService>();
+        services.AddSingleton<INetworkDiscoveryService, NetworkDiscoveryService>();
+        services.AddSingleton<AiDjBrainService>();
+        services.AddSingleton<PiperVoiceService>();
+        services.AddSingleton<VoiceProfileManager>();
+        services.AddSingleton<KokoroVoiceService>();
+        services.AddSingleton<IUpdateService, UpdateService>();
+        services.AddSingleton<BroadcastHub>();
+        services.AddSingleton<IMultiStationManager, MultiStationManager>();
+        services.AddSingleton<HttpStreamServer>();
         return services;
     }
 }
