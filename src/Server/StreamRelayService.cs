@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Net.Http.Json;
 using System.Text.Json;
 using System.Threading.Channels;
+using Elnotia.Audio;
 using Elnotia.Encoding;
 using Elnotia.Metadata;
 

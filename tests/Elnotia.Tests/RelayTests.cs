@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Sockets;
 using System.Text.Json;
+using Elnotia.Audio;
 using Elnotia.Server;
 using Microsoft.Extensions.DependencyInjection;
 using NAudio.Wave;

@@ -58,9 +58,6 @@ public partial class Dashboard
     private Dictionary<string, Action<RenderTreeBuilder>> BuildCardBodies()
     {
         var bodies = new Dictionary<string, Action<RenderTreeBuilder>>();
-        AddStationCardBodies(bodies);
-        AddPlayerCardBodies(bodies);
-        AddListenerCardBodies(bodies);
         return bodies;
     }
 

@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 using Elnotia.UI.Services;
 using Elnotia.Audio;
 using Elnotia.Encoding;
+using Microsoft.JSInterop;
 
 namespace Elnotia.UI.Pages
 {

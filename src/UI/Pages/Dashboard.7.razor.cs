@@ -40,7 +40,7 @@ public partial class Dashboard : Microsoft.AspNetCore.Components.ComponentBase, 
         _ = InvokeAsync(StateHasChanged);
     }
 
-    private void OnRelayStreamStatusUpdated(RelayStreamConfig _)
+    private void OnRelayStreamStatusUpdated(RelayStreamConfig stream)
     {
         _ = InvokeAsync(StateHasChanged);
     }

@@ -1,4 +1,4 @@
-namespace Elnotia.Server;
+namespace Elnotia.Audio;
 
 public enum RelayStreamMode
 {
