@@ -13,6 +13,10 @@ public static class Program
 {
     public static void Main(string[] args)
     {
+        // What crashes the process is kept in ~/.elnotia/crash.log, which the settings' Logs tab shows.
+        AppDomain.CurrentDomain.UnhandledException += (_, e) => File.AppendAllText(
+            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".elnotia", "crash.log"),
+            $"[{DateTime.Now:yyyy-MM-dd HH:mm:ss}] {e.ExceptionObject}{Environment.NewLine}");
         var builder = WebApplication.CreateBuilder(args);
         builder.Services.AddRazorComponents().AddInteractiveServerComponents();
         AddElnotiaServices(builder.Services);
@@ -61,6 +65,7 @@ public static class Program
         services.AddSingleton<BroadcastHub>();
         services.AddSingleton<IMultiStationManager, MultiStationManager>();
         services.AddSingleton<HttpStreamServer>();
+        services.AddSingleton<AiCoHostService>();
         return services;
     }
 }

@@ -310,6 +310,8 @@ namespace Elnotia.Audio
                 sb.AppendLine($"Listener request shoutout: {context.RequesterName}.");
             }
 
+            if (!string.IsNullOrWhiteSpace(context.CustomNotes)) sb.AppendLine($"Host's liner to build on: {context.CustomNotes}");
+
             // The 25-word limit here is fixed and does not follow Config.MaxWords. The token caps
             // of 60 in both request bodies also cut output regardless of this instruction.
             sb.AppendLine($"Task: Announce the music on air. You MUST explicitly name the track '{nextSong}' and artist '{nextArtist}'. Keep it under 25 words. Output ONLY the exact words to speak on air.");
