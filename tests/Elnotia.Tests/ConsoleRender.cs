@@ -1,4 +1,5 @@
 using Bunit;
+using Elnotia.Configuration;
 using Elnotia.UI.Pages;
 
 namespace Elnotia.Tests;
@@ -13,10 +14,17 @@ public sealed class ConsoleRender : IDisposable
     public BunitContext Context { get; } = new();
     public IRenderedComponent<Dashboard> Console { get; }
 
-    public ConsoleRender()
+    /// <param name="setup">Changes the saved profile before the console opens, e.g. the cards of a column.</param>
+    public ConsoleRender(Action<ElnotiaProfile>? setup = null)
     {
         Program.AddElnotiaServices(Context.Services);
         Context.JSInterop.Mode = JSRuntimeMode.Loose;
+        if (setup != null)
+        {
+            var profiles = Service<IProfileManager>();
+            setup(profiles.CurrentProfile);
+            profiles.SaveProfile(profiles.CurrentProfile);
+        }
         Console = Context.Render<Dashboard>();
     }
 
