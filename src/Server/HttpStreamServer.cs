@@ -72,8 +72,10 @@ public class HttpStreamServer
         lock (_lock)
         {
             if (_app == null) return;
-            _app.StopAsync(TimeSpan.FromSeconds(5)).Wait();
-            _app.DisposeAsync().AsTask().Wait();
+            // Off the caller's synchronization context (the console's circuit), which the host's
+            // shutdown would otherwise wait on while this thread blocks it.
+            var app = _app;
+            Task.Run(async () => { await app.StopAsync(TimeSpan.FromSeconds(5)); await app.DisposeAsync(); }).Wait();
             _app = null;
         }
         Console.WriteLine("[HttpStreamServer] Stopped");

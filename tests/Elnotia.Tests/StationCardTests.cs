@@ -1,0 +1,38 @@
+using System.Net;
+using System.Net.Sockets;
+using Bunit;
+using Elnotia.Server;
+
+namespace Elnotia.Tests;
+
+public class StationCardTests
+{
+    [Fact]
+    public void TopBarGoesLiveAndTheNetworkCardSharesThisMachinesStreamUrl()
+    {
+        var free = new TcpListener(IPAddress.Loopback, 0);
+        free.Start();
+        int port = ((IPEndPoint)free.LocalEndpoint).Port;
+        free.Stop();
+        Environment.SetEnvironmentVariable("ELNOTIA_PUBLIC_IP_URL", "http://127.0.0.1:9/ip"); // no public address
+        try
+        {
+            using var console = new ConsoleRender(p => { p.Port = port; p.MultiColumnCards = new() { new() { "card-network-access" }, new() }; });
+            var hub = console.Service<BroadcastHub>();
+
+            console.Console.Find(".on-air-badge").Click();
+            Assert.True(hub.IsBroadcasting);
+            Assert.Contains("ON AIR", console.Console.Find(".on-air-badge").TextContent);
+            var ip = console.Service<INetworkDiscoveryService>().PrimaryLocalIp;
+            Assert.Contains($"http://{ip}:{port}/stream", console.Console.Find("#card-network-access").TextContent);
+
+            console.Console.Find(".on-air-badge").Click();
+            Assert.False(hub.IsBroadcasting);
+            console.Service<HttpStreamServer>().Stop();
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("ELNOTIA_PUBLIC_IP_URL", null);
+        }
+    }
+}
