@@ -413,6 +413,8 @@ public partial class Dashboard
                 IsPlayingMedia = true;
                 CurrentTrackAlbumArtBase64 = track.CoverArtBase64;
                 AiHost.OnTrackStarted(ActiveStationConfig.Name, track.Title, track.Artist);
+                _broadcastTrackLog.Insert(0, (DateTime.Now, track.Title, track.Artist));
+                if (_broadcastTrackLog.Count > 40) _broadcastTrackLog.RemoveAt(_broadcastTrackLog.Count - 1);
             }
             StateHasChanged();
         });
