@@ -59,6 +59,7 @@ public partial class Dashboard
     {
         var bodies = new Dictionary<string, Action<RenderTreeBuilder>>();
         AddStationCardBodies(bodies);
+        AddPluginCardBodies(bodies);
         return bodies;
     }
 
