@@ -10,7 +10,12 @@ public sealed class TestHome : IDisposable
 {
     public string Path { get; } = Directory.CreateTempSubdirectory("elnotia-test-").FullName;
 
-    public TestHome() => Environment.SetEnvironmentVariable("HOME", Path);
+    public TestHome()
+    {
+        Environment.SetEnvironmentVariable("HOME", Path);
+        // The public-address lookup goes to a closed port here, never out of this machine.
+        Environment.SetEnvironmentVariable("ELNOTIA_PUBLIC_IP_URL", "http://127.0.0.1:9/");
+    }
 
     public void Dispose()
     {
