@@ -28,9 +28,13 @@ window.elnotiaDragDrop = {
             });
             col.addEventListener('dragend', () => { dragged = null; });
         });
-        document.querySelectorAll('.elnotia-draggable-item').forEach(c => c.setAttribute('draggable', 'true'));
-        new MutationObserver(() => document.querySelectorAll('.elnotia-draggable-item:not([draggable])')
-            .forEach(c => c.setAttribute('draggable', 'true'))).observe(document.body, { childList: true, subtree: true });
+        const markDraggable = () => document.querySelectorAll('.elnotia-draggable-item:not([draggable])')
+            .forEach(c => c.setAttribute('draggable', 'true'));
+        markDraggable();
+        if (!this._observer) {
+            this._observer = new MutationObserver(markDraggable);
+            this._observer.observe(document.body, { childList: true, subtree: true });
+        }
     },
 
     // Fills the top bar's TX meter with the louder output channel (levels are 0..1).
