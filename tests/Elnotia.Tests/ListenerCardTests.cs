@@ -1,0 +1,32 @@
+using Bunit;
+using Elnotia.Metadata;
+using Elnotia.Server;
+
+namespace Elnotia.Tests;
+
+public class ListenerCardTests
+{
+    [Fact]
+    public void ChatCardPostsTheHostsMessageAndPollsCardOpensAPoll()
+    {
+        using var console = new ConsoleRender(p => p.MultiColumnCards[1].Add("card-polls"));
+        var ui = console.Console;
+        // The console re-renders on its own timers, so each element is found and used in one go.
+        void Change(string selector, string value) => ui.InvokeAsync(() => ui.Find(selector).Change(value)).Wait();
+        void Click(string selector) => ui.InvokeAsync(() => ui.Find(selector).Click()).Wait();
+        Change("#hostChatInput", "hello listeners");
+        Click("#hostChatSend");
+        Assert.Contains(console.Service<ILiveChatService>().GetRecentMessages(), m => m.IsHost && m.Text == "hello listeners");
+        ui.WaitForAssertion(() => Assert.Contains("hello listeners", ui.Find("#consoleChatContainer").TextContent));
+
+        PollState? opened = null;
+        console.Service<HttpStreamServer>().PollChanged += (_, poll) => opened = poll;
+        Change("#pollQuestion", "Best decade?");
+        Change("#pollOption1", "80s");
+        Change("#pollOption2", "90s");
+        Click("#launchPoll");
+        Assert.Equal("Best decade?", opened?.Question);
+        Assert.Equal(new[] { "80s", "90s" }, opened!.Options);
+        ui.WaitForAssertion(() => Assert.Contains("Best decade?", ui.Markup));
+    }
+}
