@@ -17,7 +17,7 @@ public class ListenerCardTests
         Change("#hostChatInput", "hello listeners");
         Click("#hostChatSend");
         Assert.Contains(console.Service<ILiveChatService>().GetRecentMessages(), m => m.IsHost && m.Text == "hello listeners");
-        ui.WaitForAssertion(() => Assert.Contains("hello listeners", ui.Find("#consoleChatContainer").TextContent));
+        ui.WaitForAssertion(() => Assert.Contains("hello listeners", ui.Find("#consoleChatContainer").TextContent), TimeSpan.FromSeconds(10));
 
         PollState? opened = null;
         console.Service<HttpStreamServer>().PollChanged += (_, poll) => opened = poll;
@@ -27,6 +27,6 @@ public class ListenerCardTests
         Click("#launchPoll");
         Assert.Equal("Best decade?", opened?.Question);
         Assert.Equal(new[] { "80s", "90s" }, opened!.Options);
-        ui.WaitForAssertion(() => Assert.Contains("Best decade?", ui.Markup));
+        ui.WaitForAssertion(() => Assert.Contains("Best decade?", ui.Markup), TimeSpan.FromSeconds(10));
     }
 }

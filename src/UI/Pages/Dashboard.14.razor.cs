@@ -7,6 +7,7 @@ namespace Elnotia.UI.Pages;
 public partial class Dashboard
 {
     private const string ListenerMutedStyle = "color: #94a3b8;";
+    private const string ListenerButtonStyle = "align-self: flex-start;";
     private const string ListenerPopupStyle = "background: #151922; border: 1px solid #38bdf8; border-radius: 8px; padding: 6px;";
 
     private void AddListenerCardBodies(Dictionary<string, Action<RenderTreeBuilder>> bodies)
@@ -62,10 +63,10 @@ public partial class Dashboard
                 UiText(r, msg.Timestamp.ToLocalTime().ToString("HH:mm"), ListenerMutedStyle + " flex: 1;");
                 if (!msg.IsHost)
                 {
-                    UiButton(r, "✎", () => OpenAssignNickname(msg.Sender));
-                    UiButton(r, "⛔", () => BanUserFromMessage(msg));
+                    UiButton(r, "Nickname", () => OpenAssignNickname(msg.Sender));
+                    UiButton(r, "Ban", () => BanUserFromMessage(msg));
                 }
-                UiButton(r, "🗑", () => DeleteChatMessage(msg));
+                UiButton(r, "Delete", () => DeleteChatMessage(msg));
             });
             UiText(b, msg.Text, "white-space: pre-wrap; word-break: break-word;");
             b.CloseElement();
@@ -95,7 +96,7 @@ public partial class Dashboard
             int total = poll.Votes.Sum();
             for (int i = 0; i < poll.Options.Count; i++)
                 UiText(b, $"{poll.Options[i]} — {poll.Votes[i]} vote(s) ({(total == 0 ? 0 : poll.Votes[i] * 100 / total)}%)");
-            UiButton(b, "End poll", EndActivePoll, id: "endPoll");
+            UiButton(b, "End poll", EndActivePoll, ListenerButtonStyle, id: "endPoll");
         }
         else UiText(b, "No poll open.", ListenerMutedStyle);
         UiInput(b, NewPollQuestion, v => NewPollQuestion = v, "Poll question", id: "pollQuestion");
@@ -116,7 +117,7 @@ public partial class Dashboard
         var p = ProfileManager.CurrentProfile;
         void Field(string label, string value, Action<string> set) => UiRow(b, r =>
         {
-            UiText(r, label, ListenerMutedStyle + " width: 80px;");
+            UiText(r, label, ListenerMutedStyle + " width: 90px;");
             UiInput(r, value, v => { set(v); SaveBranding(); });
         });
         Field("Station name", p.StationName, v => p.StationName = v);
@@ -127,7 +128,7 @@ public partial class Dashboard
         Field("Genre", p.GenreTag, v => p.GenreTag = v);
         UiRow(b, r =>
         {
-            UiText(r, "Theme", ListenerMutedStyle + " width: 80px;");
+            UiText(r, "Theme", ListenerMutedStyle + " width: 90px;");
             UiSelect(r, p.WebTheme, new[] { "midnight", "neon", "daylight", "paper" }, v => SetWebTheme(v));
             UiText(r, "Accent", ListenerMutedStyle);
             UiInput(r, p.AccentColor, SetAccentColor, type: "color");
@@ -146,7 +147,7 @@ public partial class Dashboard
                 UiInput(r, link.Url, v => { link.Url = v; SaveBranding(); }, "https://…");
                 UiButton(r, "✕", () => RemoveNavLink(link));
             });
-        UiButton(b, "+ Add link", AddNavLink);
+        UiButton(b, "+ Add link", AddNavLink, ListenerButtonStyle);
 
         UiRow(b, r =>
         {
@@ -163,7 +164,7 @@ public partial class Dashboard
                     UiText(r, $"{item.PlayedAt.ToLocalTime():HH:mm} {item.Artist} – {item.Title}", "flex: 1;");
                     UiButton(r, "✕", () => RemoveHistoryTrack(item.Id));
                 });
-            UiButton(b, "Clear history", ClearSessionHistory);
+            UiButton(b, "Clear history", ClearSessionHistory, ListenerButtonStyle);
         }
 
         var reactions = ActiveReactionService.GetAllCounts();

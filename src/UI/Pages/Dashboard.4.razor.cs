@@ -508,7 +508,7 @@ namespace Elnotia.UI.Pages
 
         private void QuickTrackBattle()
         {
-            string currentTitle = MetadataService.CurrentMetadata?.Title ?? "Current Track";
+            string currentTitle = string.IsNullOrWhiteSpace(MetadataService.CurrentMetadata?.Title) ? "Current Track" : MetadataService.CurrentMetadata.Title;
             var history = HistoryService.GetHistory(2);
             // History index 1 is taken as the previous track, which assumes the newest entry comes
             // first.
