@@ -60,6 +60,7 @@ public partial class Dashboard
         var bodies = new Dictionary<string, Action<RenderTreeBuilder>>();
         AddStationCardBodies(bodies);
         AddPluginCardBodies(bodies);
+        AddListenerCardBodies(bodies);
         return bodies;
     }
 

@@ -481,8 +481,10 @@ namespace Elnotia.UI.Pages
             }
         }
 
+        private Elnotia.Server.PollState? _activePoll;
         private void OnPollChanged(object? sender, Elnotia.Server.PollState? poll)
         {
+            _activePoll = poll;
             // Trigger UI re-render to show real-time poll results
             InvokeAsync(StateHasChanged);
         }
@@ -506,7 +508,7 @@ namespace Elnotia.UI.Pages
 
         private void QuickTrackBattle()
         {
-            string currentTitle = MetadataService.CurrentMetadata?.Title ?? "Current Track";
+            string currentTitle = string.IsNullOrWhiteSpace(MetadataService.CurrentMetadata?.Title) ? "Current Track" : MetadataService.CurrentMetadata.Title;
             var history = HistoryService.GetHistory(2);
             // History index 1 is taken as the previous track, which assumes the newest entry comes
             // first.
