@@ -172,9 +172,9 @@ namespace Elnotia.UI.Pages
         int ListenerCount => ActiveHub.ActiveClientCount;
 
         bool IsVirtualDeviceActive =>
-            !string.IsNullOrEmpty(ActiveStationConfig.CaptureDeviceId) &&
-            (ActiveStationConfig.CaptureDeviceId == VbCableDeviceId ||
-             ActiveStationConfig.CaptureDeviceId == DetectedVirtualDeviceId);
+            !string.IsNullOrEmpty(ProfileManager.CurrentProfile.CaptureDeviceId) &&
+            (ProfileManager.CurrentProfile.CaptureDeviceId == VbCableDeviceId ||
+             ProfileManager.CurrentProfile.CaptureDeviceId == DetectedVirtualDeviceId);
 
         bool IsSelectedMicVirtualCable
         {
