@@ -61,6 +61,7 @@ public partial class Dashboard
         AddStationCardBodies(bodies);
         AddPluginCardBodies(bodies);
         AddListenerCardBodies(bodies);
+        AddAudioCardBodies(bodies);
         return bodies;
     }
 
