@@ -32,7 +32,7 @@ public partial class Dashboard
                 UiSelect(r, config.AudioFormat, Enum.GetNames<AudioFormat>(), v => { config.AudioFormat = v; SaveStationSettings(); });
                 UiSelect(r, config.Bitrate.ToString(), GetBitratesForFormat(config.AudioFormat).Select(k => (k.ToString(), k == 0 ? "Lossless" : $"{k} kbps")),
                     v => { config.Bitrate = int.Parse(v); SaveStationSettings(); });
-                UiText(r, $"{station.Hub.ActiveClientCount} 🎧", NetMutedStyle);
+                UiText(r, $"{station.Hub.ActiveClientCount} listening", NetMutedStyle);
                 UiButton(r, station.IsLive ? "● ON AIR" : "OFF", () => ToggleStationBroadcast(config.Id),
                     station.IsLive ? "color: #ef4444; font-weight: 700;" : "");
             }, NetPanelStyle);
@@ -109,7 +109,7 @@ public partial class Dashboard
         {
             UiText(r, "Passcode", NetMutedStyle);
             UiInput(r, ProfileManager.CurrentProfile.GreenRoomPasscode, v => OnGreenRoomPasscodeChanged(new ChangeEventArgs { Value = v }), id: "greenRoomPasscodeInput");
-            UiButton(r, "🎲 Generate", GenerateRandomGreenRoomPasscode);
+            UiButton(r, "Generate", GenerateRandomGreenRoomPasscode);
         });
         UiRow(b, r =>
         {
