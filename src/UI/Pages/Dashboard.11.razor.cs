@@ -62,6 +62,7 @@ public partial class Dashboard
         AddPluginCardBodies(bodies);
         AddListenerCardBodies(bodies);
         AddAudioCardBodies(bodies);
+        AddNetworkCardBodies(bodies);
         return bodies;
     }
 
