@@ -312,6 +312,7 @@ public partial class Dashboard : Microsoft.AspNetCore.Components.ComponentBase, 
                 break;
 
             case Elnotia.Audio.ScheduledActionType.PlayJingle:
+                TriggerJingle(ev.ActionPayload);
                 break;
         }
         StateHasChanged();
@@ -324,6 +325,7 @@ public partial class Dashboard : Microsoft.AspNetCore.Components.ComponentBase, 
         {
             _isRecordingVoiceTrack = false;
             _hasRecordedVoiceTrack = true;
+            _voiceTrackCts?.Cancel();
         }
         else
         {
@@ -331,6 +333,14 @@ public partial class Dashboard : Microsoft.AspNetCore.Components.ComponentBase, 
             // The length counter is reset before the tick loop starts. The loop adds one per
             // second until the recording flag is cleared, so the count is whole seconds.
             _voiceTrackLengthSec = 0;
+            // The microphone's audio is kept while recording.
+            var audio = _voiceTrackAudio = new MemoryStream();
+            var stop = (_voiceTrackCts = new CancellationTokenSource()).Token;
+            _ = Task.Run(async () =>
+            {
+                try { while (true) audio.Write(await MicService.MicrophoneStream.ReadAsync(stop)); }
+                catch (OperationCanceledException) { }
+            });
             // Background tick loop
             _ = Task.Run(async () =>
             {
@@ -348,6 +358,7 @@ public partial class Dashboard : Microsoft.AspNetCore.Components.ComponentBase, 
 
     private void AuditionVoiceTrack()
     {
+        if (_voiceTrackAudio?.Length > 0) ActiveMixer.PlaySoundEffect(_voiceTrackAudio.ToArray());
     }
 
     private void CommitVoiceTrackToQueue()

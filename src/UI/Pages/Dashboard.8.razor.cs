@@ -616,6 +616,10 @@ namespace Elnotia.UI.Pages
 
         private void TriggerJingle(string name)
         {
+            // A name without a folder is looked up in the jingles folder.
+            var pcm = LoadWavToPcm16Stereo44100(Path.Combine(_jingleConfig.JinglesFolder, name));
+            if (pcm != null && pcm.Length > 0) ActiveMixer.PlaySoundEffect(pcm);
+            else Console.WriteLine($"[Dashboard] Jingle '{name}' is not a WAV file that can be read");
         }
 
         private void SaveMidiConfig()

@@ -105,6 +105,8 @@ namespace Elnotia.UI.Pages
         private bool _isRecordingVoiceTrack = false;
         private bool _hasRecordedVoiceTrack = false;
         private int _voiceTrackLengthSec = 0;
+        private MemoryStream? _voiceTrackAudio;
+        private CancellationTokenSource? _voiceTrackCts;
 
         // Emoji picker state
         private bool ShowHostEmojiPicker = false;

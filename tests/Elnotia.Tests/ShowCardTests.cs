@@ -1,0 +1,53 @@
+using Bunit;
+using Elnotia.Audio;
+using Elnotia.Server;
+using NAudio.Wave;
+
+namespace Elnotia.Tests;
+
+public class ShowCardTests
+{
+    private static readonly DateTime TopOfHour = new(2025, 1, 1, 10, 0, 0);
+
+    [Fact]
+    public async Task EventAddedOnTheSchedulerCardPostsItsChatMessageAtItsMinute()
+    {
+        using var console = new ConsoleRender(p => p.MultiColumnCards = new() { new() { "card-event-scheduler" }, new() });
+        var card = console.Console;
+        // The console re-renders on its own timers, so the form is filled inside one dispatch.
+        await card.InvokeAsync(() =>
+        {
+            card.Find("#scheduler-name").Change("Hello");
+            card.FindAll("#card-event-scheduler select")[1].Change(nameof(ScheduledActionType.PostChatMessage));
+            card.Find("#scheduler-payload").Change("Top of the hour on Elnotia!");
+            card.Find("#scheduler-add").Click();
+        });
+
+        var scheduler = console.Service<EventSchedulerService>();
+        var ev = Assert.Single(scheduler.Events);
+        Assert.Equal((ScheduledActionType.PostChatMessage, 0), (ev.ActionType, ev.Minute));
+        var chat = console.Service<IMultiStationManager>().GetActiveStation().ChatService;
+        scheduler.Tick(TopOfHour.AddMinutes(1));
+        Assert.DoesNotContain(chat.GetRecentMessages(), m => m.Text == "Top of the hour on Elnotia!");
+        scheduler.Tick(TopOfHour);
+        card.WaitForAssertion(() => Assert.Contains(chat.GetRecentMessages(), m => m.Text == "Top of the hour on Elnotia!" && m.IsHost));
+    }
+
+    [Fact]
+    public void ScheduledJinglePlaysItsWavIntoTheActiveMixer()
+    {
+        using var console = new ConsoleRender();
+        var wav = Path.Combine(console.Home.Path, "id.wav");
+        using (var writer = new WaveFileWriter(wav, new WaveFormat(22050, 16, 1)))
+            writer.WriteSamples(Enumerable.Range(0, 22050).Select(i => (short)(16000 * Math.Sin(i * 0.1))).ToArray(), 0, 22050);
+        var mixer = console.Service<IMultiStationManager>().GetActiveStation().Mixer;
+        Assert.True(mixer.IsMixing);
+        Thread.Sleep(200);
+        Assert.True(mixer.LeftLevel < 0.01);
+
+        var scheduler = console.Service<EventSchedulerService>();
+        scheduler.AddEvent(new ScheduledEvent { Name = "Station ID", ActionType = ScheduledActionType.PlayJingle, ActionPayload = wav });
+        scheduler.Tick(TopOfHour);
+        Assert.True(SpinWait.SpinUntil(() => mixer.LeftLevel > 0.3, 2000));
+    }
+}
