@@ -43,7 +43,7 @@ public partial class Dashboard
         {
             UiRow(b, r =>
             {
-                UiText(r, $"🎙 {profile.Name}", "flex: 1;");
+                UiText(r, profile.Name, "flex: 1;");
                 UiButton(r, "✕", () => DeleteVoiceProfile(profile.Id));
             });
         }

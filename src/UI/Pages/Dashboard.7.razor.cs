@@ -366,7 +366,7 @@ public partial class Dashboard : Microsoft.AspNetCore.Components.ComponentBase, 
         _hasRecordedVoiceTrack = false;
         // The voice track is inserted at index 1, directly after the first queue entry. Every
         // number is then resequenced so numbering stays 1..n.
-        PlaylistTracks.Insert(1, new PlaylistItem
+        PlaylistTracks.Insert(Math.Min(1, PlaylistTracks.Count), new PlaylistItem
         {
             Number = 2,
             Title = $"[VOICE-TRACK] Intro / Outro ({_voiceTrackLengthSec}s)",
