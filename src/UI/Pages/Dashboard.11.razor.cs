@@ -63,6 +63,7 @@ public partial class Dashboard
         AddListenerCardBodies(bodies);
         AddAudioCardBodies(bodies);
         AddNetworkCardBodies(bodies);
+        AddShowCardBodies(bodies);
         return bodies;
     }
 
