@@ -20,14 +20,14 @@ public class StationCardTests
             using var console = new ConsoleRender(p => { p.Port = port; p.MultiColumnCards = new() { new() { "card-network-access" }, new() }; });
             var hub = console.Service<BroadcastHub>();
 
-            console.Console.Find(".on-air-badge").Click();
-            Assert.True(hub.IsBroadcasting);
-            Assert.Contains("ON AIR", console.Console.Find(".on-air-badge").TextContent);
+            console.Console.InvokeAsync(() => console.Console.Find(".on-air-badge").Click());
+            console.Console.WaitForAssertion(() => Assert.True(hub.IsBroadcasting), TimeSpan.FromSeconds(10));
+            console.Console.WaitForAssertion(() => Assert.Contains("ON AIR", console.Console.Find(".on-air-badge").TextContent), TimeSpan.FromSeconds(5));
             var ip = console.Service<INetworkDiscoveryService>().PrimaryLocalIp;
             Assert.Contains($"http://{ip}:{port}/stream", console.Console.Find("#card-network-access").TextContent);
 
-            console.Console.Find(".on-air-badge").Click();
-            Assert.False(hub.IsBroadcasting);
+            console.Console.InvokeAsync(() => console.Console.Find(".on-air-badge").Click());
+            console.Console.WaitForAssertion(() => Assert.False(hub.IsBroadcasting), TimeSpan.FromSeconds(10));
             console.Service<HttpStreamServer>().Stop();
         }
         finally
