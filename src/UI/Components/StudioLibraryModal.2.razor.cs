@@ -352,7 +352,7 @@ namespace Elnotia.UI.Components
             string msg = e.WasCancelled 
                 ? "Folder indexing cancelled." 
                 : $"✓ Indexed {e.TotalIndexed:N0} tracks ({e.CacheHits:N0} cached, {e.NewlyIndexed:N0} new) in {e.Elapsed.TotalSeconds:0.0}s.";
-            ShowToast(msg);
+            await InvokeAsync(() => ShowToast(msg));
             await InvokeAsync(StateHasChanged);
         }
 

@@ -113,7 +113,7 @@ public partial class StudioLibraryModal : ComponentBase, IDisposable
         // becomes 5.
         _targetShowDuration = TimeSpan.FromMinutes(Math.Max(5, _targetMinutesInput));
         _showTargetTimeDialog = false;
-        ShowToast($"⏱️ Target show duration set to {_targetMinutesInput} minutes.");
+        ShowToast($"⏱️ Target show duration set to {_targetShowDuration.Value.TotalMinutes} minutes.");
     }
 
     private void ClearTargetDuration()
