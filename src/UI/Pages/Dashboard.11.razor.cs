@@ -58,6 +58,7 @@ public partial class Dashboard
     private Dictionary<string, Action<RenderTreeBuilder>> BuildCardBodies()
     {
         var bodies = new Dictionary<string, Action<RenderTreeBuilder>>();
+        AddPlayerCardBodies(bodies);
         return bodies;
     }
 

@@ -1,0 +1,41 @@
+using Bunit;
+using Elnotia.Audio;
+
+namespace Elnotia.Tests;
+
+public class LibraryModalTests
+{
+    [Fact]
+    public void LibraryModalScansAFolderIntoTreeAndListAndEnqueuesASubfolder()
+    {
+        using var console = new ConsoleRender(p => p.MultiColumnCards = new() { new() { "card-playlist-manager" }, new() });
+        var music = Directory.CreateDirectory(Path.Combine(console.Home.Path, "Music", "Rock")).Parent!.FullName;
+        PlayerTests.WriteWav(Path.Combine(music, "Alpha - One.wav"), 1000);
+        PlayerTests.WriteWav(Path.Combine(music, "Rock", "Beta - Two.wav"), 2000);
+        var player = console.Service<LocalMusicPlayerService>();
+        var c = console.Console;
+        void Press(string selector, string text) => c.InvokeAsync(() => c.FindAll(selector).First(e => e.TextContent.Contains(text)).Click()).Wait();
+        var dialogPath = Environment.GetEnvironmentVariable("ELNOTIA_DIALOG_PATH");
+        Environment.SetEnvironmentVariable("ELNOTIA_DIALOG_PATH", music);
+        try
+        {
+            Press(".elnotia-card-body button", "Open Music Library");
+            Press(".studio-modal button", "+ Add Music Folder");
+            c.WaitForAssertion(() => Assert.Contains("Indexed 2 tracks", c.Find(".studio-tool-toast").TextContent), TimeSpan.FromSeconds(10));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("ELNOTIA_DIALOG_PATH", dialogPath);
+        }
+        Assert.Equal(2, c.FindAll(".studio-table-row").Count);
+        c.InvokeAsync(() => c.Find("button[title='Toggle subfolder tree']").Click()).Wait();
+        Assert.Equal("(1)", c.Find(".studio-subfolder-count").TextContent);
+
+        Press(".studio-batch-link", "Clear All Tracks");
+        Assert.Empty(player.Playlist);
+        Press(".studio-subfolder-name", "Rock");
+        Press(".studio-modal button", "+ Enqueue Folder");
+        c.WaitForAssertion(() => Assert.Equal("Two", Assert.Single(player.Playlist).Title));
+        Assert.Single(c.FindAll(".studio-table-row"));
+    }
+}
