@@ -64,6 +64,7 @@ public partial class Dashboard
         AddAudioCardBodies(bodies);
         AddNetworkCardBodies(bodies);
         AddShowCardBodies(bodies);
+        AddPlayerCardBodies(bodies);
         return bodies;
     }
 
