@@ -12,10 +12,7 @@ public class AiTests
     /// <summary>A local port nothing listens on (taken from the OS, then released).</summary>
     internal static int FreePort()
     {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
+        int port = TestHome.FreePort();
         return port;
     }
 

@@ -19,10 +19,7 @@ public class NetworkTests
         Assert.Contains(network.PrimaryLocalIp, own);
         Assert.Equal($"http://{network.PrimaryLocalIp}:8000", network.GetLocalShareUrl(8000));
 
-        var free = new TcpListener(IPAddress.Loopback, 0);
-        free.Start();
-        int port = ((IPEndPoint)free.LocalEndpoint).Port;
-        free.Stop();
+        int port = TestHome.FreePort();
         using var listener = new HttpListener();
         listener.Prefixes.Add($"http://127.0.0.1:{port}/");
         listener.Start();

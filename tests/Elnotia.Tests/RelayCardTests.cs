@@ -12,10 +12,7 @@ public class RelayCardTests
     [Fact]
     public async Task RelayAddedOnTheCardGoesLiveIntoTheMix()
     {
-        var free = new TcpListener(IPAddress.Loopback, 0);
-        free.Start();
-        int port = ((IPEndPoint)free.LocalEndpoint).Port;
-        free.Stop();
+        int port = TestHome.FreePort();
         using var listener = new HttpListener();
         listener.Prefixes.Add($"http://127.0.0.1:{port}/");
         listener.Start();

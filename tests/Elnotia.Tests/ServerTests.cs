@@ -17,10 +17,7 @@ public class ServerTests
 {
     internal static int FreePort()
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
+        int port = TestHome.FreePort();
         return port;
     }
 

@@ -10,10 +10,7 @@ public class StationCardTests
     [Fact]
     public void TopBarGoesLiveAndTheNetworkCardSharesThisMachinesStreamUrl()
     {
-        var free = new TcpListener(IPAddress.Loopback, 0);
-        free.Start();
-        int port = ((IPEndPoint)free.LocalEndpoint).Port;
-        free.Stop();
+        int port = TestHome.FreePort();
         Environment.SetEnvironmentVariable("ELNOTIA_PUBLIC_IP_URL", "http://127.0.0.1:9/ip"); // no public address
         try
         {

@@ -17,6 +17,16 @@ public sealed class TestHome : IDisposable
         Environment.SetEnvironmentVariable("ELNOTIA_PUBLIC_IP_URL", "http://127.0.0.1:9/");
     }
 
+    /// <summary>A loopback port that nothing listens on right now.</summary>
+    public static int FreePort()
+    {
+        var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        probe.Start();
+        int port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        return port;
+    }
+
     public void Dispose()
     {
         try { Directory.Delete(Path, true); } catch (IOException) { }
