@@ -17,21 +17,24 @@ public class AdminSettingsTests
     {
         using var home = new TestHome();
         var elnotia = Directory.CreateDirectory(Path.Combine(home.Path, ".elnotia", "ai_dj")).Parent.FullName;
-        File.WriteAllText(Path.Combine(elnotia, "ai_dj", "brain_config.json"), $"{{\"OllamaEndpoint\": \"http://127.0.0.1:{AiTests.FreePort()}\"}}");
+        File.WriteAllText(Path.Combine(elnotia, "ai_dj", "brain_config.json"), $"{{\"OllamaEndpoint\": \"http://127.0.0.1:{TestHome.FreePort()}\"}}");
         File.WriteAllText(Path.Combine(elnotia, "crash.log"), "Boom at the mixer");
         using var ctx = new BunitContext();
         Program.AddElnotiaServices(ctx.Services);
         var cut = ctx.Render<AdminSettingsModal>(p => p.Add(m => m.IsOpen, true));
-        void Tab(string label) => cut.FindAll("button").First(b => b.TextContent.Contains(label)).Click(new MouseEventArgs());
-        void Press(string label) => cut.FindAll("button").First(b => b.TextContent.Contains(label)).ClickAsync(new MouseEventArgs()).Wait();
+        // Each step runs on the renderer's dispatcher, so a re-render from a service event cannot
+        // slip between finding an element and using it.
+        Task Do(Action step) => cut.InvokeAsync(step);
+        Task Tab(string label) => Do(() => cut.FindAll("button").First(b => b.TextContent.Contains(label)).Click());
+        Task Press(string label) => cut.InvokeAsync(() => cut.FindAll("button").First(b => b.TextContent.Contains(label)).ClickAsync(new MouseEventArgs()));
 
-        cut.Find("input[type=range]").Input(new ChangeEventArgs { Value = "250" });
+        await Do(() => cut.Find("input[type=range]").Input(new ChangeEventArgs { Value = "250" }));
         Assert.Contains("200%", cut.Markup);
-        cut.Find("input[type=range]").Input(new ChangeEventArgs { Value = "50" });
-        cut.Find("select").Change(new ChangeEventArgs { Value = "MinimizeToTray" });
-        Tab("AI & LLM");
-        cut.Find("select").Change(new ChangeEventArgs { Value = "OllamaLocal" });
-        cut.Find("input[placeholder='http://localhost:11434']").Change(new ChangeEventArgs { Value = "http://127.0.0.1:1" });
+        await Do(() => cut.Find("input[type=range]").Input(new ChangeEventArgs { Value = "50" }));
+        await Do(() => cut.Find("select").Change(new ChangeEventArgs { Value = "MinimizeToTray" }));
+        await Tab("AI & LLM");
+        await Do(() => cut.Find("select").Change(new ChangeEventArgs { Value = "OllamaLocal" }));
+        await Do(() => cut.Find("input[placeholder='http://localhost:11434']").Change(new ChangeEventArgs { Value = "http://127.0.0.1:1" }));
         using (var saved = Program.AddElnotiaServices(new ServiceCollection()).BuildServiceProvider())
         {
             var profile = saved.GetRequiredService<IProfileManager>().CurrentProfile;
@@ -41,7 +44,7 @@ public class AdminSettingsTests
         }
 
         var updates = (UpdateService)ctx.Services.GetRequiredService<IUpdateService>();
-        updates.FeedUrl = $"http://127.0.0.1:{AiTests.FreePort()}/";
+        updates.FeedUrl = $"http://127.0.0.1:{TestHome.FreePort()}/";
         string latest = "99.0.0";
         using var feed = new HttpListener();
         feed.Prefixes.Add(updates.FeedUrl);
@@ -55,19 +58,19 @@ public class AdminSettingsTests
                 c.Response.Close();
             }
         });
-        Tab("Updates");
-        Press("Check for Updates");
+        await Tab("Updates");
+        await Press("Check for Updates");
         Assert.Contains("Update available: v99.0.0", cut.Markup);
         latest = updates.CurrentVersion;
-        Press("Check for Updates");
+        await Press("Check for Updates");
         Assert.Contains($"Elnotia is up to date (v{updates.CurrentVersion}).", cut.Markup);
         feed.Stop();
-        Press("Check for Updates");
+        await Press("Check for Updates");
         Assert.Contains("Update check status: Connection refused", cut.Markup);
 
-        Tab("Logs");
+        await Tab("Logs");
         Assert.Contains("Boom at the mixer", cut.Markup);
-        Press("Clear Logs");
+        await Press("Clear Logs");
         Assert.Contains("Logs cleared.", cut.Markup);
         Assert.False(File.Exists(Path.Combine(elnotia, "crash.log")));
     }

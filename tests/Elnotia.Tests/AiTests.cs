@@ -9,13 +9,6 @@ namespace Elnotia.Tests;
 
 public class AiTests
 {
-    /// <summary>A local port nothing listens on (taken from the OS, then released).</summary>
-    internal static int FreePort()
-    {
-        int port = TestHome.FreePort();
-        return port;
-    }
-
     private static ServiceProvider Services() => Program.AddElnotiaServices(new ServiceCollection()).BuildServiceProvider();
 
     [Fact]
@@ -24,7 +17,7 @@ public class AiTests
         using var home = new TestHome();
         Directory.CreateDirectory(Path.Combine(home.Path, ".elnotia", "ai_dj"));
         File.WriteAllText(Path.Combine(home.Path, ".elnotia", "ai_dj", "brain_config.json"),
-            $"{{\"Vibe\": {(int)DjVibe.ClassicRock}, \"OllamaEndpoint\": \"http://127.0.0.1:{FreePort()}\"}}");
+            $"{{\"Vibe\": {(int)DjVibe.ClassicRock}, \"OllamaEndpoint\": \"http://127.0.0.1:{TestHome.FreePort()}\"}}");
         using var sp = Services();
         var brain = sp.GetRequiredService<AiDjBrainService>();
         var context = new StationBroadcastContext { StationName = "Night Owl FM", NextTrack = "Blue Moon", NextArtist = "The Marcels" };
@@ -75,7 +68,7 @@ public class AiTests
     {
         using var home = new TestHome();
         using var sp = Services();
-        string closed = $"http://127.0.0.1:{FreePort()}";
+        string closed = $"http://127.0.0.1:{TestHome.FreePort()}";
 
         var kokoro = sp.GetRequiredService<KokoroVoiceService>();
         kokoro.DownloadBaseUrl = closed;

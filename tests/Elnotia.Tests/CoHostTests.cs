@@ -61,7 +61,7 @@ public class CoHostTests
     private static ServiceProvider Studio(TestHome home)
     {
         var aiDir = Directory.CreateDirectory(Path.Combine(home.Path, ".elnotia", "ai_dj")).FullName;
-        File.WriteAllText(Path.Combine(aiDir, "brain_config.json"), $"{{\"OllamaEndpoint\": \"http://127.0.0.1:{AiTests.FreePort()}\"}}");
+        File.WriteAllText(Path.Combine(aiDir, "brain_config.json"), $"{{\"OllamaEndpoint\": \"http://127.0.0.1:{TestHome.FreePort()}\"}}");
         var models = Directory.CreateDirectory(Path.Combine(home.Path, ".elnotia", "models", "piper")).FullName;
         File.WriteAllText(Path.Combine(models, "en_US-lessac-medium.onnx"), "");
         File.WriteAllText(Path.Combine(models, "en_US-lessac-medium.onnx.json"), "{}");

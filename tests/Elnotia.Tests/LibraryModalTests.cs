@@ -6,7 +6,7 @@ namespace Elnotia.Tests;
 public class LibraryModalTests
 {
     [Fact]
-    public void LibraryModalScansAFolderIntoTreeAndListAndEnqueuesASubfolder()
+    public async Task LibraryModalScansAFolderIntoTreeAndListAndEnqueuesASubfolder()
     {
         using var console = new ConsoleRender(p => p.MultiColumnCards = new() { new() { "card-playlist-manager" }, new() });
         var music = Directory.CreateDirectory(Path.Combine(console.Home.Path, "Music", "Rock")).Parent!.FullName;
@@ -14,13 +14,13 @@ public class LibraryModalTests
         PlayerTests.WriteWav(Path.Combine(music, "Rock", "Beta - Two.wav"), 2000);
         var player = console.Service<LocalMusicPlayerService>();
         var c = console.Console;
-        void Press(string selector, string text) => c.InvokeAsync(() => c.FindAll(selector).First(e => e.TextContent.Contains(text)).Click()).Wait();
+        Task Press(string selector, string text) => c.InvokeAsync(() => c.FindAll(selector).First(e => e.TextContent.Contains(text)).Click());
         var dialogPath = Environment.GetEnvironmentVariable("ELNOTIA_DIALOG_PATH");
         Environment.SetEnvironmentVariable("ELNOTIA_DIALOG_PATH", music);
         try
         {
-            Press(".elnotia-card-body button", "Open Music Library");
-            Press(".studio-modal button", "+ Add Music Folder");
+            await Press(".elnotia-card-body button", "Open Music Library");
+            await Press(".studio-modal button", "+ Add Music Folder");
             c.WaitForAssertion(() => Assert.Contains("Indexed 2 tracks", c.Find(".studio-tool-toast").TextContent), TimeSpan.FromSeconds(10));
         }
         finally
@@ -28,13 +28,13 @@ public class LibraryModalTests
             Environment.SetEnvironmentVariable("ELNOTIA_DIALOG_PATH", dialogPath);
         }
         Assert.Equal(2, c.FindAll(".studio-table-row").Count);
-        c.InvokeAsync(() => c.Find("button[title='Toggle subfolder tree']").Click()).Wait();
+        await c.InvokeAsync(() => c.Find("button[title='Toggle subfolder tree']").Click());
         Assert.Equal("(1)", c.Find(".studio-subfolder-count").TextContent);
 
-        Press(".studio-batch-link", "Clear All Tracks");
+        await Press(".studio-batch-link", "Clear All Tracks");
         Assert.Empty(player.Playlist);
-        Press(".studio-subfolder-name", "Rock");
-        Press(".studio-modal button", "+ Enqueue Folder");
+        await Press(".studio-subfolder-name", "Rock");
+        await Press(".studio-modal button", "+ Enqueue Folder");
         c.WaitForAssertion(() => Assert.Equal("Two", Assert.Single(player.Playlist).Title));
         Assert.Single(c.FindAll(".studio-table-row"));
     }

@@ -15,12 +15,6 @@ namespace Elnotia.Tests;
 
 public class ServerTests
 {
-    internal static int FreePort()
-    {
-        int port = TestHome.FreePort();
-        return port;
-    }
-
     /// <summary>Reads until at least this many bytes came, within 20 seconds.</summary>
     internal static async Task<byte[]> ReadAtLeast(Stream stream, int count)
     {
@@ -34,7 +28,7 @@ public class ServerTests
     {
         var provider = Program.AddElnotiaServices(new ServiceCollection()).BuildServiceProvider();
         var server = provider.GetRequiredService<HttpStreamServer>();
-        int port = FreePort();
+        int port = TestHome.FreePort();
         server.Start(port);
         return (provider, server, new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{port}") });
     }

@@ -18,7 +18,7 @@ public class StationTests
         var profiles = provider.GetRequiredService<IProfileManager>();
         var stations = provider.GetRequiredService<IMultiStationManager>();
         var server = provider.GetRequiredService<HttpStreamServer>();
-        int port = ServerTests.FreePort();
+        int port = TestHome.FreePort();
         server.Start(port);
         var http = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{port}") };
         var main = stations.GetActiveStation();

@@ -11,7 +11,7 @@ public class UpdateTests
     {
         using var sp = Program.AddElnotiaServices(new ServiceCollection()).BuildServiceProvider();
         var updates = (UpdateService)sp.GetRequiredService<IUpdateService>();
-        updates.FeedUrl = $"http://127.0.0.1:{AiTests.FreePort()}/latest.json";
+        updates.FeedUrl = $"http://127.0.0.1:{TestHome.FreePort()}/latest.json";
         string latest = "99.0.0";
         using var listener = new HttpListener();
         listener.Prefixes.Add(updates.FeedUrl.Replace("latest.json", ""));
