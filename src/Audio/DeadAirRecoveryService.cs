@@ -4,7 +4,7 @@ namespace Elnotia.Audio
 {
     /// <summary>
     /// Dead-air alarm and auto-recovery. The console feeds it the output level of the mix (its meter
-    /// timer, every 50 ms). When the level stays under about -50 dBFS for longer than 10 s it raises
+    /// timer, every 50 ms). When the level stays under about -50 dBFS for longer than 10 s on air it raises
     /// the alarm (IsDeadAir, StateChanged) and recovers: it unmutes the music bus and starts the
     /// built-in player (the next track, or the playlist from the top). Sound coming back clears the
     /// alarm.
@@ -15,20 +15,22 @@ namespace Elnotia.Audio
         private static readonly TimeSpan SilenceLimit = TimeSpan.FromSeconds(10);
         private readonly AudioDuckingMixer _mixer;
         private readonly LocalMusicPlayerService _player;
+        private readonly Elnotia.Server.BroadcastHub _hub;
         private DateTime _lastSound = DateTime.UtcNow;
 
         public event EventHandler? StateChanged;
         public bool IsDeadAir { get; private set; }
 
-        public DeadAirRecoveryService(AudioDuckingMixer mixer, LocalMusicPlayerService player)
+        public DeadAirRecoveryService(AudioDuckingMixer mixer, LocalMusicPlayerService player, Elnotia.Server.BroadcastHub hub)
         {
+            _hub = hub;
             _mixer = mixer;
             _player = player;
         }
 
         public void UpdateCurrentLevel(float level)
         {
-            if (level >= SilenceLevel)
+            if (level >= SilenceLevel || !_hub.IsBroadcasting)
             {
                 _lastSound = DateTime.UtcNow;
                 if (!IsDeadAir) return;
