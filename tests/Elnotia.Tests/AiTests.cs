@@ -49,8 +49,7 @@ public class AiTests
         Assert.True(MemoryMarshal.Cast<byte, short>(pcm).ToArray().Max(s => Math.Abs((int)s)) > 1000);
 
         var wav = Path.Combine(home.Path, "me.wav");
-        using (var writer = new WaveFileWriter(wav, new WaveFormat(22050, 16, 1)))
-            writer.WriteSamples(Enumerable.Range(0, 22050).Select(i => (short)(8000 * Math.Sin(i * 0.1))).ToArray(), 0, 22050);
+        TestHome.WriteToneWav(wav);
         var voices = sp.GetRequiredService<VoiceProfileManager>();
         var profile = await voices.CreateProfileAsync("My Voice", wav, VoiceCloningEngineType.LocalNeuralCloner);
         voices.LoadAllProfiles();

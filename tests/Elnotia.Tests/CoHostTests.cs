@@ -34,8 +34,7 @@ public class CoHostTests
     {
         using var home = new TestHome();
         var wav = Path.Combine(home.Path, "me.wav");
-        using (var writer = new WaveFileWriter(wav, new WaveFormat(22050, 16, 1)))
-            writer.WriteSamples(Enumerable.Range(0, 22050).Select(i => (short)(8000 * Math.Sin(i * 0.1))).ToArray(), 0, 22050);
+        TestHome.WriteToneWav(wav);
         string name;
         using (var first = Studio(home))
             name = "custom:" + (await first.GetRequiredService<AiCoHostService>().ProfileManager.CreateProfileAsync("Me", wav, VoiceCloningEngineType.LocalNeuralCloner)).Id;

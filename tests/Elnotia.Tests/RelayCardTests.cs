@@ -16,18 +16,11 @@ public class RelayCardTests
         using var listener = new HttpListener();
         listener.Prefixes.Add($"http://127.0.0.1:{port}/");
         listener.Start();
-        var wav = new MemoryStream();
-        using (var writer = new WaveFileWriter(wav, new WaveFormat(44100, 16, 2)))
-            for (int i = 0; i < 44100 * 4; i++)
-            {
-                float s = 0.5f * MathF.Sin(i * 2 * MathF.PI * 440 / 44100);
-                writer.WriteSample(s);
-                writer.WriteSample(s);
-            }
+        var wav = TestHome.SineWav(4);
         _ = Task.Run(async () =>
         {
             var ctx = await listener.GetContextAsync();
-            foreach (var part in wav.ToArray().Chunk(44100)) // paced like a live source
+            foreach (var part in wav.Chunk(44100)) // paced like a live source
             {
                 await ctx.Response.OutputStream.WriteAsync(part);
                 await Task.Delay(250);

@@ -18,15 +18,7 @@ public class RelayTests
         listener.Prefixes.Add($"http://127.0.0.1:{port}/");
         listener.Start();
 
-        var wav = new MemoryStream();
-        using (var writer = new WaveFileWriter(wav, new WaveFormat(44100, 16, 2)))
-            for (int i = 0; i < 44100 * 3; i++)
-            {
-                float s = 0.5f * MathF.Sin(i * 2 * MathF.PI * 440 / 44100);
-                writer.WriteSample(s);
-                writer.WriteSample(s);
-            }
-        byte[] wavBytes = wav.ToArray();
+        byte[] wavBytes = TestHome.SineWav(3);
         string? posted = null;
         int polls = 0;
         _ = Task.Run(async () =>

@@ -38,8 +38,7 @@ public class ShowCardTests
     {
         using var console = new ConsoleRender();
         var wav = Path.Combine(console.Home.Path, "id.wav");
-        using (var writer = new WaveFileWriter(wav, new WaveFormat(22050, 16, 1)))
-            writer.WriteSamples(Enumerable.Range(0, 22050).Select(i => (short)(16000 * Math.Sin(i * 0.1))).ToArray(), 0, 22050);
+        TestHome.WriteToneWav(wav, 16000);
         var mixer = console.Service<IMultiStationManager>().GetActiveStation().Mixer;
         Assert.True(mixer.IsMixing);
         Thread.Sleep(200);

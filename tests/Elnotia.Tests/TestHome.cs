@@ -27,6 +27,27 @@ public sealed class TestHome : IDisposable
         return port;
     }
 
+    /// <summary>One second of a mono 22.05 kHz tone, written to a WAV file (a voice sample or a jingle).</summary>
+    public static void WriteToneWav(string path, int amplitude = 8000)
+    {
+        using var writer = new NAudio.Wave.WaveFileWriter(path, new NAudio.Wave.WaveFormat(22050, 16, 1));
+        writer.WriteSamples(Enumerable.Range(0, 22050).Select(i => (short)(amplitude * Math.Sin(i * 0.1))).ToArray(), 0, 22050);
+    }
+
+    /// <summary>A 440 Hz stereo 44.1 kHz WAV of the given length, as bytes a test server streams.</summary>
+    public static byte[] SineWav(int seconds)
+    {
+        var wav = new MemoryStream();
+        using (var writer = new NAudio.Wave.WaveFileWriter(wav, new NAudio.Wave.WaveFormat(44100, 16, 2)))
+            for (int i = 0; i < 44100 * seconds; i++)
+            {
+                float s = 0.5f * MathF.Sin(i * 2 * MathF.PI * 440 / 44100);
+                writer.WriteSample(s);
+                writer.WriteSample(s);
+            }
+        return wav.ToArray();
+    }
+
     public void Dispose()
     {
         try { Directory.Delete(Path, true); } catch (IOException) { }
