@@ -173,6 +173,9 @@ public class HttpStreamServer
                 accent = p.AccentColor,
                 theme = _themes.GetTheme(p.WebTheme)?.GetConsoleCssVariables(p.AccentColor) ?? new Dictionary<string, string> { ["--accent"] = p.AccentColor },
                 navLinks = p.CustomNavLinks,
+                reactors = p.VisualizerReactors.Where(r => r.IsEnabled),
+                defaultVisualizer = p.DefaultVisualizerMode,
+                dynamicBackdrop = p.EnableDynamicBackdrop,
                 stations = _stations.GetAllStations().Select(x => new { name = x.Config.Name, mount = x.Config.MountPoint })
             });
         });

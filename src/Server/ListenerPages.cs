@@ -30,6 +30,7 @@ internal static class ListenerPages
         <header><h1 id="name"></h1><div id="tagline" class="muted"></div><nav id="nav"></nav></header>
         <main>
         <section><h3>Now playing</h3><div id="np"></div><audio id="player" controls></audio>
+        <select id="viz"></select><canvas id="vis" width="300" height="60" style="display:block;width:100%"></canvas>
         <div id="live" class="muted"></div><div id="reactions"></div></section>
         <section id="chatBox"><h3>Chat</h3><div id="chat" class="log"></div>
         <input id="nick" placeholder="Nickname" size="10"><input id="msg" placeholder="Say something"><button onclick="sendChat()">Send</button></section>
@@ -45,7 +46,17 @@ internal static class ListenerPages
          document.title=b.pageTitle||b.stationName;$('name').textContent=b.stationName;$('tagline').textContent=b.tagline;
          for(const[k,v]of Object.entries(b.theme))document.documentElement.style.setProperty(k,v);
          $('nav').innerHTML=b.navLinks.map(l=>`<a href="${esc(l.url)}">${esc(l.label)}</a>`).join('')
-          +(b.stations.length>1?b.stations.map(s=>`<a href="/?station=${encodeURIComponent(s.mount)}">${esc(s.name)}</a>`).join(''):'');}
+          +(b.stations.length>1?b.stations.map(s=>`<a href="/?station=${encodeURIComponent(s.mount)}">${esc(s.name)}</a>`).join(''):'');
+         const v=$('viz'),cur=v.value;backdrop=b.dynamicBackdrop;
+         v.innerHTML=b.reactors.map(r=>`<option value="${esc(r.id)}">${esc(r.emoji)} ${esc(r.label)}</option>`).join('');
+         v.value=cur;if(!v.value)v.value=b.defaultVisualizer;}
+        let an,data,backdrop=false;
+        $('player').onplay=()=>{if(an)return;const ac=new AudioContext();an=ac.createAnalyser();an.fftSize=64;
+         ac.createMediaElementSource($('player')).connect(an);an.connect(ac.destination);data=new Uint8Array(an.frequencyBinCount);draw();};
+        function draw(){requestAnimationFrame(draw);an.getByteFrequencyData(data);const c=$('vis'),g=c.getContext('2d'),w=c.width/data.length;
+         g.clearRect(0,0,c.width,c.height);g.fillStyle=getComputedStyle(document.documentElement).getPropertyValue('--accent')||'#0cf';
+         data.forEach((x,i)=>g.fillRect(i*w,c.height*(1-x/255),w-1,c.height*x/255));
+         document.body.style.background=backdrop?`color-mix(in srgb,var(--accent,#0cf) ${data.reduce((a,x)=>a+x,0)/data.length/255*50}%,var(--bg-main,#0b0e14))`:'';}
         async function history(){const r=await api('history');$('histBox').hidden=!r.ok;
          if(r.ok)$('hist').innerHTML=(await r.json()).map(h=>`<li>${esc(h.artist)} – ${esc(h.title)}</li>`).join('');}
         every(async()=>{const s=await(await api('state')).json(),np=s.nowPlaying||{};

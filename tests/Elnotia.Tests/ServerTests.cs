@@ -132,6 +132,24 @@ public class ServerTests
     }
 
     [Fact]
+    public async Task BrandingCarriesTheEnabledReactorsTheDefaultAndTheBackdrop()
+    {
+        using var home = new TestHome();
+        var (provider, server, http) = StartServer();
+        using var _ = provider;
+        var p = provider.GetRequiredService<IProfileManager>().CurrentProfile;
+        p.VisualizerReactors.Add(new VisualizerReactorConfig { Id = "waves", Label = "Waves", Emoji = "🌊" });
+        p.VisualizerReactors.Add(new VisualizerReactorConfig { Id = "fire", Label = "Fire", Emoji = "🔥", IsEnabled = false });
+        p.DefaultVisualizerMode = "waves";
+        p.EnableDynamicBackdrop = true;
+        var b = JsonDocument.Parse(await http.GetStringAsync("/api/branding")).RootElement;
+        Assert.Equal(new[] { "Bars", "Waves" }, b.GetProperty("reactors").EnumerateArray().Select(r => r.GetProperty("label").GetString()));
+        Assert.Equal("waves", b.GetProperty("defaultVisualizer").GetString());
+        Assert.True(b.GetProperty("dynamicBackdrop").GetBoolean());
+        server.Stop();
+    }
+
+    [Fact]
     public async Task WithoutNetworkAccessOnlyThisMachineIsServed()
     {
         var own = NetworkInterface.GetAllNetworkInterfaces().Where(n => n.OperationalStatus == OperationalStatus.Up)
