@@ -42,4 +42,31 @@ public class ConsoleTests
         Assert.DoesNotContain("card-queue", cards);
         Assert.Equal("card-media-player", saved.MultiColumnCards[0][0]);
     }
+
+    [Fact]
+    public void ConsoleFollowsAProfileLoadedOnTheSettingsCardAndGoesLiveInItsSavedFormat()
+    {
+        using var console = new ConsoleRender(p =>
+        {
+            p.MultiColumnCards = new() { new() { "card-station-settings" }, new() { "card-soundboard" } };
+            new ProfileManager().SaveProfile(new ElnotiaProfile { ProfileName = "Gig", MultiColumnCards = new() { new() { "card-encoding" }, new() { "card-polls" } } });
+        });
+        var page = console.Console;
+        void Run(Action step) => page.InvokeAsync(step).Wait();
+        string File(string name) => System.IO.File.ReadAllText(Path.Combine(console.Home.Path, ".elnotia", "profiles", name));
+        var defaultJson = File("Default.json");
+
+        Run(() => page.Find("#card-station-settings select").Change("Gig"));
+        Assert.Equal(new[] { "card-encoding", "card-polls" }, page.FindAll(".elnotia-draggable-item").Select(e => e.Id));
+        Run(() => page.Find("button[title='Open Station Settings']").Click());
+        Assert.Contains("card-station-settings", File("Gig.json"));
+        Assert.Equal(defaultJson, File("Default.json"));
+
+        Run(() => page.FindAll("#card-station-settings select")[1].Change("Aac"));
+        Run(() => page.FindAll("#card-station-settings select")[2].Change("96"));
+        Run(() => page.FindAll("#card-station-settings button").First(b => b.TextContent == "Save Configuration").Click());
+        var primary = console.Service<Elnotia.Server.IMultiStationManager>().GetActiveStation().Config;
+        Assert.Equal(("Aac", 96), (primary.AudioFormat, primary.Bitrate));
+        page.WaitForAssertion(() => Assert.Equal("96", page.FindAll("#card-encoding select").Last().GetAttribute("value")), TimeSpan.FromSeconds(5));
+    }
 }

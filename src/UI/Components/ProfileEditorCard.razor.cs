@@ -15,6 +15,12 @@ public class ProfileEditorCard : ComponentBase
     [Inject] private IProfileManager ProfileManager { get; set; } = null!;
 
     /// <summary>
+    /// Raised with the picked name before the card loads it, so the console takes its state from
+    /// that profile.
+    /// </summary>
+    [Parameter] public EventCallback<string> ProfileSelected { get; set; }
+
+    /// <summary>
     /// Profile names come once from the manager at start; new or renamed profiles do not appear
     /// until the component is created again.
     /// </summary>
@@ -35,6 +41,7 @@ public class ProfileEditorCard : ComponentBase
             if (_selectedProfileName != value)
             {
                 _selectedProfileName = value;
+                _ = ProfileSelected.InvokeAsync(value);
                 LoadSelectedProfile();
             }
         }
@@ -248,6 +255,12 @@ public class ProfileEditorCard : ComponentBase
     {
         if (CurrentProfile is not null)
         {
+            // The primary station goes live with the format and bitrate set here.
+            foreach (var station in CurrentProfile.Stations.Where(s => s.IsPrimary))
+            {
+                station.AudioFormat = CurrentProfile.AudioFormat;
+                station.Bitrate = CurrentProfile.Bitrate;
+            }
             ProfileManager.SaveProfile(CurrentProfile);
         }
     }

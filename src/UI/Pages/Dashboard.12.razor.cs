@@ -22,6 +22,7 @@ public partial class Dashboard
     private void StationSettingsCardBody(RenderTreeBuilder b)
     {
         b.OpenComponent<ProfileEditorCard>(0);
+        b.AddAttribute(1, nameof(ProfileEditorCard.ProfileSelected), EventCallback.Factory.Create<string>(this, SwitchToProfile));
         b.CloseComponent();
     }
 
