@@ -34,6 +34,11 @@ public class HttpStreamServer
 
     public bool IsListening => _app != null;
 
+    public PollState? ActivePoll
+    {
+        get { lock (_pollLock) return _poll; }
+    }
+
     public event EventHandler<PollState?>? PollChanged;
     public event Action<ChatMessage>? GreenRoomMessagePosted;
 

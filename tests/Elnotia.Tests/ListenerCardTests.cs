@@ -29,4 +29,16 @@ public class ListenerCardTests
         Assert.Equal(new[] { "80s", "90s" }, opened!.Options);
         ui.WaitForAssertion(() => Assert.Contains("Best decade?", ui.Markup), TimeSpan.FromSeconds(10));
     }
+
+    [Fact]
+    public void PollsCardOfAReloadedConsoleShowsAndEndsTheOpenPoll()
+    {
+        using var console = new ConsoleRender(p => p.MultiColumnCards[1].Add("card-polls"));
+        var server = console.Service<HttpStreamServer>();
+        server.CreatePoll("Best decade?", new List<string> { "80s", "90s" });
+        var reloaded = console.Context.Render<Elnotia.UI.Pages.Dashboard>();
+        Assert.Contains("80s — 0 vote(s)", reloaded.Find("#card-polls").TextContent);
+        reloaded.InvokeAsync(() => reloaded.Find("#endPoll").Click()).Wait();
+        Assert.Null(server.ActivePoll);
+    }
 }

@@ -89,7 +89,7 @@ public partial class Dashboard
 
     private void PollsCardBody(RenderTreeBuilder b)
     {
-        var poll = _activePoll;
+        var poll = StreamServer.ActivePoll;
         if (poll != null)
         {
             UiText(b, "📊 " + poll.Question, "font-weight: 700;");

@@ -481,10 +481,8 @@ namespace Elnotia.UI.Pages
             }
         }
 
-        private Elnotia.Server.PollState? _activePoll;
         private void OnPollChanged(object? sender, Elnotia.Server.PollState? poll)
         {
-            _activePoll = poll;
             // Trigger UI re-render to show real-time poll results
             InvokeAsync(StateHasChanged);
         }
