@@ -185,7 +185,8 @@ public class HttpStreamServer
             Find(station) is { } s && ChatOpen(s) ? Results.Json(s.ChatService.GetRecentMessages()) : Results.StatusCode(403));
         app.MapPost("/api/chat", (ChatPost post, string? station) =>
         {
-            if (Find(station) is not { } s || !ChatOpen(s) || string.IsNullOrWhiteSpace(post.Sender) || string.IsNullOrWhiteSpace(post.Text))
+            if (Find(station) is not { } s || !ChatOpen(s) || string.IsNullOrWhiteSpace(post.Sender) || string.IsNullOrWhiteSpace(post.Text)
+                || _profiles.CurrentProfile.NicknameBlacklist.Any(w => post.Sender.Contains(w, StringComparison.OrdinalIgnoreCase)))
                 return Results.StatusCode(403);
             var msg = s.ChatService.PostListenerMessage(post.Sender.Trim(), post.Text.Trim(), post.UserId, post.Fingerprint);
             return msg == null ? Results.StatusCode(403) : Results.Json(msg);

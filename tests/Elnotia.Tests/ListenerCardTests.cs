@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Http.Json;
 using Bunit;
 using Elnotia.Metadata;
 using Elnotia.Server;
@@ -28,6 +30,27 @@ public class ListenerCardTests
         Assert.Equal("Best decade?", opened?.Question);
         Assert.Equal(new[] { "80s", "90s" }, opened!.Options);
         ui.WaitForAssertion(() => Assert.Contains("Best decade?", ui.Markup), TimeSpan.FromSeconds(10));
+    }
+
+    [Fact]
+    public async Task ChatCardsBlacklistRefusesNicknamesOnTheWebsite()
+    {
+        int port = TestHome.FreePort();
+        using var console = new ConsoleRender(p => p.Port = port);
+        var ui = console.Console;
+        void Run(Action step) => ui.InvokeAsync(step).Wait();
+        var http = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{port}") };
+        Task<HttpStatusCode> Post(string sender) =>
+            http.PostAsJsonAsync("/api/chat", new { sender, text = "hi from " + sender }).ContinueWith(t => t.Result.StatusCode);
+
+        Run(() => ui.Find("#blacklistToggle").Click());
+        Run(() => ui.Find("#blacklistWord").Change("spam"));
+        Run(() => ui.Find("#blacklistAdd").Click());
+        Assert.Equal(HttpStatusCode.Forbidden, await Post("SpamBot"));
+        Assert.Equal(HttpStatusCode.OK, await Post("Ann"));
+        Run(() => ui.FindAll("button").First(b => b.TextContent == "spam ✕").Click());
+        Assert.Equal(HttpStatusCode.OK, await Post("SpamBot"));
+        console.Service<HttpStreamServer>().Stop();
     }
 
     [Fact]

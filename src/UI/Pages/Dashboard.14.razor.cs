@@ -24,6 +24,7 @@ public partial class Dashboard
         {
             UiCheck(r, "Chat open to listeners", p.EnableChat, _ => ToggleChatEnabled());
             UiButton(r, $"Bans ({p.BannedUsers.Count})", () => ShowBansManager = !ShowBansManager);
+            UiButton(r, $"Nickname blacklist ({p.NicknameBlacklist.Count})", () => ShowBlacklistManager = !ShowBlacklistManager, id: "blacklistToggle");
             UiButton(r, "Clear chat", ClearChat);
         });
         if (ShowBansManager)
@@ -39,6 +40,14 @@ public partial class Dashboard
                 });
             b.CloseElement();
         }
+        if (ShowBlacklistManager)
+            UiRow(b, r =>
+            {
+                UiInput(r, NewBlacklistWord, v => NewBlacklistWord = v, "Word refused in nicknames", id: "blacklistWord");
+                UiButton(r, "Add", AddBlacklistWord, id: "blacklistAdd");
+                foreach (var word in p.NicknameBlacklist.ToList())
+                    UiButton(r, word + " ✕", () => RemoveBlacklistWord(word));
+            }, ListenerPopupStyle);
         if (ShowAssignNicknameModal)
             UiRow(b, r =>
             {
