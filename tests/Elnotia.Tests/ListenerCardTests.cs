@@ -54,6 +54,21 @@ public class ListenerCardTests
     }
 
     [Fact]
+    public void ReactionsListResetsOneSong()
+    {
+        using var console = new ConsoleRender();
+        var reactions = console.Service<ISongReactionService>();
+        reactions.CurrentSongKey = "Band A - First";
+        reactions.AddReaction("🔥");
+        reactions.CurrentSongKey = "Band B - Second";
+        reactions.AddReaction("❤️");
+        var ui = console.Console;
+        ui.InvokeAsync(() => ui.FindAll("button").First(b => b.TextContent == "All songs").Click()).Wait();
+        ui.InvokeAsync(() => ui.FindAll("#card-web-branding button").First(b => b.TextContent == "Reset" && b.ParentElement!.TextContent.StartsWith("Band A - First")).Click()).Wait();
+        Assert.Equal(new[] { "Band B - Second" }, reactions.GetAllCounts().Keys);
+    }
+
+    [Fact]
     public void PollsCardOfAReloadedConsoleShowsAndEndsTheOpenPoll()
     {
         using var console = new ConsoleRender(p => p.MultiColumnCards[1].Add("card-polls"));

@@ -186,11 +186,14 @@ public partial class Dashboard
         });
         if (ShowAllSongReactions)
             foreach (var (key, counts) in reactions)
+            {
+                var track = key.Split(" - ", 2); // "Artist - Title", or a title alone
                 UiRow(b, r =>
                 {
                     UiText(r, $"{FormatSongKeyDisplay(key)}: {Counts(counts)}", "flex: 1;");
-                    UiButton(r, "Clear", () => ClearSongReactions(key));
+                    UiButton(r, "Reset", () => ClearSongReactionsForTrack(track[^1], track.Length > 1 ? track[0] : ""));
                 });
+            }
 
         UiText(b, "Visualizer reactors", ListenerMutedStyle);
         foreach (var reactor in p.VisualizerReactors.ToList())
