@@ -24,6 +24,7 @@ public partial class Dashboard
         {
             UiCheck(r, "Chat open to listeners", p.EnableChat, _ => ToggleChatEnabled());
             UiButton(r, $"Bans ({p.BannedUsers.Count})", () => ShowBansManager = !ShowBansManager);
+            UiButton(r, $"Nickname blacklist ({p.NicknameBlacklist.Count})", () => ShowBlacklistManager = !ShowBlacklistManager, id: "blacklistToggle");
             UiButton(r, "Clear chat", ClearChat);
         });
         if (ShowBansManager)
@@ -39,6 +40,14 @@ public partial class Dashboard
                 });
             b.CloseElement();
         }
+        if (ShowBlacklistManager)
+            UiRow(b, r =>
+            {
+                UiInput(r, NewBlacklistWord, v => NewBlacklistWord = v, "Word refused in nicknames", id: "blacklistWord");
+                UiButton(r, "Add", AddBlacklistWord, id: "blacklistAdd");
+                foreach (var word in p.NicknameBlacklist.ToList())
+                    UiButton(r, word + " ✕", () => RemoveBlacklistWord(word));
+            }, ListenerPopupStyle);
         if (ShowAssignNicknameModal)
             UiRow(b, r =>
             {
@@ -89,7 +98,7 @@ public partial class Dashboard
 
     private void PollsCardBody(RenderTreeBuilder b)
     {
-        var poll = _activePoll;
+        var poll = StreamServer.ActivePoll;
         if (poll != null)
         {
             UiText(b, "📊 " + poll.Question, "font-weight: 700;");
@@ -177,11 +186,14 @@ public partial class Dashboard
         });
         if (ShowAllSongReactions)
             foreach (var (key, counts) in reactions)
+            {
+                var track = key.Split(" - ", 2); // "Artist - Title", or a title alone
                 UiRow(b, r =>
                 {
                     UiText(r, $"{FormatSongKeyDisplay(key)}: {Counts(counts)}", "flex: 1;");
-                    UiButton(r, "Clear", () => ClearSongReactions(key));
+                    UiButton(r, "Reset", () => ClearSongReactionsForTrack(track[^1], track.Length > 1 ? track[0] : ""));
                 });
+            }
 
         UiText(b, "Visualizer reactors", ListenerMutedStyle);
         foreach (var reactor in p.VisualizerReactors.ToList())
