@@ -70,6 +70,7 @@ namespace Elnotia.UI.Components
             StopAudition();
             _auditionTimer?.Dispose();
             _toastTimer?.Dispose();
+            _toastTimer = null; // a scan that completes after this shows no toast
             // Detaching these handlers stops the scanner from raising further callbacks into this
             // disposed component.
             LibraryScanner.ProgressChanged -= OnScannerProgressChanged;
