@@ -7,6 +7,7 @@ using System.Linq;
 using System.Text.Json;
 using System.Threading.Channels;
 using System.Threading.Tasks;
+using Elnotia.Encoding;
 using NAudio.Wave;
 using NAudio.Wave.SampleProviders;
 
@@ -314,8 +315,8 @@ public class LocalMusicPlayerService : IDisposable
     }
 
     /// <summary>
-    /// WAV and AIFF decode everywhere; other formats need Media Foundation (Windows), which throws
-    /// elsewhere and makes the player skip the track.
+    /// WAV and AIFF decode everywhere; other formats through Media Foundation (Windows) where it
+    /// opens them, else through ffmpeg. A file neither can read throws and the player skips it.
     /// </summary>
     private static Deck OpenDeck(string path)
     {
@@ -323,13 +324,42 @@ public class LocalMusicPlayerService : IDisposable
         {
             ".wav" => new WaveFileReader(path),
             ".aif" or ".aiff" => new AiffFileReader(path),
-            _ => new MediaFoundationReader(path)
+            _ => OpenWithMediaFoundationOrFFmpeg(path)
         };
         ISampleProvider samples = stream.ToSampleProvider();
         if (samples.WaveFormat.Channels == 1) samples = new MonoToStereoSampleProvider(samples);
         else if (samples.WaveFormat.Channels > 2) samples = new MultiplexingSampleProvider(new[] { samples }, 2);
         if (samples.WaveFormat.SampleRate != Rate) samples = new WdlResamplingSampleProvider(samples, Rate);
         return new Deck { Stream = stream, Samples = samples, Length = (long)(stream.TotalTime.TotalSeconds * Rate) };
+    }
+
+    /// <summary>
+    /// Decodes the whole file with the program's ffmpeg into 16-bit stereo PCM at 44.1 kHz in
+    /// memory, so it seeks and has a length, where Media Foundation cannot open it.
+    /// </summary>
+    private static WaveStream OpenWithMediaFoundationOrFFmpeg(string path)
+    {
+        try
+        {
+            return new MediaFoundationReader(path);
+        }
+        catch (Exception)
+        {
+            Console.WriteLine($"[LocalMusicPlayerService] Media Foundation cannot open {path}; decoding it with ffmpeg");
+        }
+        using var ffmpeg = Process.Start(new ProcessStartInfo(FFmpegService.ExecutablePath,
+            new[] { "-nostdin", "-loglevel", "error", "-i", path, "-f", "s16le", "-ar", "44100", "-ac", "2", "pipe:1" })
+        {
+            RedirectStandardOutput = true,
+            RedirectStandardError = true
+        })!;
+        var error = ffmpeg.StandardError.ReadToEndAsync();
+        var pcm = new MemoryStream();
+        ffmpeg.StandardOutput.BaseStream.CopyTo(pcm);
+        ffmpeg.WaitForExit();
+        if (ffmpeg.ExitCode != 0) throw new InvalidDataException($"ffmpeg: {error.Result.Trim()}");
+        pcm.Position = 0;
+        return new RawSourceWaveStream(pcm, new WaveFormat(Rate, 16, 2));
     }
 
     /// <summary>
@@ -359,6 +389,8 @@ public class LocalMusicPlayerService : IDisposable
                 }
                 _deck = deck;
                 _currentTrack = track;
+                // The decoded length is exact where the tags' estimate may not be (some MP3 headers).
+                track.Duration = deck.Stream.TotalTime;
                 _loop ??= Task.Run(RunLoopAsync);
                 return true;
             }

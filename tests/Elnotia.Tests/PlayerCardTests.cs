@@ -1,5 +1,8 @@
+using System.Diagnostics;
+using System.Threading.Channels;
 using Bunit;
 using Elnotia.Audio;
+using Microsoft.AspNetCore.Components.Web;
 
 namespace Elnotia.Tests;
 
@@ -15,5 +18,55 @@ public class PlayerCardTests
         for (var start = DateTime.UtcNow; peak < 0.3f && DateTime.UtcNow - start < TimeSpan.FromSeconds(5); await Task.Delay(10))
             peak = Math.Max(peak, mixer.LeftLevel);
         Assert.True(peak >= 0.3f, $"peak {peak}");
+    }
+
+    /// <summary>
+    /// The left channel's frequency over 0.2 s of the stream from now on, from its zero crossings.
+    /// </summary>
+    private static async Task<int> Tone(ChannelReader<byte[]> stream)
+    {
+        while (stream.TryRead(out _)) { }
+        await stream.ReadAsync();
+        int frames = 0, crossings = 0;
+        short last = 0;
+        while (frames < 8820)
+        {
+            var chunk = await stream.ReadAsync(new CancellationTokenSource(5000).Token);
+            for (int i = 0; i < chunk.Length; i += 4, frames++)
+            {
+                short v = BitConverter.ToInt16(chunk, i);
+                if (v < 0 != last < 0) crossings++;
+                last = v;
+            }
+        }
+        return crossings * 44100 / (2 * frames);
+    }
+
+    [Fact]
+    public async Task Mp3sAddedWithFilesShowTheirTagsSeekAndPlayEachToneInTurn()
+    {
+        using var console = new ConsoleRender(p => p.MultiColumnCards = new() { new() { "card-media-player", "card-console-player" }, new() });
+        var ui = console.Console;
+        var player = console.Service<LocalMusicPlayerService>();
+        var tones = new[] { 440, 660, 880 };
+        var files = tones.Select(hz => Path.Combine(console.Home.Path, $"{hz}.mp3")).ToArray();
+        foreach (var (hz, file) in tones.Zip(files))
+            Process.Start("ffmpeg", new[] { "-v", "error", "-f", "lavfi", "-i", $"sine=frequency={hz}:duration=20",
+                "-metadata", $"title=Tone {hz}", "-metadata", $"artist=Band {hz}", file })!.WaitForExit();
+        Task Click(string text) => ui.InvokeAsync(() => ui.FindAll("button").First(b => b.TextContent.Contains(text)).Click());
+
+        Environment.SetEnvironmentVariable("ELNOTIA_DIALOG_PATH", string.Join('|', files));
+        await Click("+ Files");
+        Environment.SetEnvironmentVariable("ELNOTIA_DIALOG_PATH", null);
+        await Click("▶ Play");
+        foreach (var hz in tones)
+        {
+            ui.WaitForAssertion(() => Assert.Contains($"Tone {hz}", ui.Find("#card-media-player").TextContent), TimeSpan.FromSeconds(10));
+            Assert.Contains($"Band {hz}", ui.Find("#card-media-player").TextContent);
+            Assert.InRange(await Tone(player.MusicStream), hz - 20, hz + 20);
+            await ui.InvokeAsync(() => ui.Find(".media-progress").Click(new MouseEventArgs { OffsetX = 195 }));
+            Assert.InRange(player.Position.TotalSeconds, 15, 15.5);
+            await Click("Next ⏭");
+        }
     }
 }
