@@ -36,6 +36,7 @@ public class LocalMusicPlayerService : IDisposable
     private Deck? _deck;       // the track on air
     private Deck? _outgoing;   // the previous track while it fades out under a crossfade
     private long _outFadeFrames, _outFadeLeft;
+    private bool _paused;      // the decks are kept and output holds until Play()
     private Task? _loop;
 
     public ChannelReader<byte[]> MusicStream => _music.Reader;
@@ -45,7 +46,7 @@ public class LocalMusicPlayerService : IDisposable
     /// -1 when nothing is playing or the playing track is no longer in the playlist.
     /// </summary>
     public int CurrentIndex { get { lock (_lock) return _currentTrack == null ? -1 : _playlist.IndexOf(_currentTrack); } }
-    public bool IsPlaying => _deck != null;
+    public bool IsPlaying => _deck != null && !_paused;
     public TimeSpan Position => _deck is { } d ? TimeSpan.FromSeconds((double)d.Pos / Rate) : TimeSpan.Zero;
     public LocalPlayerRepeatMode RepeatMode { get; set; } = LocalPlayerRepeatMode.Off;
     public bool EnableCrossfade { get; set; }
@@ -69,9 +70,31 @@ public class LocalMusicPlayerService : IDisposable
 
     // ── Transport ──────────────────────────────────────────────
 
+    /// <summary>
+    /// Resumes a paused track where it was, else starts the current track (or the first).
+    /// </summary>
     public void Play()
     {
-        if (!IsPlaying) PlayTrack(Math.Max(0, CurrentIndex));
+        if (_paused)
+        {
+            lock (_lock) _paused = false;
+            Raise(false, false);
+        }
+        else if (!IsPlaying) PlayTrack(Math.Max(0, CurrentIndex));
+    }
+
+    /// <summary>
+    /// Holds output and keeps the track's place, so Play() resumes there.
+    /// </summary>
+    public void Pause()
+    {
+        bool wasPlaying;
+        lock (_lock)
+        {
+            wasPlaying = IsPlaying;
+            _paused = _deck != null;
+        }
+        Raise(wasPlaying, false);
     }
 
     public void PlayTrack(LocalPlaylistTrack track)
@@ -124,6 +147,7 @@ public class LocalMusicPlayerService : IDisposable
             _deck?.Dispose();
             _outgoing?.Dispose();
             _deck = _outgoing = null;
+            _paused = false;
         }
         Raise(wasPlaying, false);
     }
@@ -388,6 +412,7 @@ public class LocalMusicPlayerService : IDisposable
                     deck.FadeIn = EnableFadeInOut ? (long)(FadeInDurationSeconds * Rate) : 0;
                 }
                 _deck = deck;
+                _paused = false;
                 _currentTrack = track;
                 // The decoded length is exact where the tags' estimate may not be (some MP3 headers).
                 track.Duration = deck.Stream.TotalTime;
@@ -421,6 +446,7 @@ public class LocalMusicPlayerService : IDisposable
         _deck?.Dispose();
         _outgoing?.Dispose();
         _deck = _outgoing = null;
+        _paused = false;
         _currentTrack = null;
     }
 
@@ -451,7 +477,7 @@ public class LocalMusicPlayerService : IDisposable
             bool changed = false, ended;
             lock (_lock)
             {
-                if (_deck != null) chunk = Render((int)due, ref changed);
+                if (_deck != null && !_paused) chunk = Render((int)due, ref changed);
                 ended = _deck == null;
                 if (ended) _loop = null;
             }

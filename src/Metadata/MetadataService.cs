@@ -48,7 +48,7 @@ public class MetadataService : IMetadataService
 
     public Task TogglePlayPauseAsync()
     {
-        if (_player.IsPlaying) _player.Stop();
+        if (_player.IsPlaying) _player.Pause();
         else _player.Play();
         return Task.CompletedTask;
     }

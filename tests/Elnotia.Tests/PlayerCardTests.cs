@@ -69,4 +69,26 @@ public class PlayerCardTests
             await Click("Next ⏭");
         }
     }
+
+    [Fact]
+    public async Task MediaPlayerPauseKeepsThePlaceAndPlayResumesThere()
+    {
+        using var console = new ConsoleRender(p => p.MultiColumnCards = new() { new() { "card-media-player" }, new() });
+        var ui = console.Console;
+        var player = console.Service<LocalMusicPlayerService>();
+        var file = Path.Combine(console.Home.Path, "Band - Song.wav");
+        PlayerTests.WriteWav(file, 4000, seconds: 10);
+        player.AddTracks(new[] { file });
+        Task Click(string text) => ui.InvokeAsync(() => ui.FindAll("button").First(b => b.TextContent.Contains(text)).Click());
+
+        await Click("▶ Play");
+        player.Seek(TimeSpan.FromSeconds(8));
+        await Click("⏸ Pause");
+        var at = player.Position;
+        await Task.Delay(300);
+        Assert.Equal(at, player.Position);
+        await Click("▶ Play");
+        Assert.True(player.IsPlaying);
+        Assert.InRange(player.Position.TotalSeconds, 8, at.TotalSeconds + 0.5);
+    }
 }
