@@ -91,4 +91,22 @@ public class PlayerCardTests
         Assert.True(player.IsPlaying);
         Assert.InRange(player.Position.TotalSeconds, 8, at.TotalSeconds + 0.5);
     }
+
+    [Fact]
+    public async Task RequestQueuedNextFromAboveTheCurrentTrackLandsRightAfterItAndPlaysNext()
+    {
+        using var console = new ConsoleRender(p => p.MultiColumnCards = new() { new() { "card-console-player" }, new() });
+        var ui = console.Console;
+        var player = console.Service<LocalMusicPlayerService>();
+        var files = new[] { "One", "Two", "Three" }.Select(n => Path.Combine(console.Home.Path, n + ".wav")).ToArray();
+        foreach (var file in files) PlayerTests.WriteWav(file, 4000, seconds: 3);
+        player.AddTracks(files);
+
+        await ui.InvokeAsync(() => ui.FindAll("button").First(b => b.TextContent == "Request").Click());
+        await ui.InvokeAsync(() => ui.Find("input[placeholder^='Search the playlist']").Change("One"));
+        player.PlayTrack(1);
+        await ui.InvokeAsync(() => ui.FindAll("button").First(b => b.TextContent == "Queue next").Click());
+        Assert.Equal(new[] { "Two", "One", "Three" }, player.Playlist.Select(t => t.Title));
+        ui.WaitForAssertion(() => Assert.Equal("One", player.CurrentTrack?.Title), TimeSpan.FromSeconds(5));
+    }
 }

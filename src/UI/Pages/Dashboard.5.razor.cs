@@ -680,8 +680,9 @@ public partial class Dashboard
 
         int nextIdx = ActivePlayer.CurrentIndex;
         // The requested track goes right after the current one, clamped to the playlist bounds.
+        // A track above the current one is removed first, which moves the current one up a place.
         // With CurrentIndex -1 (nothing playing) it goes to the top.
-        int target = Math.Min(ActivePlayer.Playlist.Count - 1, Math.Max(0, nextIdx + 1));
+        int target = Math.Min(ActivePlayer.Playlist.Count - 1, Math.Max(0, trackIdx < nextIdx ? nextIdx : nextIdx + 1));
         ActivePlayer.MoveTrack(trackIdx, target);
         
         // The request ID set is cleared when another playlist is loaded, because the IDs belong to
