@@ -7,6 +7,7 @@ using System.Linq;
 using System.Text.Json;
 using System.Threading.Channels;
 using System.Threading.Tasks;
+using Elnotia.Encoding;
 using NAudio.Wave;
 using NAudio.Wave.SampleProviders;
 
@@ -35,6 +36,7 @@ public class LocalMusicPlayerService : IDisposable
     private Deck? _deck;       // the track on air
     private Deck? _outgoing;   // the previous track while it fades out under a crossfade
     private long _outFadeFrames, _outFadeLeft;
+    private bool _paused;      // the decks are kept and output holds until Play()
     private Task? _loop;
 
     public ChannelReader<byte[]> MusicStream => _music.Reader;
@@ -44,7 +46,7 @@ public class LocalMusicPlayerService : IDisposable
     /// -1 when nothing is playing or the playing track is no longer in the playlist.
     /// </summary>
     public int CurrentIndex { get { lock (_lock) return _currentTrack == null ? -1 : _playlist.IndexOf(_currentTrack); } }
-    public bool IsPlaying => _deck != null;
+    public bool IsPlaying => _deck != null && !_paused;
     public TimeSpan Position => _deck is { } d ? TimeSpan.FromSeconds((double)d.Pos / Rate) : TimeSpan.Zero;
     public LocalPlayerRepeatMode RepeatMode { get; set; } = LocalPlayerRepeatMode.Off;
     public bool EnableCrossfade { get; set; }
@@ -68,9 +70,31 @@ public class LocalMusicPlayerService : IDisposable
 
     // ── Transport ──────────────────────────────────────────────
 
+    /// <summary>
+    /// Resumes a paused track where it was, else starts the current track (or the first).
+    /// </summary>
     public void Play()
     {
-        if (!IsPlaying) PlayTrack(Math.Max(0, CurrentIndex));
+        if (_paused)
+        {
+            lock (_lock) _paused = false;
+            Raise(false, false);
+        }
+        else if (!IsPlaying) PlayTrack(Math.Max(0, CurrentIndex));
+    }
+
+    /// <summary>
+    /// Holds output and keeps the track's place, so Play() resumes there.
+    /// </summary>
+    public void Pause()
+    {
+        bool wasPlaying;
+        lock (_lock)
+        {
+            wasPlaying = IsPlaying;
+            _paused = _deck != null;
+        }
+        Raise(wasPlaying, false);
     }
 
     public void PlayTrack(LocalPlaylistTrack track)
@@ -123,6 +147,7 @@ public class LocalMusicPlayerService : IDisposable
             _deck?.Dispose();
             _outgoing?.Dispose();
             _deck = _outgoing = null;
+            _paused = false;
         }
         Raise(wasPlaying, false);
     }
@@ -314,8 +339,8 @@ public class LocalMusicPlayerService : IDisposable
     }
 
     /// <summary>
-    /// WAV and AIFF decode everywhere; other formats need Media Foundation (Windows), which throws
-    /// elsewhere and makes the player skip the track.
+    /// WAV and AIFF decode everywhere; other formats through Media Foundation (Windows) where it
+    /// opens them, else through ffmpeg. A file neither can read throws and the player skips it.
     /// </summary>
     private static Deck OpenDeck(string path)
     {
@@ -323,13 +348,42 @@ public class LocalMusicPlayerService : IDisposable
         {
             ".wav" => new WaveFileReader(path),
             ".aif" or ".aiff" => new AiffFileReader(path),
-            _ => new MediaFoundationReader(path)
+            _ => OpenWithMediaFoundationOrFFmpeg(path)
         };
         ISampleProvider samples = stream.ToSampleProvider();
         if (samples.WaveFormat.Channels == 1) samples = new MonoToStereoSampleProvider(samples);
         else if (samples.WaveFormat.Channels > 2) samples = new MultiplexingSampleProvider(new[] { samples }, 2);
         if (samples.WaveFormat.SampleRate != Rate) samples = new WdlResamplingSampleProvider(samples, Rate);
         return new Deck { Stream = stream, Samples = samples, Length = (long)(stream.TotalTime.TotalSeconds * Rate) };
+    }
+
+    /// <summary>
+    /// Decodes the whole file with the program's ffmpeg into 16-bit stereo PCM at 44.1 kHz in
+    /// memory, so it seeks and has a length, where Media Foundation cannot open it.
+    /// </summary>
+    private static WaveStream OpenWithMediaFoundationOrFFmpeg(string path)
+    {
+        try
+        {
+            return new MediaFoundationReader(path);
+        }
+        catch (Exception)
+        {
+            Console.WriteLine($"[LocalMusicPlayerService] Media Foundation cannot open {path}; decoding it with ffmpeg");
+        }
+        using var ffmpeg = Process.Start(new ProcessStartInfo(FFmpegService.ExecutablePath,
+            new[] { "-nostdin", "-loglevel", "error", "-i", path, "-f", "s16le", "-ar", "44100", "-ac", "2", "pipe:1" })
+        {
+            RedirectStandardOutput = true,
+            RedirectStandardError = true
+        })!;
+        var error = ffmpeg.StandardError.ReadToEndAsync();
+        var pcm = new MemoryStream();
+        ffmpeg.StandardOutput.BaseStream.CopyTo(pcm);
+        ffmpeg.WaitForExit();
+        if (ffmpeg.ExitCode != 0) throw new InvalidDataException($"ffmpeg: {error.Result.Trim()}");
+        pcm.Position = 0;
+        return new RawSourceWaveStream(pcm, new WaveFormat(Rate, 16, 2));
     }
 
     /// <summary>
@@ -358,7 +412,10 @@ public class LocalMusicPlayerService : IDisposable
                     deck.FadeIn = EnableFadeInOut ? (long)(FadeInDurationSeconds * Rate) : 0;
                 }
                 _deck = deck;
+                _paused = false;
                 _currentTrack = track;
+                // The decoded length is exact where the tags' estimate may not be (some MP3 headers).
+                track.Duration = deck.Stream.TotalTime;
                 _loop ??= Task.Run(RunLoopAsync);
                 return true;
             }
@@ -389,6 +446,7 @@ public class LocalMusicPlayerService : IDisposable
         _deck?.Dispose();
         _outgoing?.Dispose();
         _deck = _outgoing = null;
+        _paused = false;
         _currentTrack = null;
     }
 
@@ -419,7 +477,7 @@ public class LocalMusicPlayerService : IDisposable
             bool changed = false, ended;
             lock (_lock)
             {
-                if (_deck != null) chunk = Render((int)due, ref changed);
+                if (_deck != null && !_paused) chunk = Render((int)due, ref changed);
                 ended = _deck == null;
                 if (ended) _loop = null;
             }
