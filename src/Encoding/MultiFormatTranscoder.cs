@@ -14,7 +14,9 @@ public enum AudioFormat
 
 /// <summary>
 /// Encodes 16-bit stereo 44.1 kHz PCM with ffmpeg (PCM on its stdin, the stream on its stdout)
-/// into <see cref="OutputStream"/>, which stays the same reader across restarts.
+/// into <see cref="OutputStream"/>, which stays the same reader across restarts. The first chunk of
+/// each start is the stream's whole header (Ogg's OpusHead and OpusTags pages, FLAC's fLaC and
+/// metadata blocks; empty for MP3 and AAC, which have none).
 /// </summary>
 public class MultiFormatTranscoder
 {
@@ -41,6 +43,7 @@ public class MultiFormatTranscoder
         lock (_lock)
         {
             StopTranscoding();
+            while (_output.Reader.TryRead(out _)) { }
             string codec = _format switch
             {
                 AudioFormat.Aac => "-c:a aac -f adts",
@@ -64,7 +67,7 @@ public class MultiFormatTranscoder
                 _ffmpeg = ffmpeg;
                 _cts = new CancellationTokenSource();
                 _ = Task.Run(() => PumpInputAsync(pcm, ffmpeg.StandardInput.BaseStream, _cts.Token));
-                _outputPump = Task.Run(() => PumpOutputAsync(ffmpeg.StandardOutput.BaseStream));
+                _outputPump = Task.Run(() => PumpOutputAsync(ffmpeg.StandardOutput.BaseStream, _format));
                 Console.WriteLine($"[MultiFormatTranscoder] Encoding {_format} at {_bitrate} kbps");
             }
             catch (Exception ex)
@@ -112,11 +115,50 @@ public class MultiFormatTranscoder
         }
     }
 
-    private async Task PumpOutputAsync(Stream stdout)
+    private async Task PumpOutputAsync(Stream stdout, AudioFormat format)
     {
+        _output.Writer.TryWrite(await ReadHeaderAsync(stdout, format));
         var buffer = new byte[8192];
         int read;
         while ((read = await stdout.ReadAsync(buffer)) > 0)
             _output.Writer.TryWrite(buffer[..read]);
+    }
+
+    private static async Task<byte[]> ReadHeaderAsync(Stream stdout, AudioFormat format)
+    {
+        var header = new MemoryStream();
+        async Task<byte[]> Read(int count)
+        {
+            var bytes = new byte[count];
+            await stdout.ReadExactlyAsync(bytes);
+            header.Write(bytes);
+            return bytes;
+        }
+        try
+        {
+            if (format == AudioFormat.Opus)
+            {
+                // Ogg pages until the two header packets have ended (a lacing value below 255 ends one).
+                for (int packets = 0; packets < 2;)
+                {
+                    var page = await Read(27);
+                    var lacing = await Read(page[26]);
+                    packets += lacing.Count(l => l < 255);
+                    await Read(lacing.Sum(l => l));
+                }
+            }
+            else if (format == AudioFormat.Flac)
+            {
+                await Read(4);
+                for (bool last = false; !last;)
+                {
+                    var block = await Read(4);
+                    last = (block[0] & 0x80) != 0;
+                    await Read(block[1] << 16 | block[2] << 8 | block[3]);
+                }
+            }
+        }
+        catch (EndOfStreamException) { } // ffmpeg ended
+        return header.ToArray();
     }
 }

@@ -6,6 +6,8 @@ namespace Elnotia.Server;
 /// <summary>
 /// Fans one station's encoded stream out to every listener connected to its mount. Each listener
 /// has its own bounded queue: one that falls behind loses chunks and never holds up the others.
+/// The first chunk of each broadcast is its header (the transcoder's first output), which a
+/// listener who joins later gets before the live chunks.
 /// </summary>
 public class BroadcastHub
 {
@@ -13,6 +15,7 @@ public class BroadcastHub
     private readonly ConcurrentDictionary<Channel<byte[]>, byte> _listeners = new();
     private readonly object _lock = new();
     private CancellationTokenSource? _cts;
+    private byte[]? _header;
 
     public bool IsBroadcasting { get; private set; }
     public int ActiveClientCount => _listeners.Count;
@@ -30,6 +33,7 @@ public class BroadcastHub
         {
             _cts?.Cancel();
             _cts = new CancellationTokenSource();
+            _header = null;
             var token = _cts.Token;
             _ = Task.Run(() => PumpAsync(encoded, token));
             wasBroadcasting = IsBroadcasting;
@@ -59,7 +63,12 @@ public class BroadcastHub
         try
         {
             await foreach (var chunk in encoded.ReadAllAsync(token))
-                foreach (var listener in _listeners.Keys) listener.Writer.TryWrite(chunk);
+                lock (_lock)
+                {
+                    if (token.IsCancellationRequested) return;
+                    _header ??= chunk;
+                    foreach (var listener in _listeners.Keys) listener.Writer.TryWrite(chunk);
+                }
         }
         catch (OperationCanceledException) { }
     }
@@ -74,6 +83,7 @@ public class BroadcastHub
         lock (_lock)
         {
             if (!IsBroadcasting) return false;
+            if (_header != null) queue.Writer.TryWrite(_header);
             _listeners[queue] = 0;
         }
         try
