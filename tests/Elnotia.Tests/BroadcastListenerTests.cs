@@ -1,5 +1,11 @@
 using System.Diagnostics;
+using System.Reflection;
+using System.Threading.Channels;
+using Bunit;
+using Elnotia.Audio;
+using Elnotia.Configuration;
 using Elnotia.Server;
+using Elnotia.UI.Components;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace Elnotia.Tests;
@@ -40,5 +46,31 @@ public class BroadcastListenerTests
             station.StopBroadcast();
         }
         server.Stop();
+    }
+
+    [Fact]
+    public async Task EncodingCardsTranscoderIsServedOnTheStreamUntilStop()
+    {
+        using var home = new TestHome();
+        using var context = new BunitContext();
+        Program.AddElnotiaServices(context.Services);
+        int port = TestHome.FreePort();
+        context.Services.GetRequiredService<IProfileManager>().CurrentProfile.Port = port;
+        var card = context.Render<StreamControlCard>();
+        card.Find("select").Change("4242"); // no application can be listed on this machine
+        card.FindAll("button").Single(b => b.TextContent == "Start Stream").Click();
+
+        using var http = new HttpClient();
+        using var response = await http.GetAsync($"http://127.0.0.1:{port}/stream", HttpCompletionOption.ResponseHeadersRead);
+        // What process loopback would capture here: a tone.
+        var capture = context.Services.GetRequiredService<ProcessLoopbackCapture>();
+        var device = (Channel<byte[]>)typeof(ProcessLoopbackCapture).GetField("_channel", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(capture)!;
+        foreach (var chunk in TestHome.SineWav(2)[44..].Chunk(17640)) device.Writer.TryWrite(chunk);
+        string file = Path.Combine(home.Path, "heard.mp3");
+        File.WriteAllBytes(file, await ServerTests.ReadAtLeast(await response.Content.ReadAsStreamAsync(), 12000));
+        Assert.Equal("mp3", Codec(file));
+
+        card.FindAll("button").Single(b => b.TextContent == "Stop Stream").Click();
+        Assert.False(context.Services.GetRequiredService<BroadcastHub>().IsBroadcasting);
     }
 }

@@ -13,7 +13,7 @@ namespace Elnotia.UI.Components;
 
 /// <summary>
 /// This card picks a window's process, then starts or stops the server, capture and transcoder for
-/// it as a unit.
+/// it as a unit; what the transcoder encodes is served on the primary station's mount (its hub).
 /// </summary>
 public class StreamControlCard : ComponentBase
 {
@@ -28,6 +28,9 @@ public class StreamControlCard : ComponentBase
 
     [Inject]
     private HttpStreamServer StreamServer { get; set; } = null!;
+
+    [Inject]
+    private BroadcastHub Hub { get; set; } = null!;
 
     /// <summary>
     /// This starts empty so a render before enumeration yields only the placeholder option.
@@ -174,14 +177,16 @@ public class StreamControlCard : ComponentBase
         // The transcoder is handed Capture.AudioStream, so capture is started on the chosen
         // process first.
         Transcoder.StartTranscoding(Capture.AudioStream);
+        Hub.StartBroadcasting(Transcoder.OutputStream);
     }
 
     private void StopStream()
     {
         IsLive = false;
-        // Shutdown runs in a different order from startup. The server stops, then the transcoder,
-        // then the capture that feeds it.
+        // Shutdown runs in a different order from startup. The server stops, then the hub, the
+        // transcoder and the capture that feeds it.
         StreamServer.Stop();
+        Hub.StopBroadcasting();
         Transcoder.StopTranscoding();
         Capture.StopCapture();
     }
