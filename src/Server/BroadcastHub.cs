@@ -12,13 +12,14 @@ namespace Elnotia.Server;
 public class BroadcastHub
 {
     private const int ListenerQueueChunks = 64;
-    private readonly ConcurrentDictionary<Channel<byte[]>, byte> _listeners = new();
+    private readonly ConcurrentDictionary<Channel<byte[]>, (string Address, DateTime ConnectedAt)> _listeners = new();
     private readonly object _lock = new();
     private CancellationTokenSource? _cts;
     private byte[]? _header;
 
     public bool IsBroadcasting { get; private set; }
     public int ActiveClientCount => _listeners.Count;
+    public IReadOnlyList<(string Address, DateTime ConnectedAt)> Listeners => _listeners.Values.ToList();
 
     public event EventHandler<bool>? BroadcastingStateChanged;
 
@@ -84,7 +85,7 @@ public class BroadcastHub
         {
             if (!IsBroadcasting) return false;
             if (_header != null) queue.Writer.TryWrite(_header);
-            _listeners[queue] = 0;
+            _listeners[queue] = (response.HttpContext.Connection.RemoteIpAddress?.ToString() ?? "", DateTime.UtcNow);
         }
         try
         {

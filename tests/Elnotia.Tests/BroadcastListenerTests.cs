@@ -49,6 +49,28 @@ public class BroadcastListenerTests
     }
 
     [Fact]
+    public async Task InspectorListsEachLiveConnectionWithItsAddressAndTime()
+    {
+        int port = TestHome.FreePort();
+        using var console = new ConsoleRender(p => { p.Port = port; p.MultiColumnCards[0].Insert(0, "card-listener-inspector"); });
+        var ui = console.Console;
+        var station = console.Service<IMultiStationManager>().GetActiveStation();
+        station.StartBroadcast(null, station.Player);
+        using var http = new HttpClient();
+        var first = await http.GetAsync($"http://127.0.0.1:{port}/stream", HttpCompletionOption.ResponseHeadersRead);
+        using var second = await http.GetAsync($"http://127.0.0.1:{port}/stream", HttpCompletionOption.ResponseHeadersRead);
+        // Each row: the address, then how long it has been connected.
+        string[] Rows() => ui.FindAll("div").Where(d => d.TextContent == "127.0.0.1").Select(d => d.NextElementSibling!.TextContent).ToArray();
+        ui.WaitForAssertion(() => Assert.Equal(2, Rows().Length), TimeSpan.FromSeconds(10));
+        var times = Rows();
+        ui.WaitForAssertion(() => Assert.NotEqual(times, Rows()), TimeSpan.FromSeconds(10));
+
+        first.Dispose();
+        ui.WaitForAssertion(() => Assert.Single(Rows()), TimeSpan.FromSeconds(10));
+        station.StopBroadcast();
+    }
+
+    [Fact]
     public async Task EncodingCardsTranscoderIsServedOnTheStreamUntilStop()
     {
         using var home = new TestHome();

@@ -55,6 +55,14 @@ public partial class Dashboard
                 UiText(r, $"{station.Config.Name} /{station.Config.MountPoint}", "flex: 1;");
                 UiText(r, station.IsLive ? $"{station.Hub.ActiveClientCount} listening" : "off air", NetMutedStyle);
             }, NetPanelStyle);
+            // One row per live connection: its address and how long it has been connected.
+            foreach (var (address, connectedAt) in station.Hub.Listeners.OrderBy(l => l.ConnectedAt))
+                UiRow(b, r =>
+                {
+                    var connected = DateTime.UtcNow - connectedAt;
+                    UiText(r, address, "flex: 1; font-family: monospace;");
+                    UiText(r, $@"{(int)connected.TotalHours}:{connected:mm\:ss}", NetMutedStyle);
+                });
             b.CloseRegion();
         }
     }
