@@ -6,16 +6,20 @@ namespace Elnotia.Server;
 /// <summary>
 /// Fans one station's encoded stream out to every listener connected to its mount. Each listener
 /// has its own bounded queue: one that falls behind loses chunks and never holds up the others.
+/// The first chunk of each broadcast is its header (the transcoder's first output), which a
+/// listener who joins later gets before the live chunks.
 /// </summary>
 public class BroadcastHub
 {
     private const int ListenerQueueChunks = 64;
-    private readonly ConcurrentDictionary<Channel<byte[]>, byte> _listeners = new();
+    private readonly ConcurrentDictionary<Channel<byte[]>, (string Address, DateTime ConnectedAt)> _listeners = new();
     private readonly object _lock = new();
     private CancellationTokenSource? _cts;
+    private byte[]? _header;
 
     public bool IsBroadcasting { get; private set; }
     public int ActiveClientCount => _listeners.Count;
+    public IReadOnlyList<(string Address, DateTime ConnectedAt)> Listeners => _listeners.Values.ToList();
 
     public event EventHandler<bool>? BroadcastingStateChanged;
 
@@ -30,6 +34,7 @@ public class BroadcastHub
         {
             _cts?.Cancel();
             _cts = new CancellationTokenSource();
+            _header = null;
             var token = _cts.Token;
             _ = Task.Run(() => PumpAsync(encoded, token));
             wasBroadcasting = IsBroadcasting;
@@ -59,7 +64,12 @@ public class BroadcastHub
         try
         {
             await foreach (var chunk in encoded.ReadAllAsync(token))
-                foreach (var listener in _listeners.Keys) listener.Writer.TryWrite(chunk);
+                lock (_lock)
+                {
+                    if (token.IsCancellationRequested) return;
+                    _header ??= chunk;
+                    foreach (var listener in _listeners.Keys) listener.Writer.TryWrite(chunk);
+                }
         }
         catch (OperationCanceledException) { }
     }
@@ -74,7 +84,8 @@ public class BroadcastHub
         lock (_lock)
         {
             if (!IsBroadcasting) return false;
-            _listeners[queue] = 0;
+            if (_header != null) queue.Writer.TryWrite(_header);
+            _listeners[queue] = (response.HttpContext.Connection.RemoteIpAddress?.ToString() ?? "", DateTime.UtcNow);
         }
         try
         {
