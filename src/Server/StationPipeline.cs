@@ -11,8 +11,6 @@ namespace Elnotia.Server;
 /// </summary>
 public class StationPipeline
 {
-    private CancellationTokenSource? _cts;
-
     public StationPipeline(StationConfig config, LocalMusicPlayerService player, AudioDuckingMixer mixer, BroadcastHub hub,
         MultiFormatTranscoder transcoder, SongRequestController requestController, ILiveChatService chatService,
         ISongReactionService reactionService, ISongHistoryService historyService, IMetadataService metadataService)
@@ -40,6 +38,11 @@ public class StationPipeline
     public ISongHistoryService HistoryService { get; }
     public IMetadataService MetadataService { get; }
     public bool IsLive => Hub.IsBroadcasting;
+    /// <summary>
+    /// The running broadcast's token source, the mixer's token; it lives with the station, not with
+    /// the console page that went live, so closing that page leaves the broadcast on the air.
+    /// </summary>
+    public CancellationTokenSource? BroadcastCts { get; set; }
 
     /// <summary>
     /// Follows this config from now on; format and bitrate take effect at the next start.
@@ -57,9 +60,9 @@ public class StationPipeline
     public void StartBroadcast(MicrophoneCaptureService? micService, LocalMusicPlayerService player)
     {
         if (IsLive) return;
-        _cts = new CancellationTokenSource();
+        BroadcastCts = new CancellationTokenSource();
         Mixer.LocalMusicAudioStream = player.MusicStream;
-        Mixer.StartMixing(null, micService?.MicrophoneStream, _cts.Token);
+        Mixer.StartMixing(null, micService?.MicrophoneStream, BroadcastCts.Token);
         var format = Enum.TryParse(Config.AudioFormat, true, out AudioFormat f) ? f : default;
         Transcoder.SetFormat(format, Config.Bitrate);
         Transcoder.StartTranscoding(Mixer.MixedStream);
@@ -69,7 +72,7 @@ public class StationPipeline
 
     public void StopBroadcast()
     {
-        _cts?.Cancel();
+        BroadcastCts?.Cancel();
         Hub.StopBroadcasting();
         Transcoder.StopTranscoding();
         Mixer.StopMixing();

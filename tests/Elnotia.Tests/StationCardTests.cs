@@ -2,6 +2,7 @@ using System.Net;
 using System.Net.Sockets;
 using Bunit;
 using Elnotia.Server;
+using Elnotia.UI.Pages;
 
 namespace Elnotia.Tests;
 
@@ -31,5 +32,26 @@ public class StationCardTests
         {
             Environment.SetEnvironmentVariable("ELNOTIA_PUBLIC_IP_URL", null);
         }
+    }
+
+    [Fact]
+    public async Task BroadcastOutlivesTheConsolePageAndALaterPageStopsIt()
+    {
+        int port = TestHome.FreePort();
+        using var console = new ConsoleRender(p => p.Port = port);
+        var hub = console.Service<BroadcastHub>();
+        await console.Console.InvokeAsync(() => console.Console.Find(".on-air-badge").Click());
+        console.Console.WaitForAssertion(() => Assert.True(hub.IsBroadcasting), TimeSpan.FromSeconds(10));
+
+        await console.Context.DisposeComponentsAsync();
+        var http = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{port}"), Timeout = TimeSpan.FromSeconds(20) };
+        using (var response = await http.GetAsync("/stream", HttpCompletionOption.ResponseHeadersRead))
+            await ServerTests.ReadAtLeast(await response.Content.ReadAsStreamAsync(), 30000);
+
+        var later = console.Context.Render<Dashboard>();
+        Assert.Contains("ON AIR", later.Find(".on-air-badge").TextContent);
+        await later.InvokeAsync(() => later.Find(".on-air-badge").Click());
+        Assert.Equal(HttpStatusCode.ServiceUnavailable, (await http.GetAsync("/stream")).StatusCode);
+        console.Service<HttpStreamServer>().Stop();
     }
 }

@@ -304,10 +304,10 @@ namespace Elnotia.UI.Pages
             }
 
             if (IsLive) return;
-            // A fresh token source is made per broadcast; the mixer is handed its token, and
-            // StopBroadcast cancels it.
-            _broadcastCts = new CancellationTokenSource();
-            var cts = _broadcastCts;
+            // A fresh token source is made per broadcast and kept by the station's pipeline; the
+            // mixer is handed its token, and StopBroadcast (from any console page) cancels it.
+            ActiveStationPipeline.BroadcastCts = new CancellationTokenSource();
+            var cts = ActiveStationPipeline.BroadcastCts;
             var token = cts.Token;
 
             try
@@ -366,7 +366,7 @@ namespace Elnotia.UI.Pages
             IsLive = false;
             try
             {
-                _broadcastCts?.Cancel();
+                ActiveStationPipeline.BroadcastCts?.Cancel();
                 ActiveHub.StopBroadcasting();
                 ActiveTranscoder.StopTranscoding();
                 ActiveMixer.StopMixing();

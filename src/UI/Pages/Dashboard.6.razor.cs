@@ -74,8 +74,6 @@ public partial class Dashboard : ComponentBase, IDisposable
         _dotNetRef?.Dispose();
         _refreshTimer?.Dispose();
         _vuTimer?.Dispose();
-        // Only cancels; the broadcast task observes the token and winds down on its own.
-        _broadcastCts?.Cancel();
 
         // Audio cleanup comes after unhooking so state-change events raised while restoring routes
         // find no handlers on this page.

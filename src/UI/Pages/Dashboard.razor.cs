@@ -44,11 +44,6 @@ namespace Elnotia.UI.Pages
         private Microsoft.JSInterop.DotNetObjectReference<Dashboard> _dotNetRef;
         private System.Timers.Timer _refreshTimer;
         private System.Timers.Timer _vuTimer;
-        /// <summary>
-        /// Cancelling this token stops the running broadcast; it stays null until a broadcast
-        /// starts.
-        /// </summary>
-        private System.Threading.CancellationTokenSource _broadcastCts;
 
         private bool PortChangeSuccess = false;
         private bool IsPlayingMedia = false;
