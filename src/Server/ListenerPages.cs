@@ -47,14 +47,14 @@ internal static class ListenerPages
          for(const[k,v]of Object.entries(b.theme))document.documentElement.style.setProperty(k,v);
          $('nav').innerHTML=b.navLinks.map(l=>`<a href="${esc(l.url)}">${esc(l.label)}</a>`).join('')
           +(b.stations.length>1?b.stations.map(s=>`<a href="/?station=${encodeURIComponent(s.mount)}">${esc(s.name)}</a>`).join(''):'');
-         const v=$('viz'),cur=v.value;backdrop=b.dynamicBackdrop;
+         const v=$('viz'),cur=v.value;backdrop=b.dynamicBackdrop;accent=b.theme['--accent']||'#0cf';
          v.innerHTML=b.reactors.map(r=>`<option value="${esc(r.id)}">${esc(r.emoji)} ${esc(r.label)}</option>`).join('');
          v.value=cur;if(!v.value)v.value=b.defaultVisualizer;}
-        let an,data,backdrop=false;
+        let an,data,backdrop=false,accent='#0cf';
         $('player').onplay=()=>{if(an)return;const ac=new AudioContext();an=ac.createAnalyser();an.fftSize=64;
          ac.createMediaElementSource($('player')).connect(an);an.connect(ac.destination);data=new Uint8Array(an.frequencyBinCount);draw();};
         function draw(){requestAnimationFrame(draw);an.getByteFrequencyData(data);const c=$('vis'),g=c.getContext('2d'),w=c.width/data.length;
-         g.clearRect(0,0,c.width,c.height);g.fillStyle=getComputedStyle(document.documentElement).getPropertyValue('--accent')||'#0cf';
+         g.clearRect(0,0,c.width,c.height);g.fillStyle=accent;
          data.forEach((x,i)=>g.fillRect(i*w,c.height*(1-x/255),w-1,c.height*x/255));
          document.body.style.background=backdrop?`color-mix(in srgb,var(--accent,#0cf) ${data.reduce((a,x)=>a+x,0)/data.length/255*50}%,var(--bg-main,#0b0e14))`:'';}
         async function history(){const r=await api('history');$('histBox').hidden=!r.ok;
