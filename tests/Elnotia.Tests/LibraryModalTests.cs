@@ -38,4 +38,27 @@ public class LibraryModalTests
         c.WaitForAssertion(() => Assert.Equal("Two", Assert.Single(player.Playlist).Title));
         Assert.Single(c.FindAll(".studio-table-row"));
     }
+
+    [Fact]
+    public async Task RemovingAFolderKeepsTheTracksOfAFolderWhoseNameStartsTheSame()
+    {
+        string music = "", music2 = "";
+        using var console = new ConsoleRender(p =>
+        {
+            p.MultiColumnCards = new() { new() { "card-playlist-manager" }, new() };
+            var home = Environment.GetEnvironmentVariable("HOME")!;
+            music = Directory.CreateDirectory(Path.Combine(home, "Music")).FullName;
+            music2 = Directory.CreateDirectory(Path.Combine(home, "Music2")).FullName;
+            File.WriteAllText(Path.Combine(home, ".elnotia", "music_folders.json"), System.Text.Json.JsonSerializer.Serialize(new[] { music, music2 }));
+        });
+        PlayerTests.WriteWav(Path.Combine(music, "Alpha - One.wav"), 1000);
+        PlayerTests.WriteWav(Path.Combine(music2, "Beta - Two.wav"), 2000);
+        var player = console.Service<LocalMusicPlayerService>();
+        player.AddTracks(new[] { Path.Combine(music, "Alpha - One.wav"), Path.Combine(music2, "Beta - Two.wav") });
+        var c = console.Console;
+        await c.InvokeAsync(() => c.FindAll(".elnotia-card-body button").First(e => e.TextContent.Contains("Open Music Library")).Click());
+
+        await c.InvokeAsync(() => c.FindAll("button[title='Remove this folder and its tracks from library']")[0].Click());
+        Assert.Equal("Two", Assert.Single(player.Playlist).Title);
+    }
 }

@@ -48,5 +48,17 @@ public class ShowCardTests
         scheduler.AddEvent(new ScheduledEvent { Name = "Station ID", ActionType = ScheduledActionType.PlayJingle, ActionPayload = wav });
         scheduler.Tick(TopOfHour);
         Assert.True(SpinWait.SpinUntil(() => mixer.LeftLevel > 0.3, 2000));
+
+        // A 24-bit jingle plays at its own level.
+        var wav24 = Path.Combine(console.Home.Path, "id24.wav");
+        using (var writer = new WaveFileWriter(wav24, new WaveFormat(44100, 24, 1)))
+            for (int i = 0; i < 44100; i++) writer.WriteSample(0.25f * MathF.Sin(i * 0.06f));
+        Assert.True(SpinWait.SpinUntil(() => mixer.LeftLevel < 0.01, 3000));
+        scheduler.AddEvent(new ScheduledEvent { Name = "Deep ID", ActionType = ScheduledActionType.PlayJingle, ActionPayload = wav24, Minute = 5 });
+        scheduler.Tick(TopOfHour.AddMinutes(5));
+        Assert.True(SpinWait.SpinUntil(() => mixer.LeftLevel > 0.2, 2000));
+        float peak = 0;
+        SpinWait.SpinUntil(() => (peak = Math.Max(peak, mixer.LeftLevel)) < 0, 500);
+        Assert.InRange(peak, 0.2f, 0.3f);
     }
 }

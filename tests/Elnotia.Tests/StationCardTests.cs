@@ -54,4 +54,22 @@ public class StationCardTests
         Assert.Equal(HttpStatusCode.ServiceUnavailable, (await http.GetAsync("/stream")).StatusCode);
         console.Service<HttpStreamServer>().Stop();
     }
+
+    [Fact]
+    public async Task GoingLiveOnATakenPortStaysOffAirAndCancelsTheBroadcastsToken()
+    {
+        var taken = new TcpListener(IPAddress.Any, 0);
+        taken.Start();
+        try
+        {
+            using var console = new ConsoleRender(p => p.Port = ((IPEndPoint)taken.LocalEndpoint).Port);
+            await console.Console.InvokeAsync(() => console.Console.Find(".on-air-badge").Click());
+            Assert.DoesNotContain("ON AIR", console.Console.Find(".on-air-badge").TextContent);
+            Assert.True(console.Service<IMultiStationManager>().GetActiveStation().BroadcastCts!.IsCancellationRequested);
+        }
+        finally
+        {
+            taken.Stop();
+        }
+    }
 }

@@ -82,18 +82,19 @@ public class MicControlCard : ComponentBase
         builder.OpenElement(29, "button");
         builder.AddAttribute(30, "class", "btn btn-outline-danger me-2");
         // Holding the button keeps talk active: mousedown sets the flag and starts capture,
-        // mouseup only clears the flag. Releasing the mouse outside the button raises no mouseup
-        // here, so talk stays on.
+        // mouseup only clears the flag. Leaving the button clears it too, since a release
+        // outside the button raises no mouseup here.
         builder.AddAttribute(31, "onmousedown", EventCallback.Factory.Create<MouseEventArgs>(this, PttDown));
         builder.AddAttribute(32, "onmouseup", EventCallback.Factory.Create<MouseEventArgs>(this, PttUp));
-        builder.AddContent(33, "Push To Talk");
+        builder.AddAttribute(33, "onmouseleave", EventCallback.Factory.Create<MouseEventArgs>(this, PttUp));
+        builder.AddContent(34, "Push To Talk");
         builder.CloseElement();
-        builder.AddMarkupContent(34, "\n        ");
-        builder.OpenElement(35, "button");
+        builder.AddMarkupContent(35, "\n        ");
+        builder.OpenElement(36, "button");
         // The button style reflects the mixer's latch state as of the last render.
-        builder.AddAttribute(36, "class", "btn " + (Mixer.LatchActive ? "btn-danger" : "btn-outline-secondary"));
-        builder.AddAttribute(37, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, ToggleLatch));
-        builder.AddContent(38, "On Air (Latch)");
+        builder.AddAttribute(37, "class", "btn " + (Mixer.LatchActive ? "btn-danger" : "btn-outline-secondary"));
+        builder.AddAttribute(38, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, ToggleLatch));
+        builder.AddContent(39, "On Air (Latch)");
         builder.CloseElement();
         builder.CloseElement();
 

@@ -267,20 +267,17 @@ namespace Elnotia.UI.Components
             _configuredFolders.RemoveAll(f => string.Equals(f, folder, StringComparison.OrdinalIgnoreCase));
             SaveConfiguredFolders(_configuredFolders);
 
-            // Matching is a plain case-insensitive prefix. Any track whose path starts with the
-            // folder string is removed, including tracks in sibling folders whose names share that
-            // prefix.
-            var itemsToRemove = CurrentPlayer.Playlist.Where(t => t.FilePath.StartsWith(folder, StringComparison.OrdinalIgnoreCase)).ToList();
+            // Matching is a case-insensitive prefix that ends at a folder separator, so tracks in
+            // sibling folders whose names share the prefix stay.
+            var prefix = System.IO.Path.TrimEndingDirectorySeparator(folder) + System.IO.Path.DirectorySeparatorChar;
+            var itemsToRemove = CurrentPlayer.Playlist.Where(t => t.FilePath.StartsWith(prefix, StringComparison.OrdinalIgnoreCase)).ToList();
             foreach (var item in itemsToRemove)
             {
                 CurrentPlayer.RemoveTrack(item);
                 SelectedTrackIds.Remove(item.Id);
             }
-            // The database removal and the tree refresh are started without being awaited. The
-            // refresh can therefore run before the removal completes and still show the old
-            // tracks.
-            _ = LibraryDb.RemoveTracksUnderDirectoryAsync(folder);
-            _ = RefreshFolderTreeAsync();
+            // The database removal is not awaited; the tree refreshes once it has completed.
+            _ = LibraryDb.RemoveTracksUnderDirectoryAsync(folder).ContinueWith(_ => RefreshFolderTreeAsync());
             ShowToast($"Removed folder and {itemsToRemove.Count} tracks from library.");
             StateHasChanged();
         }
@@ -530,7 +527,8 @@ namespace Elnotia.UI.Components
             _missingTrackIds = missingIds;
             if (missingIds.Count > 0)
             {
-                CurrentPlayer.LoadTracksToActive(validTracks, false);
+                // Filtered from the playlist as it is now, so tracks a scan enqueued meanwhile stay.
+                CurrentPlayer.LoadTracksToActive(CurrentPlayer.Playlist.Where(t => !missingIds.Contains(t.Id)), false);
                 ShowToast($"⚠️ Pruned {missingIds.Count} missing audio files from playlist.");
             }
             else

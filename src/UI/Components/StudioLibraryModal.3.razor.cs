@@ -24,6 +24,7 @@ public partial class StudioLibraryModal : ComponentBase, IDisposable
     // Audition (Preview) Audio State
     private WasapiOut? _auditionOut;
     private WaveStream? _auditionReader;
+    private VolumeSampleProvider? _auditionVolumeSample;
     private System.Timers.Timer? _auditionTimer;
     private string? _auditionTrackId;
     private bool _isAuditionPlaying = false;
@@ -337,9 +338,10 @@ public partial class StudioLibraryModal : ComponentBase, IDisposable
             {
                 if (_includeNestedSubfolders)
                 {
-                    // This is a plain prefix match on the path string, so files in every nested
-                    // folder below the chosen one are included.
-                    filtered = filtered.Where(t => t.FilePath.StartsWith(_selectedSubfolderPath!, StringComparison.OrdinalIgnoreCase));
+                    // A prefix match ending at a folder separator, so files in every nested folder
+                    // below the chosen one are included and sibling folders sharing its name are not.
+                    var prefix = Path.TrimEndingDirectorySeparator(_selectedSubfolderPath!) + Path.DirectorySeparatorChar;
+                    filtered = filtered.Where(t => t.FilePath.StartsWith(prefix, StringComparison.OrdinalIgnoreCase));
                 }
                 else
                 {
@@ -552,8 +554,8 @@ public partial class StudioLibraryModal : ComponentBase, IDisposable
             // Shared mode with 100 ms latency lets the preview play next to other audio on the
             // same device.
             _auditionOut = new WasapiOut(NAudio.CoreAudioApi.AudioClientShareMode.Shared, 100);
-            // Volume is read once, when this chain is built around the reader.
-            var volumeSample = new VolumeSampleProvider(_auditionReader.ToSampleProvider()) { Volume = _auditionVolume };
+            // The volume slider sets this chain's volume while it plays.
+            var volumeSample = _auditionVolumeSample = new VolumeSampleProvider(_auditionReader.ToSampleProvider()) { Volume = _auditionVolume };
             _auditionOut.Init(volumeSample);
             _auditionOut.Play();
 
@@ -656,6 +658,7 @@ public partial class StudioLibraryModal : ComponentBase, IDisposable
         {
             // Volume is clamped to the 0 to 1 range, so 1.5 becomes 1 and -0.2 becomes 0.
             _auditionVolume = Math.Clamp(vol, 0f, 1f);
+            if (_auditionVolumeSample != null) _auditionVolumeSample.Volume = _auditionVolume;
         }
     }
 

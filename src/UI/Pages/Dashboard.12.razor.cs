@@ -63,7 +63,9 @@ public partial class Dashboard
             r.AddAttribute(3, "onclick", EventCallback.Factory.Create(this, ToggleMicState));
             r.AddAttribute(4, "onmousedown", EventCallback.Factory.Create<MouseEventArgs>(this, OnMicButtonDown));
             r.AddAttribute(5, "onmouseup", EventCallback.Factory.Create<MouseEventArgs>(this, OnMicButtonUp));
-            r.AddContent(6, ActiveMixer.IsMicLive ? "🔴 Mic on air" : "🎙 Mic off");
+            // A press released off the button raises no mouseup here, so leaving it ends the press.
+            r.AddAttribute(6, "onmouseleave", EventCallback.Factory.Create<MouseEventArgs>(this, () => { if (ActiveMixer.PushToTalkActive || ActiveMixer.PushToMuteActive) OnMicButtonUp(); }));
+            r.AddContent(7, ActiveMixer.IsMicLive ? "🔴 Mic on air" : "🎙 Mic off");
             r.CloseElement();
         });
         UiRow(b, r =>

@@ -350,8 +350,9 @@ namespace Elnotia.UI.Pages
             catch (Exception ex)
             {
                 Console.WriteLine($"Error starting broadcast: {ex.Message}");
-                // Cleanup on failure
-                IsLive = false;
+                // Cleanup on failure: marked live so StopBroadcast tears down the stages that
+                // started and cancels the token, and leaves the flag false.
+                IsLive = true;
                 StopBroadcast();
             }
             StateHasChanged();
@@ -688,11 +689,12 @@ namespace Elnotia.UI.Pages
             }
             catch {}
 
-            // Ensure defaults exist if empty
+            // Ensure defaults exist if empty; they are written only where no file exists, so a
+            // file that could not be read is not overwritten.
             if (_savedPrompts.Count == 0)
             {
                 _savedPrompts = GetDefaultPromptList();
-                SaveCustomPrompts();
+                if (!File.Exists(GetPromptsFilePath())) SaveCustomPrompts();
             }
 
             // A stale or unset selected id falls back to the first prompt.
@@ -717,15 +719,19 @@ namespace Elnotia.UI.Pages
             };
         }
 
-        private void SaveCustomPrompts()
+        /// <summary>
+        /// False, with the reason in the AI status notice, when the file could not be written.
+        /// </summary>
+        private bool SaveCustomPrompts()
         {
             try
             {
                 var file = GetPromptsFilePath();
                 var json = System.Text.Json.JsonSerializer.Serialize(_savedPrompts, new System.Text.Json.JsonSerializerOptions { WriteIndented = true });
                 File.WriteAllText(file, json);
+                return true;
             }
-            catch {}
+            catch (Exception ex) { _aiStatusNotice = $"Could not save prompts: {ex.Message}"; return false; }
         }
 
         private void OnSelectPromptChanged(string promptId)
@@ -745,8 +751,7 @@ namespace Elnotia.UI.Pages
             if (selected != null)
             {
                 selected.Template = _customAiLinerText;
-                SaveCustomPrompts();
-                _aiStatusNotice = $"✓ Saved changes to '{selected.Name}'";
+                if (SaveCustomPrompts()) _aiStatusNotice = $"✓ Saved changes to '{selected.Name}'";
             }
             else
             {
@@ -769,8 +774,7 @@ namespace Elnotia.UI.Pages
             _selectedPromptId = newPrompt.Id;
             _newPromptNameInput = "";
             _showNewPromptModal = false;
-            SaveCustomPrompts();
-            _aiStatusNotice = $"✓ Created new prompt: '{name}'";
+            if (SaveCustomPrompts()) _aiStatusNotice = $"✓ Created new prompt: '{name}'";
             StateHasChanged();
         }
 
@@ -792,8 +796,7 @@ namespace Elnotia.UI.Pages
                     _selectedPromptId = first.Id;
                     _customAiLinerText = first.Template;
                 }
-                SaveCustomPrompts();
-                _aiStatusNotice = $"Deleted prompt '{selected.Name}'.";
+                if (SaveCustomPrompts()) _aiStatusNotice = $"Deleted prompt '{selected.Name}'.";
                 StateHasChanged();
             }
         }

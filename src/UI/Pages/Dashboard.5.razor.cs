@@ -207,6 +207,14 @@ public partial class Dashboard
             int bytesPerSamplePoint = channels * (isFloat ? 4 : (bitsPerSample / 8));
             
             if (bytesPerSamplePoint <= 0) return null;
+            // Integer samples as -1..1: 8-bit is unsigned around 128, 24-bit is three bytes.
+            int sampleBytes = bitsPerSample / 8;
+            float IntSample(int off) => sampleBytes switch
+            {
+                1 => (rawData[off] - 128) / 128f,
+                3 => ((rawData[off] << 8 | rawData[off + 1] << 16 | rawData[off + 2] << 24) >> 8) / 8388608f,
+                _ => BitConverter.ToInt16(rawData, off) / 32768f
+            };
             int totalSourceFrames = rawData.Length / bytesPerSamplePoint;
             if (totalSourceFrames <= 0) return null;
 
@@ -245,10 +253,10 @@ public partial class Dashboard
                 {
                     int byteOff = srcIdx * bytesPerSamplePoint;
                     int byteNextOff = nextIdx * bytesPerSamplePoint;
-                    srcL = BitConverter.ToInt16(rawData, byteOff) / 32768f;
-                    srcR = channels >= 2 ? BitConverter.ToInt16(rawData, byteOff + 2) / 32768f : srcL;
-                    nextL = BitConverter.ToInt16(rawData, byteNextOff) / 32768f;
-                    nextR = channels >= 2 ? BitConverter.ToInt16(rawData, byteNextOff + 2) / 32768f : nextL;
+                    srcL = IntSample(byteOff);
+                    srcR = channels >= 2 ? IntSample(byteOff + sampleBytes) : srcL;
+                    nextL = IntSample(byteNextOff);
+                    nextR = channels >= 2 ? IntSample(byteNextOff + sampleBytes) : nextL;
                 }
 
                 float interpL = (float)(srcL * (1.0 - weight) + nextL * weight);

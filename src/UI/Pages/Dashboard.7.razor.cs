@@ -341,14 +341,14 @@ public partial class Dashboard : Microsoft.AspNetCore.Components.ComponentBase, 
                 try { while (true) audio.Write(await MicService.MicrophoneStream.ReadAsync(stop)); }
                 catch (OperationCanceledException) { }
             });
-            // Background tick loop
+            // Background tick loop, ended by this recording's own token
             _ = Task.Run(async () =>
             {
-                while (_isRecordingVoiceTrack)
+                while (!stop.IsCancellationRequested)
                 {
                     // The delay comes before the increment, so a stop within the first second
                     // records 0s.
-                    await Task.Delay(1000);
+                    await Task.Delay(1000, stop);
                     _voiceTrackLengthSec++;
                     await InvokeAsync(StateHasChanged);
                 }
@@ -371,7 +371,7 @@ public partial class Dashboard : Microsoft.AspNetCore.Components.ComponentBase, 
             Number = 2,
             Title = $"[VOICE-TRACK] Intro / Outro ({_voiceTrackLengthSec}s)",
             Artist = "DJ Voice Studio",
-            Duration = $"00:{_voiceTrackLengthSec:D2}"
+            Duration = $"{_voiceTrackLengthSec / 60:D2}:{_voiceTrackLengthSec % 60:D2}"
         });
         // Resequence
         for (int i = 0; i < PlaylistTracks.Count; i++)
@@ -748,8 +748,8 @@ public partial class Dashboard : Microsoft.AspNetCore.Components.ComponentBase, 
             {
                 if (ConsoleChatMessages.Any(m => m.Type == "poll_results"))
                 {
-                    OnChatMessageReceived(msg);
-                    return;
+                    // A new poll replaces the results of the previous one.
+                    ConsoleChatMessages.RemoveAll(m => m.Type == "poll_results");
                 }
             }
 

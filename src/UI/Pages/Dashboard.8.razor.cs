@@ -571,12 +571,12 @@ namespace Elnotia.UI.Pages
             try
             {
                 string path = GetPluginConfigPath(fileName);
-                // The file is written indented so it stays editable by hand. Errors are swallowed,
-                // so a failed save leaves the previous file in place.
+                // The file is written indented so it stays editable by hand. A failed save leaves
+                // the previous file in place and is logged.
                 string json = JsonSerializer.Serialize(config, new JsonSerializerOptions { WriteIndented = true });
                 File.WriteAllText(path, json);
             }
-            catch { }
+            catch (Exception ex) { Console.WriteLine($"[Dashboard] Error saving {fileName}: {ex.Message}"); }
         }
 
         private void SaveTwitchConfig()
@@ -749,7 +749,7 @@ namespace Elnotia.UI.Pages
         private void SaveDjEqToProfile()
         {
             var dj = ActiveMixer.DjEq;
-            var p = ProfileManager.CurrentProfile.DjEq;
+            var p = ProfileManager.CurrentProfile.DjEq ??= new Elnotia.Configuration.DjEqSettings();
             p.MusicTrimDb = dj.MusicTrimDb;
             p.MusicPan = dj.MusicPan;
             p.MusicStereoWidth = dj.MusicStereoWidth;
@@ -985,9 +985,9 @@ namespace Elnotia.UI.Pages
                 float y = 35f - (curve[i] / 12.0f) * 25f;
                 y = Math.Clamp(y, 4f, 66f);
                 if (i == 0)
-                    path.Append($"M {x:F1} {y:F1}");
+                    path.Append(FormattableString.Invariant($"M {x:F1} {y:F1}"));
                 else
-                    path.Append($" L {x:F1} {y:F1}");
+                    path.Append(FormattableString.Invariant($" L {x:F1} {y:F1}"));
             }
             return path.ToString();
         }

@@ -331,9 +331,10 @@ namespace Elnotia.UI.Pages
                 selectedProc = Windows.FirstOrDefault(w => string.Equals(w.ProcessName, profile.TargetProcessName, StringComparison.OrdinalIgnoreCase))
                             ?? Windows.FirstOrDefault(w => w.Title.Contains(profile.TargetProcessName, StringComparison.OrdinalIgnoreCase));
             }
-            // If no window matches the saved name, it falls back to the saved process id, which
-            // may now belong to another process.
-            if (selectedProc == null && profile.TargetProcessId > 0)
+            // With no saved name it falls back to the saved process id. A saved name that no
+            // window matches means that program is not running, and its old id may now belong to
+            // another process.
+            if (selectedProc == null && profile.TargetProcessId > 0 && string.IsNullOrEmpty(profile.TargetProcessName))
             {
                 selectedProc = Windows.FirstOrDefault(w => (int)w.ProcessId == profile.TargetProcessId);
             }
@@ -454,22 +455,26 @@ namespace Elnotia.UI.Pages
                 }
                 RefreshWindows();
 
-                // Interpolate offline progress so progress bar perfectly matches wall-clock time
-                if (IsPlayingMedia && CurrentTrackDuration > TimeSpan.Zero)
+                // Interpolate offline progress so progress bar perfectly matches wall-clock time,
+                // on the renderer's dispatcher, where metadata updates set the position too
+                _ = InvokeAsync(() =>
                 {
-                    var now = DateTimeOffset.UtcNow;
-                    var delta = now - LastPositionUpdate;
-                    // Advances only after at least 0.7 s has passed, so one 1 s tick adds about
-                    // one second. The position is clamped to the duration so the bar never runs
-                    // past 100%.
-                    if (delta >= TimeSpan.FromSeconds(0.7))
+                    if (IsPlayingMedia && CurrentTrackDuration > TimeSpan.Zero)
                     {
-                        CurrentTrackPosition += delta;
-                        if (CurrentTrackPosition > CurrentTrackDuration)
-                            CurrentTrackPosition = CurrentTrackDuration;
-                        LastPositionUpdate = now;
+                        var now = DateTimeOffset.UtcNow;
+                        var delta = now - LastPositionUpdate;
+                        // Advances only after at least 0.7 s has passed, so one 1 s tick adds about
+                        // one second. The position is clamped to the duration so the bar never runs
+                        // past 100%.
+                        if (delta >= TimeSpan.FromSeconds(0.7))
+                        {
+                            CurrentTrackPosition += delta;
+                            if (CurrentTrackPosition > CurrentTrackDuration)
+                                CurrentTrackPosition = CurrentTrackDuration;
+                            LastPositionUpdate = now;
+                        }
                     }
-                }
+                });
 
                 // Real-time OBS lyrics overlay sync
                 try
@@ -600,8 +605,8 @@ namespace Elnotia.UI.Pages
 
         /// <summary>
         /// Starts or restarts app/system capture and the microphone, and rewires the mixer's side
-        /// streams on every call. The mixer itself is started only once. Every exception is
-        /// swallowed, so a bad device leaves capture silent with no message.
+        /// streams on every call. The mixer itself is started only once. An exception is logged,
+        /// so a bad device leaves capture silent with a message in the log.
         /// </summary>
         private void EnsureAudioMonitoring(uint pid)
         {
@@ -625,7 +630,7 @@ namespace Elnotia.UI.Pages
                     ActiveMixer.StartMixing(Capture.AudioStream, MicService.MicrophoneStream, CancellationToken.None);
                 }
             }
-            catch { }
+            catch (Exception ex) { Console.WriteLine($"[Dashboard] Audio monitoring could not start: {ex.Message}"); }
         }
 
         protected override async Task OnAfterRenderAsync(bool firstRender)
@@ -659,10 +664,10 @@ namespace Elnotia.UI.Pages
                     }
 
                     // Title and artist are compared case-insensitively against the displayed
-                    // values. A source with an empty artist compares against "Live Stream", so it
-                    // is treated as a change on each update.
+                    // values. A source with an empty artist compares as "Live Stream", the artist
+                    // it is displayed with.
                     bool trackChanged = !string.Equals(meta.Title, CurrentTrackTitle, StringComparison.OrdinalIgnoreCase) || 
-                                        !string.Equals(meta.Artist, CurrentTrackArtist, StringComparison.OrdinalIgnoreCase);
+                                        !string.Equals(string.IsNullOrWhiteSpace(meta.Artist) ? "Live Stream" : meta.Artist, CurrentTrackArtist, StringComparison.OrdinalIgnoreCase);
 
                     CurrentTrackTitle = meta.Title;
                     CurrentTrackArtist = string.IsNullOrWhiteSpace(meta.Artist) ? "Live Stream" : meta.Artist;
