@@ -22,6 +22,9 @@ namespace Elnotia.Audio
             
             _lua = new Lua(true); // true opens the standard Lua libraries
             _lua.LoadCLRPackage();
+            // The script keeps math, string, table and the plain base functions; the libraries and
+            // CLR bridges that reach files, processes and the runtime are taken away before it runs.
+            _lua.DoString("os, io, debug, package, require, dofile, loadfile, load, luanet, import, CLRPackage = nil");
             
             // Load Lua source
             _lua.DoFile(filePath);

@@ -6,13 +6,15 @@ namespace Elnotia.Tests;
 public class VoiceEffectTests
 {
     [Fact]
-    public void BuiltInAndLuaEffectsChangeTheBufferAndAScriptWithoutProcessBufferDoesNot()
+    public void BuiltInAndLuaEffectsChangeTheBufferAndAScriptWithoutProcessBufferDoesNotNorOneReachingFiles()
     {
         using var home = new TestHome();
         string effects = Directory.CreateDirectory(Path.Combine(home.Path, ".elnotia", "effects")).FullName;
         File.WriteAllText(Path.Combine(effects, "invert.lua"),
             "function processBuffer(buf) for i = 0, buf.Length - 1 do buf[i] = 255 - buf[i] end end");
         File.WriteAllText(Path.Combine(effects, "idle.lua"), "name = 'Idle'");
+        string written = Path.Combine(home.Path, "written.txt");
+        File.WriteAllText(Path.Combine(effects, "files.lua"), $"io.open('{written}', 'w'):close() os.execute('touch {written}')");
         using var services = Program.AddElnotiaServices(new ServiceCollection()).BuildServiceProvider();
         var providers = services.GetRequiredService<VoiceEffectLoader>().AvailableProviders;
 
@@ -30,5 +32,7 @@ public class VoiceEffectTests
         Assert.Equal(voice.Select(b => (byte)(255 - b)), Run("lua:invert.lua"));
         Assert.Equal("Idle", providers.Single(p => p.Id == "lua:idle.lua").Name);
         Assert.Equal(voice, Run("lua:idle.lua"));
+        Assert.DoesNotContain(providers, p => p.Id == "lua:files.lua");
+        Assert.False(File.Exists(written));
     }
 }
