@@ -26,8 +26,16 @@ namespace Elnotia.Audio
             // CLR bridges that reach files, processes and the runtime are taken away before it runs.
             _lua.DoString("os, io, debug, package, require, dofile, loadfile, load, luanet, import, CLRPackage = nil");
             
-            // Load Lua source
-            _lua.DoFile(filePath);
+            // Load Lua source. A missing or broken script leaves no interpreter behind.
+            try
+            {
+                _lua.DoFile(filePath);
+            }
+            catch
+            {
+                _lua.Dispose();
+                throw;
+            }
             
             // Extract exposed callbacks
             _processFunc = _lua["processBuffer"] as NLua.LuaFunction;
