@@ -72,6 +72,8 @@ namespace Elnotia.Audio
 
             var token = _scanCts.Token;
 
+            // Started without the token, so a scan cancelled before it runs still reaches the
+            // finally below that clears IsScanning.
             _ = Task.Run(async () =>
             {
                 var sw = Stopwatch.StartNew();
@@ -252,7 +254,7 @@ namespace Elnotia.Audio
                     // IsScanning already false.
                     NotifyProgress();
                 }
-            }, token);
+            });
         }
 
         /// <summary>

@@ -51,5 +51,12 @@ public class LibraryTests
         var none = await Scan(empty);
         Assert.Equal((0, false), (none.TotalIndexed, none.WasCancelled));
         Assert.Empty(await db.GetTracksForFolderAsync(empty));
+
+        var stopped = new TaskCompletionSource();
+        scanner.ScanCompleted += (_, _) => stopped.TrySetResult();
+        await scanner.StartScanAsync(root);
+        scanner.CancelScan(); // before the scan's task has begun
+        await stopped.Task.WaitAsync(TimeSpan.FromSeconds(30));
+        Assert.False(scanner.IsScanning);
     }
 }
