@@ -497,9 +497,9 @@ public class LibraryDatabaseService : ILibraryDatabaseService, IDisposable
             var allSubPaths = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             foreach (var p in dirCounts.Keys)
             {
-                // This prefix test also matches the root itself, which the linking loop then
-                // skips.
-                if (p.StartsWith(normRoot, StringComparison.OrdinalIgnoreCase))
+                // The separator keeps sibling folders out: for C:\Music it matches C:\Music\Rock
+                // but not C:\MusicOld. The root has its own node already.
+                if (p.StartsWith(normRoot + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                 {
                     allSubPaths.Add(p);
                 }

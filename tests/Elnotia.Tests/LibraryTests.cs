@@ -47,6 +47,10 @@ public class LibraryTests
         var tracks = (await db.GetTracksForFolderAsync(root)).Select(t => t.ToPlaylistTrack()).ToList();
         Assert.Equal(new[] { "Alpha", "Beta", "Gamma" }, tracks.Select(t => t.Artist));
         Assert.Equal(new[] { 400, 200, 400 }, tracks.Select(t => (int)Math.Round(t.Duration.TotalMilliseconds)));
+        var sibling = Directory.CreateDirectory(root + "Old").FullName; // MusicOld beside Music
+        PlayerTests.WriteWav(Path.Combine(sibling, "Delta - Four.wav"), 1000);
+        await Scan(sibling);
+        Assert.Equal(3, Assert.Single(await db.GetFolderTreeAsync(new[] { root })).TotalTrackCount);
 
         var none = await Scan(empty);
         Assert.Equal((0, false), (none.TotalIndexed, none.WasCancelled));
