@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
@@ -614,7 +615,7 @@ public class LibraryDatabaseService : ILibraryDatabaseService, IDisposable
             Format = reader.GetString(8),
             FileSize = reader.GetInt64(9),
             LastModifiedTicks = reader.GetInt64(10),
-            IndexedAtUtc = DateTime.TryParse(reader.GetString(11), out var d) ? d : DateTime.UtcNow
+            IndexedAtUtc = DateTime.TryParse(reader.GetString(11), CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out var d) ? d : DateTime.UtcNow
         };
     }
 
