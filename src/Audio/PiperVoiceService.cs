@@ -318,6 +318,9 @@ namespace Elnotia.Audio
 
                 using var process = Process.Start(startInfo);
                 if (process == null) return null;
+                // Piper's log is read and dropped, so a long synthesis never blocks on a full pipe.
+                process.BeginOutputReadLine();
+                process.BeginErrorReadLine();
 
                 // Wait with 25s timeout
                 using var cts = new System.Threading.CancellationTokenSource(TimeSpan.FromSeconds(25));

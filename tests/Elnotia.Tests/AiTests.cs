@@ -63,6 +63,36 @@ public class AiTests
     }
 
     [Fact]
+    public async Task PiperSpeaksPastALongLogInACommaCultureAndIsStoppedAtItsTimeout()
+    {
+        using var home = new TestHome();
+        var root = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!File.Exists(Path.Combine(root.FullName, "stubs", "piper"))) root = root.Parent;
+        string bin = Directory.CreateDirectory(Path.Combine(home.Path, "bin")).FullName;
+        Environment.SetEnvironmentVariable("PATH", bin + ":" + Environment.GetEnvironmentVariable("PATH"));
+        void Piper(string script)
+        {
+            File.WriteAllText(Path.Combine(bin, "piper"), "#!/bin/sh\n" + script);
+            File.SetUnixFileMode(Path.Combine(bin, "piper"), UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        }
+        using var sp = Services();
+        var piper = sp.GetRequiredService<PiperVoiceService>();
+        var model = piper.Models[0];
+        File.WriteAllText(model.OnnxPath, "");
+        File.WriteAllText(model.ConfigPath, "{}");
+
+        Piper($"echo \"$@\" > {home.Path}/args\nyes 'piper: synthesizing' | head -n 20000 >&2\nexec {root.FullName}/stubs/piper \"$@\"\n");
+        System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+        Assert.NotNull(await piper.SynthesizeSpeechAsync("Hello from the Elnotia studio", model.Id, 1.5f));
+        Assert.EndsWith("--length-scale 0.67", File.ReadAllText(Path.Combine(home.Path, "args")).Trim());
+
+        Piper($"echo $$ > {home.Path}/pid\nexec sleep 60\n");
+        Assert.Null(await piper.SynthesizeSpeechAsync("Hello", model.Id));
+        string stat = $"/proc/{File.ReadAllText(Path.Combine(home.Path, "pid")).Trim()}/stat";
+        Assert.True(SpinWait.SpinUntil(() => !File.Exists(stat) || File.ReadAllText(stat).Contains(") Z "), 2000));
+    }
+
+    [Fact]
     public async Task DownloadFromUnreachableHostReportsFailureAndKeepsCatalog()
     {
         using var home = new TestHome();
