@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
@@ -304,7 +305,7 @@ namespace Elnotia.Audio
 
                 // Translate speed rate to Piper length-scale (1.8 to 0.6, inversely proportional)
                 float lengthScale = Math.Clamp(1.0f / Math.Max(0.5f, speed), 0.6f, 1.8f);
-                var args = $"-m \"{model.OnnxPath}\" -c \"{model.ConfigPath}\" -i \"{tempTxt}\" -f \"{tempWav}\" --length-scale {lengthScale:F2}";
+                var args = $"-m \"{model.OnnxPath}\" -c \"{model.ConfigPath}\" -i \"{tempTxt}\" -f \"{tempWav}\" --length-scale {lengthScale.ToString("F2", CultureInfo.InvariantCulture)}";
                 
                 var startInfo = new ProcessStartInfo
                 {
