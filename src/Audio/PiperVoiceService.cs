@@ -323,9 +323,17 @@ namespace Elnotia.Audio
                 process.BeginOutputReadLine();
                 process.BeginErrorReadLine();
 
-                // Wait with 25s timeout
+                // Wait with 25s timeout; past it piper is stopped rather than left running.
                 using var cts = new System.Threading.CancellationTokenSource(TimeSpan.FromSeconds(25));
-                await process.WaitForExitAsync(cts.Token);
+                try
+                {
+                    await process.WaitForExitAsync(cts.Token);
+                }
+                catch (OperationCanceledException)
+                {
+                    process.Kill(true);
+                    throw;
+                }
 
                 if (process.ExitCode == 0 && File.Exists(tempWav) && new FileInfo(tempWav).Length > 0)
                 {
