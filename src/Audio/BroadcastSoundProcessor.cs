@@ -45,7 +45,7 @@ namespace Elnotia.Audio
         /// Fixed literals, unlike the envelope coefficients, so they do not follow SampleRate.
         /// </summary>
         private readonly float _crossLowCoef = 0.03134469f; // Cutoff 200Hz @ 44.1kHz
-        private readonly float _crossHighCoef = 0.5983986f;  // Cutoff 3.5kHz @ 44.1kHz
+        private readonly float _crossHighCoef = 0.3926594f;  // Cutoff 3.5kHz @ 44.1kHz
 
         // Multiband target curve gain corrections (dB)
         private float _presetBassBoost = 1.8f;

@@ -44,6 +44,19 @@ public class MixerTests
     }
 
     [Fact]
+    public void SoundProcessorLimitsA5KHzToneInTheHighBandNotTheMid()
+    {
+        var processor = new BroadcastSoundProcessor { IsEnabled = true };
+        for (int i = 0; i < 2205; i++)
+        {
+            float s = 0.5f * MathF.Sin(2 * MathF.PI * 5000 * i / 44100);
+            processor.ProcessSample(s, s);
+        }
+        Assert.Equal(0f, processor.MidBandGrDb);
+        Assert.True(processor.HighBandGrDb < 0f);
+    }
+
+    [Fact]
     public void PushToMuteMicIsLiveUntilHeldOrToggledOff()
     {
         var mixer = NewMixer();
