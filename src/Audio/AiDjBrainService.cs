@@ -187,6 +187,8 @@ namespace Elnotia.Audio
 
             // Sanitize output (strip markdown, quotes, extra labels)
             LastGeneratedLiner = SanitizeScript(generated);
+            // A reply that sanitizes to nothing (all code fence or brackets) takes the template too.
+            if (LastGeneratedLiner.Length == 0) LastGeneratedLiner = SanitizeScript(GenerateSmartTemplate(context));
             return LastGeneratedLiner;
         }
 
