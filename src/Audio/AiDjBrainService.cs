@@ -340,9 +340,11 @@ namespace Elnotia.Audio
 
             if (!string.IsNullOrWhiteSpace(context.CurrentTrack) && !string.IsNullOrWhiteSpace(context.NextTrack) && context.CurrentTrack != context.NextTrack)
             {
-                // CurrentArtist and NextArtist are used raw here, not the defaulted artist, so a
-                // blank artist leaves "by ." in the spoken line.
-                return $"That was {context.CurrentTrack} by {context.CurrentArtist}. Right now on {station}, here comes {context.NextTrack} from {context.NextArtist}!";
+                // Each track keeps its own artist here; a blank one reads as "featured artist", as
+                // in the other lines.
+                string lastArtist = string.IsNullOrWhiteSpace(context.CurrentArtist) ? "featured artist" : context.CurrentArtist;
+                string nextArtist = string.IsNullOrWhiteSpace(context.NextArtist) ? "featured artist" : context.NextArtist;
+                return $"That was {context.CurrentTrack} by {lastArtist}. Right now on {station}, here comes {context.NextTrack} from {nextArtist}!";
             }
 
             return Config.Vibe switch
