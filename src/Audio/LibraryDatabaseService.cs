@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
@@ -497,9 +498,9 @@ public class LibraryDatabaseService : ILibraryDatabaseService, IDisposable
             var allSubPaths = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             foreach (var p in dirCounts.Keys)
             {
-                // This prefix test also matches the root itself, which the linking loop then
-                // skips.
-                if (p.StartsWith(normRoot, StringComparison.OrdinalIgnoreCase))
+                // The separator keeps sibling folders out: for C:\Music it matches C:\Music\Rock
+                // but not C:\MusicOld. The root has its own node already.
+                if (p.StartsWith(normRoot + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                 {
                     allSubPaths.Add(p);
                 }
@@ -614,7 +615,7 @@ public class LibraryDatabaseService : ILibraryDatabaseService, IDisposable
             Format = reader.GetString(8),
             FileSize = reader.GetInt64(9),
             LastModifiedTicks = reader.GetInt64(10),
-            IndexedAtUtc = DateTime.TryParse(reader.GetString(11), out var d) ? d : DateTime.UtcNow
+            IndexedAtUtc = DateTime.TryParse(reader.GetString(11), CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out var d) ? d : DateTime.UtcNow
         };
     }
 

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
@@ -304,7 +305,7 @@ namespace Elnotia.Audio
 
                 // Translate speed rate to Piper length-scale (1.8 to 0.6, inversely proportional)
                 float lengthScale = Math.Clamp(1.0f / Math.Max(0.5f, speed), 0.6f, 1.8f);
-                var args = $"-m \"{model.OnnxPath}\" -c \"{model.ConfigPath}\" -i \"{tempTxt}\" -f \"{tempWav}\" --length-scale {lengthScale:F2}";
+                var args = $"-m \"{model.OnnxPath}\" -c \"{model.ConfigPath}\" -i \"{tempTxt}\" -f \"{tempWav}\" --length-scale {lengthScale.ToString("F2", CultureInfo.InvariantCulture)}";
                 
                 var startInfo = new ProcessStartInfo
                 {
@@ -318,10 +319,21 @@ namespace Elnotia.Audio
 
                 using var process = Process.Start(startInfo);
                 if (process == null) return null;
+                // Piper's log is read and dropped, so a long synthesis never blocks on a full pipe.
+                process.BeginOutputReadLine();
+                process.BeginErrorReadLine();
 
-                // Wait with 25s timeout
+                // Wait with 25s timeout; past it piper is stopped rather than left running.
                 using var cts = new System.Threading.CancellationTokenSource(TimeSpan.FromSeconds(25));
-                await process.WaitForExitAsync(cts.Token);
+                try
+                {
+                    await process.WaitForExitAsync(cts.Token);
+                }
+                catch (OperationCanceledException)
+                {
+                    process.Kill(true);
+                    throw;
+                }
 
                 if (process.ExitCode == 0 && File.Exists(tempWav) && new FileInfo(tempWav).Length > 0)
                 {
