@@ -331,7 +331,7 @@ public partial class Dashboard : Microsoft.AspNetCore.Components.ComponentBase, 
         {
             _isRecordingVoiceTrack = true;
             // The length counter is reset before the tick loop starts. The loop adds one per
-            // second until the recording flag is cleared, so the count is whole seconds.
+            // second until the recording stops, so the count is whole seconds.
             _voiceTrackLengthSec = 0;
             // The microphone's audio is kept while recording.
             var audio = _voiceTrackAudio = new MemoryStream();
