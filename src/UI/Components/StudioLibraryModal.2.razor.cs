@@ -509,16 +509,14 @@ namespace Elnotia.UI.Components
 
             ShowToast("Scanning playlist files on disk...");
             var missingIds = new HashSet<string>();
-            var validTracks = new List<LocalPlaylistTrack>();
 
-            // File existence checks run off the UI thread. The two collections are written only
-            // inside this single worker and read after the await.
+            // File existence checks run off the UI thread. The set is written only inside this
+            // single worker and read after the await.
             await Task.Run(() =>
             {
                 foreach (var t in existing)
                 {
-                    if (System.IO.File.Exists(t.FilePath)) validTracks.Add(t);
-                    else missingIds.Add(t.Id);
+                    if (!System.IO.File.Exists(t.FilePath)) missingIds.Add(t.Id);
                 }
             });
 
