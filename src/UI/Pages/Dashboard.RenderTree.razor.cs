@@ -1007,7 +1007,7 @@ namespace Elnotia.UI.Pages
             __builder.CloseElement();
             __builder.CloseElement();
             __builder.AddMarkupContent(147, "\n\n");
-            __builder.OpenComponent<global::Elnotia.UI.Components.AdminSettingsModal>(148);
+            __builder.OpenComponent<AdminSettingsModal>(148);
             // The modal is a child component; IsOpen and IsOpenChanged together form a two-way
             // binding so closing it inside writes back to ShowAdminSettingsModal.
             __builder.AddComponentParameter(149, "InitialTab", AdminSettingsInitialTab);
@@ -1020,7 +1020,7 @@ namespace Elnotia.UI.Pages
 #pragma warning restore BL0007
             __builder.CloseComponent();
             __builder.AddMarkupContent(153, "\n");
-            __builder.OpenComponent<global::Elnotia.UI.Components.StudioLibraryModal>(154);
+            __builder.OpenComponent<StudioLibraryModal>(154);
             // The library modal gets the mic service, the mixer and the mic callbacks so its own
             // controls drive the same mic state as the dashboard.
             __builder.AddComponentParameter(155, "MicService", MicService);
@@ -1086,7 +1086,7 @@ namespace Elnotia.UI.Pages
                 __builder.AddAttribute(185, "class", "station-tab-onair-btn " + (station.IsLive ? "onair" : "offline"));
                 // Stop propagation so pressing ON AIR toggles that station's broadcast without
                 // also selecting it via the pill's own click handler.
-                Microsoft.AspNetCore.Components.Web.WebRenderTreeBuilderExtensions.AddEventStopPropagationAttribute(__builder, 186, "onclick", true);
+                WebRenderTreeBuilderExtensions.AddEventStopPropagationAttribute(__builder, 186, "onclick", true);
 #pragma warning disable BL0007 // Required for UI interactions
                 __builder.AddAttribute(187, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => {
                     ToggleStationBroadcast(station.Config.Id);
@@ -1109,7 +1109,7 @@ namespace Elnotia.UI.Pages
                     __builder.AddAttribute(194, "onmouseout", "this.style.color='#64748b'");
                     // Stop propagation so removing a station does not first select it through the
                     // pill click.
-                    Microsoft.AspNetCore.Components.Web.WebRenderTreeBuilderExtensions.AddEventStopPropagationAttribute(__builder, 195, "onclick", true);
+                    WebRenderTreeBuilderExtensions.AddEventStopPropagationAttribute(__builder, 195, "onclick", true);
 #pragma warning disable BL0007 // Required for UI interactions
                     __builder.AddAttribute(196, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => {
                         RemoveStation(station.Config.Id);
@@ -1176,7 +1176,7 @@ namespace Elnotia.UI.Pages
                 __builder.AddAttribute(224, "class", "elnotia-modal");
                 __builder.AddAttribute(225, "style", "max-width: 480px; width: 90%;");
                 // Stops clicks inside the dialog from reaching the backdrop and closing it.
-                Microsoft.AspNetCore.Components.Web.WebRenderTreeBuilderExtensions.AddEventStopPropagationAttribute(__builder, 226, "onclick", true);
+                WebRenderTreeBuilderExtensions.AddEventStopPropagationAttribute(__builder, 226, "onclick", true);
                 
                 __builder.OpenElement(227, "div");
                 __builder.AddAttribute(228, "style", "display: flex; justify-content: space-between; align-items: center; margin-bottom: 16px;");
@@ -1262,7 +1262,7 @@ namespace Elnotia.UI.Pages
                 __builder.AddAttribute(277, "placeholder", "e.g. Club Night, Talk Radio");
                 // Two-way bound through change events, so the name updates on blur or Enter rather
                 // than each key.
-                __builder.AddAttribute(278, "value", Microsoft.AspNetCore.Components.BindConverter.FormatValue(NewProfileNameInput));
+                __builder.AddAttribute(278, "value", BindConverter.FormatValue(NewProfileNameInput));
 #pragma warning disable BL0007
                 __builder.AddAttribute(279, "onchange", Microsoft.AspNetCore.Components.EventCallback.Factory.CreateBinder(this, __value => NewProfileNameInput = __value, NewProfileNameInput));
                 __builder.SetUpdatesAttributeName("value");
@@ -1383,7 +1383,7 @@ namespace Elnotia.UI.Pages
                 __builder.OpenElement(328, "div");
                 __builder.AddAttribute(329, "style", "background: #181b22; border: 1px solid #2d323e; border-radius: 12px; padding: 24px; max-width: 540px; width: 92%; box-shadow: 0 16px 40px rgba(0,0,0,0.85);");
                 // Keeps clicks inside the card from closing the dialog via the backdrop.
-                Microsoft.AspNetCore.Components.Web.WebRenderTreeBuilderExtensions.AddEventStopPropagationAttribute(__builder, 330, "onclick", true);
+                WebRenderTreeBuilderExtensions.AddEventStopPropagationAttribute(__builder, 330, "onclick", true);
                 
                 __builder.OpenElement(331, "div");
                 __builder.AddAttribute(332, "style", "display: flex; justify-content: space-between; align-items: center; margin-bottom: 16px;");
@@ -1618,7 +1618,7 @@ namespace Elnotia.UI.Pages
 #pragma warning restore BL0007
                 __builder.OpenElement(472, "div");
                 __builder.AddAttribute(473, "style", "background: #181b22; border: 1px solid #2d323e; border-radius: 14px; padding: 24px; max-width: 680px; width: 92%; max-height: 85vh; display: flex; flex-direction: column; box-shadow: 0 20px 50px rgba(0,0,0,0.9);");
-                Microsoft.AspNetCore.Components.Web.WebRenderTreeBuilderExtensions.AddEventStopPropagationAttribute(__builder, 474, "onclick", true);
+                WebRenderTreeBuilderExtensions.AddEventStopPropagationAttribute(__builder, 474, "onclick", true);
                 
                 __builder.OpenElement(475, "div");
                 __builder.AddAttribute(476, "style", "display: flex; justify-content: space-between; align-items: center; margin-bottom: 16px; border-bottom: 1px solid #2d323e; padding-bottom: 14px;");
@@ -1755,7 +1755,7 @@ namespace Elnotia.UI.Pages
 #pragma warning restore BL0007
                 __builder.OpenElement(539, "div");
                 __builder.AddAttribute(540, "style", "background: #181b22; border: 1px solid #ef4444; border-radius: 12px; padding: 24px; max-width: 580px; width: 92%; box-shadow: 0 16px 40px rgba(0,0,0,0.9);");
-                Microsoft.AspNetCore.Components.Web.WebRenderTreeBuilderExtensions.AddEventStopPropagationAttribute(__builder, 541, "onclick", true);
+                WebRenderTreeBuilderExtensions.AddEventStopPropagationAttribute(__builder, 541, "onclick", true);
                 
                 __builder.OpenElement(542, "div");
                 __builder.AddAttribute(543, "style", "display: flex; justify-content: space-between; align-items: center; margin-bottom: 14px;");

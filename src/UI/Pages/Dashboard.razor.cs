@@ -41,7 +41,7 @@ namespace Elnotia.UI.Pages
         /// </summary>
         private string OriginalDefaultDeviceId;
         private string OriginalDefaultDeviceName;
-        private Microsoft.JSInterop.DotNetObjectReference<Dashboard> _dotNetRef;
+        private DotNetObjectReference<Dashboard> _dotNetRef;
         private System.Timers.Timer _refreshTimer;
         private System.Timers.Timer _vuTimer;
 
@@ -78,7 +78,7 @@ namespace Elnotia.UI.Pages
         /// </summary>
         private int ScanScannedCount = 0;
         private int ScanTotalCount = 0;
-        private System.Threading.CancellationTokenSource _scanCts;
+        private CancellationTokenSource _scanCts;
 
         private bool ShowBlacklistManager = false;
         private bool ShowBansManager = false;
