@@ -742,7 +742,7 @@ namespace Elnotia.UI.Pages
 #pragma warning disable BL0007 // Required for UI interactions
             // This button, the Add Cards button and the Columns button all toggle the same menu,
             // because columns are configured inside that menu.
-            __builder.AddAttribute(16, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => {
+            __builder.AddAttribute(16, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => {
                 ShowAddCardMenu = !ShowAddCardMenu;
                 return;
             }));
@@ -756,7 +756,7 @@ namespace Elnotia.UI.Pages
             __builder.AddAttribute(21, "class", "elnotia-btn-primary");
             __builder.AddAttribute(22, "style", "padding: 4px 14px; font-size: 12px;");
 #pragma warning disable BL0007 // Required for UI interactions
-            __builder.AddAttribute(23, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => {
+            __builder.AddAttribute(23, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => {
                 ShowAddCardMenu = !ShowAddCardMenu;
                 return;
             }));
@@ -772,7 +772,7 @@ namespace Elnotia.UI.Pages
             __builder.AddAttribute(28, "class", "elnotia-btn-secondary");
             __builder.AddAttribute(29, "style", "padding: 4px 12px; font-size: 11px;");
 #pragma warning disable BL0007 // Required for UI interactions
-            __builder.AddAttribute(30, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => {
+            __builder.AddAttribute(30, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => {
                 ShowAddCardMenu = !ShowAddCardMenu;
                 return;
             }));
@@ -787,7 +787,7 @@ namespace Elnotia.UI.Pages
             __builder.AddAttribute(36, "class", "elnotia-btn-secondary");
             __builder.AddAttribute(37, "style", "padding: 4px 12px; font-size: 11px; background: rgba(139, 92, 246, 0.15); border: 1px solid rgba(139, 92, 246, 0.45); color: #c084fc; display: flex; align-items: center; gap: 6px; cursor: pointer;");
 #pragma warning disable BL0007 // Required for UI interactions
-            __builder.AddAttribute(38, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => {
+            __builder.AddAttribute(38, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => {
                 ShowPluginsModal = !ShowPluginsModal;
                 return;
             }));
@@ -817,7 +817,7 @@ namespace Elnotia.UI.Pages
 #pragma warning disable BL0007 // Required for UI interactions
             // A change handler rather than two-way binding, so switching profile goes through
             // OnProfileSelectChanged and not a plain field write.
-            __builder.AddAttribute(55, "onchange", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.ChangeEventArgs>(this, OnProfileSelectChanged));
+            __builder.AddAttribute(55, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, OnProfileSelectChanged));
 #pragma warning restore BL0007
             
             foreach (var pName in AvailableProfileNames)
@@ -835,7 +835,7 @@ namespace Elnotia.UI.Pages
             __builder.AddAttribute(63, "style", "padding: 2px 4px; font-size: 12px; color: #00d2ff;");
             __builder.AddAttribute(64, "title", "Profile Management (Save As, Export, Import)");
 #pragma warning disable BL0007 // Required for UI interactions
-            __builder.AddAttribute(65, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => {
+            __builder.AddAttribute(65, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => {
                 ShowProfileModal = !ShowProfileModal;
                 return;
             }));
@@ -853,7 +853,7 @@ namespace Elnotia.UI.Pages
             // stops the same broadcast.
             __builder.AddAttribute(71, "class", "on-air-badge " + (IsLive ? "" : "offline"));
 #pragma warning disable BL0007 // Required for UI interactions
-            __builder.AddAttribute(72, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, ToggleBroadcast));
+            __builder.AddAttribute(72, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, ToggleBroadcast));
 
 #pragma warning restore BL0007
             __builder.AddAttribute(73, "title", "Click to toggle broadcast");
@@ -866,7 +866,7 @@ namespace Elnotia.UI.Pages
             __builder.OpenElement(78, "div");
             __builder.AddAttribute(79, "class", "topbar-tx-badge " + (IsLive ? "tx-on" : "tx-off"));
 #pragma warning disable BL0007 // Required for UI interactions
-            __builder.AddAttribute(80, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, ToggleBroadcast));
+            __builder.AddAttribute(80, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, ToggleBroadcast));
 
 #pragma warning restore BL0007
             __builder.AddAttribute(81, "title", IsLive ? "Transmitter Active (Live Broadcasting) - Click to Stop TX" : "Transmitter Standby (Offline) - Click to Start TX");
@@ -883,7 +883,7 @@ namespace Elnotia.UI.Pages
                 __builder.AddAttribute(86, "class", "elnotia-btn-danger");
                 __builder.AddAttribute(87, "style", "padding: 4px 10px; font-size: 11px; display: flex; align-items: center; gap: 6px; background: rgba(239, 68, 68, 0.15); border: 1px solid #ef4444; color: #ef4444; border-radius: 6px; cursor: pointer;");
 #pragma warning disable BL0007 // Required for UI interactions
-                __builder.AddAttribute(88, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => {
+                __builder.AddAttribute(88, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => {
                     ShowFFmpegModal = true;
                     return;
                 }));
@@ -905,7 +905,7 @@ namespace Elnotia.UI.Pages
                 __builder.AddAttribute(95, "class", "listeners-pill");
                 __builder.AddAttribute(96, "style", "background: #14171d; border: 1px solid rgba(0, 210, 255, 0.3); color: #00d2ff; cursor: pointer;");
 #pragma warning disable BL0007 // Required for UI interactions
-                __builder.AddAttribute(97, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => {
+                __builder.AddAttribute(97, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => {
                     // Always localhost on the profile port; this link is for the operator's own
                     // machine.
                     OpenInBrowser($"http://localhost:{ProfileManager.CurrentProfile.Port}");
@@ -926,7 +926,7 @@ namespace Elnotia.UI.Pages
                 __builder.AddAttribute(106, "class", "listeners-pill");
                 __builder.AddAttribute(107, "style", "background: #14171d; border: 1px solid rgba(0, 210, 255, 0.3); color: #00d2ff; cursor: pointer;");
 #pragma warning disable BL0007 // Required for UI interactions
-                __builder.AddAttribute(108, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => {
+                __builder.AddAttribute(108, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => {
                     ShowShareModal = !ShowShareModal;
                     return;
                 }));
@@ -964,7 +964,7 @@ namespace Elnotia.UI.Pages
                 __builder.OpenElement(129, "button");
                 __builder.AddAttribute(130, "style", "background: none; border: none; color: #ef4444; font-size: 11px; cursor: pointer; padding: 0 2px; font-weight: bold;");
 #pragma warning disable BL0007 // Required for UI interactions
-                __builder.AddAttribute(131, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => {
+                __builder.AddAttribute(131, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => {
                     LibraryScanner.CancelScan();
                     return;
                 }));
@@ -979,7 +979,7 @@ namespace Elnotia.UI.Pages
             __builder.AddAttribute(135, "class", "elnotia-btn-secondary");
             __builder.AddAttribute(136, "style", "padding: 4px 10px; font-size: 12px; display: flex; align-items: center; gap: 6px; cursor: pointer;");
 #pragma warning disable BL0007 // Required for UI interactions
-            __builder.AddAttribute(137, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => {
+            __builder.AddAttribute(137, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => {
                 ShowStudioLibraryModal = true;
                 return;
             }));
@@ -993,7 +993,7 @@ namespace Elnotia.UI.Pages
             __builder.AddAttribute(142, "class", "elnotia-btn-secondary");
             __builder.AddAttribute(143, "style", "padding: 4px 10px; font-size: 12px; display: flex; align-items: center; gap: 6px; cursor: pointer;");
 #pragma warning disable BL0007 // Required for UI interactions
-            __builder.AddAttribute(144, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => {
+            __builder.AddAttribute(144, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => {
                 // The settings modal is always opened on the general tab from here.
                 AdminSettingsInitialTab = "general";
                 ShowAdminSettingsModal = true;
@@ -1012,11 +1012,11 @@ namespace Elnotia.UI.Pages
             // binding so closing it inside writes back to ShowAdminSettingsModal.
             __builder.AddComponentParameter(149, "InitialTab", AdminSettingsInitialTab);
 #pragma warning disable BL0007
-            __builder.AddComponentParameter(150, "OnScaleChanged", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<int>(this, OnUiScaleChanged));
+            __builder.AddComponentParameter(150, "OnScaleChanged", EventCallback.Factory.Create<int>(this, OnUiScaleChanged));
 #pragma warning restore BL0007
             __builder.AddComponentParameter(151, "IsOpen", ShowAdminSettingsModal);
 #pragma warning disable BL0007
-            __builder.AddComponentParameter(152, "IsOpenChanged", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<bool>(this, Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.CreateInferredEventCallback(this, __value => ShowAdminSettingsModal = __value, ShowAdminSettingsModal)));
+            __builder.AddComponentParameter(152, "IsOpenChanged", EventCallback.Factory.Create<bool>(this, Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.CreateInferredEventCallback(this, __value => ShowAdminSettingsModal = __value, ShowAdminSettingsModal)));
 #pragma warning restore BL0007
             __builder.CloseComponent();
             __builder.AddMarkupContent(153, "\n");
@@ -1026,20 +1026,20 @@ namespace Elnotia.UI.Pages
             __builder.AddComponentParameter(155, "MicService", MicService);
             __builder.AddComponentParameter(156, "ActiveMixer", ActiveMixer);
 #pragma warning disable BL0007
-            __builder.AddComponentParameter(157, "OnToggleMicState", Microsoft.AspNetCore.Components.EventCallback.Factory.Create(this, ToggleMicState));
+            __builder.AddComponentParameter(157, "OnToggleMicState", EventCallback.Factory.Create(this, ToggleMicState));
 #pragma warning restore BL0007
 #pragma warning disable BL0007
-            __builder.AddComponentParameter(158, "OnMicDown", Microsoft.AspNetCore.Components.EventCallback.Factory.Create(this, OnMicButtonDown));
+            __builder.AddComponentParameter(158, "OnMicDown", EventCallback.Factory.Create(this, OnMicButtonDown));
 #pragma warning restore BL0007
 #pragma warning disable BL0007
-            __builder.AddComponentParameter(159, "OnMicUp", Microsoft.AspNetCore.Components.EventCallback.Factory.Create(this, OnMicButtonUp));
+            __builder.AddComponentParameter(159, "OnMicUp", EventCallback.Factory.Create(this, OnMicButtonUp));
 #pragma warning restore BL0007
 #pragma warning disable BL0007
-            __builder.AddComponentParameter(160, "OnToggleHearMyself", Microsoft.AspNetCore.Components.EventCallback.Factory.Create(this, ToggleHearMyself));
+            __builder.AddComponentParameter(160, "OnToggleHearMyself", EventCallback.Factory.Create(this, ToggleHearMyself));
 #pragma warning restore BL0007
             __builder.AddComponentParameter(161, "IsOpen", ShowStudioLibraryModal);
 #pragma warning disable BL0007
-            __builder.AddComponentParameter(162, "IsOpenChanged", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<bool>(this, Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.CreateInferredEventCallback(this, __value => ShowStudioLibraryModal = __value, ShowStudioLibraryModal)));
+            __builder.AddComponentParameter(162, "IsOpenChanged", EventCallback.Factory.Create<bool>(this, Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.CreateInferredEventCallback(this, __value => ShowStudioLibraryModal = __value, ShowStudioLibraryModal)));
 #pragma warning restore BL0007
             __builder.CloseComponent();
             __builder.AddMarkupContent(163, "\n\n\n");
@@ -1058,7 +1058,7 @@ namespace Elnotia.UI.Pages
                 __builder.AddAttribute(170, "class", "station-tab-pill " + (isSelected ? "active" : ""));
 #pragma warning disable BL0007 // Required for UI interactions
                 // Clicking the pill body selects the station.
-                __builder.AddAttribute(171, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => {
+                __builder.AddAttribute(171, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => {
                     SelectStation(station.Config.Id);
                     return;
                 }));
@@ -1088,7 +1088,7 @@ namespace Elnotia.UI.Pages
                 // also selecting it via the pill's own click handler.
                 WebRenderTreeBuilderExtensions.AddEventStopPropagationAttribute(__builder, 186, "onclick", true);
 #pragma warning disable BL0007 // Required for UI interactions
-                __builder.AddAttribute(187, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => {
+                __builder.AddAttribute(187, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => {
                     ToggleStationBroadcast(station.Config.Id);
                     return;
                 }));
@@ -1111,7 +1111,7 @@ namespace Elnotia.UI.Pages
                     // pill click.
                     WebRenderTreeBuilderExtensions.AddEventStopPropagationAttribute(__builder, 195, "onclick", true);
 #pragma warning disable BL0007 // Required for UI interactions
-                    __builder.AddAttribute(196, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => {
+                    __builder.AddAttribute(196, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => {
                         RemoveStation(station.Config.Id);
                         return;
                     }));
@@ -1128,7 +1128,7 @@ namespace Elnotia.UI.Pages
             __builder.OpenElement(199, "button");
             __builder.AddAttribute(200, "class", "station-add-btn");
 #pragma warning disable BL0007 // Required for UI interactions
-            __builder.AddAttribute(201, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, AddNewStationQuick));
+            __builder.AddAttribute(201, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, AddNewStationQuick));
 
 #pragma warning restore BL0007
             __builder.AddAttribute(202, "title", "Create a new station channel");
@@ -1151,7 +1151,7 @@ namespace Elnotia.UI.Pages
             __builder.AddAttribute(215, "class", "elnotia-btn-secondary");
             __builder.AddAttribute(216, "style", "padding: 2px 8px; font-size: 11px;");
 #pragma warning disable BL0007 // Required for UI interactions
-            __builder.AddAttribute(217, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => {
+            __builder.AddAttribute(217, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => {
                 // Opens station settings by adding its card to the layout.
                 AddCard("card-station-settings");
                 return;
@@ -1170,7 +1170,7 @@ namespace Elnotia.UI.Pages
                 __builder.AddAttribute(221, "class", "elnotia-modal-backdrop");
 #pragma warning disable BL0007
                 // Clicking the backdrop closes the profile modal.
-                __builder.AddAttribute(222, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => { ShowProfileModal = false; return; }));
+                __builder.AddAttribute(222, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => { ShowProfileModal = false; return; }));
 #pragma warning restore BL0007
                 __builder.OpenElement(223, "div");
                 __builder.AddAttribute(224, "class", "elnotia-modal");
@@ -1184,7 +1184,7 @@ namespace Elnotia.UI.Pages
                 __builder.OpenElement(230, "button");
                 __builder.AddAttribute(231, "class", "elnotia-dots-btn");
 #pragma warning disable BL0007
-                __builder.AddAttribute(232, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => { ShowProfileModal = false; return; }));
+                __builder.AddAttribute(232, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => { ShowProfileModal = false; return; }));
 #pragma warning restore BL0007
                 __builder.AddMarkupContent(233, "✕");
                 __builder.CloseElement();
@@ -1221,7 +1221,7 @@ namespace Elnotia.UI.Pages
                 __builder.AddAttribute(251, "class", "elnotia-btn-primary");
                 __builder.AddAttribute(252, "style", "flex: 1;");
 #pragma warning disable BL0007
-                __builder.AddAttribute(253, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, QuickSaveCurrentProfile));
+                __builder.AddAttribute(253, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, QuickSaveCurrentProfile));
 #pragma warning restore BL0007
                 __builder.AddMarkupContent(254, "💾 Save Current State");
                 __builder.CloseElement();
@@ -1230,7 +1230,7 @@ namespace Elnotia.UI.Pages
                 __builder.OpenElement(256, "button");
                 __builder.AddAttribute(257, "class", "elnotia-btn-secondary");
 #pragma warning disable BL0007
-                __builder.AddAttribute(258, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, ExportCurrentProfile));
+                __builder.AddAttribute(258, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, ExportCurrentProfile));
 #pragma warning restore BL0007
                 __builder.AddAttribute(259, "title", "Export profile to a .json file");
                 __builder.AddMarkupContent(260, "↗ Export");
@@ -1240,7 +1240,7 @@ namespace Elnotia.UI.Pages
                 __builder.OpenElement(262, "button");
                 __builder.AddAttribute(263, "class", "elnotia-btn-secondary");
 #pragma warning disable BL0007
-                __builder.AddAttribute(264, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, ImportProfileFromFile));
+                __builder.AddAttribute(264, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, ImportProfileFromFile));
 #pragma warning restore BL0007
                 __builder.AddAttribute(265, "title", "Import profile from a .json file");
                 __builder.AddMarkupContent(266, "↙ Import");
@@ -1264,7 +1264,7 @@ namespace Elnotia.UI.Pages
                 // than each key.
                 __builder.AddAttribute(278, "value", BindConverter.FormatValue(NewProfileNameInput));
 #pragma warning disable BL0007
-                __builder.AddAttribute(279, "onchange", Microsoft.AspNetCore.Components.EventCallback.Factory.CreateBinder(this, __value => NewProfileNameInput = __value, NewProfileNameInput));
+                __builder.AddAttribute(279, "onchange", EventCallback.Factory.CreateBinder(this, __value => NewProfileNameInput = __value, NewProfileNameInput));
                 __builder.SetUpdatesAttributeName("value");
 #pragma warning restore BL0007
                 __builder.CloseElement();
@@ -1273,7 +1273,7 @@ namespace Elnotia.UI.Pages
                 __builder.OpenElement(281, "button");
                 __builder.AddAttribute(282, "class", "elnotia-btn-secondary");
 #pragma warning disable BL0007
-                __builder.AddAttribute(283, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, CreateNewProfileFromCurrent));
+                __builder.AddAttribute(283, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, CreateNewProfileFromCurrent));
 #pragma warning restore BL0007
                 // Create stays disabled until the name has a non-whitespace character.
                 __builder.AddAttribute(284, "disabled", string.IsNullOrWhiteSpace(NewProfileNameInput));
@@ -1330,7 +1330,7 @@ namespace Elnotia.UI.Pages
 #pragma warning disable BL0007
                         // pName is the foreach variable, so each lambda captures its own row's
                         // name.
-                        __builder.AddAttribute(310, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => { SwitchToProfile(pName); return; }));
+                        __builder.AddAttribute(310, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => { SwitchToProfile(pName); return; }));
 #pragma warning restore BL0007
                         __builder.AddContent(311, "Switch");
                         __builder.CloseElement();
@@ -1343,7 +1343,7 @@ namespace Elnotia.UI.Pages
                         __builder.AddAttribute(314, "style", "color: #ef4444; font-size: 12px; padding: 2px 6px;");
                         __builder.AddAttribute(315, "title", "Delete Profile");
 #pragma warning disable BL0007
-                        __builder.AddAttribute(316, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => { DeleteCustomProfile(pName); return; }));
+                        __builder.AddAttribute(316, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => { DeleteCustomProfile(pName); return; }));
 #pragma warning restore BL0007
                         __builder.AddMarkupContent(317, "🗑");
                         __builder.CloseElement();
@@ -1360,7 +1360,7 @@ namespace Elnotia.UI.Pages
                 __builder.OpenElement(321, "button");
                 __builder.AddAttribute(322, "class", "elnotia-btn-secondary");
 #pragma warning disable BL0007
-                __builder.AddAttribute(323, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => { ShowProfileModal = false; return; }));
+                __builder.AddAttribute(323, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => { ShowProfileModal = false; return; }));
 #pragma warning restore BL0007
                 __builder.AddContent(324, "Close");
                 __builder.CloseElement();
@@ -1377,7 +1377,7 @@ namespace Elnotia.UI.Pages
                 // Full-screen backdrop; clicking outside the card closes the share dialog.
                 __builder.AddAttribute(326, "style", "position: fixed; inset: 0; background: rgba(0,0,0,0.75); display: flex; align-items: center; justify-content: center; z-index: 999;");
 #pragma warning disable BL0007 // Modal interactions
-                __builder.AddAttribute(327, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => { ShowShareModal = false; return; }));
+                __builder.AddAttribute(327, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => { ShowShareModal = false; return; }));
 
 #pragma warning restore BL0007
                 __builder.OpenElement(328, "div");
@@ -1391,7 +1391,7 @@ namespace Elnotia.UI.Pages
                 __builder.OpenElement(334, "button");
                 __builder.AddAttribute(335, "class", "elnotia-dots-btn");
 #pragma warning disable BL0007
-                __builder.AddAttribute(336, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => { ShowShareModal = false; return; }));
+                __builder.AddAttribute(336, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => { ShowShareModal = false; return; }));
 #pragma warning restore BL0007
                 __builder.AddMarkupContent(337, "✕");
                 __builder.CloseElement();
@@ -1412,7 +1412,7 @@ namespace Elnotia.UI.Pages
                 __builder.OpenElement(347, "div");
                 __builder.AddAttribute(348, "style", "flex: 1; display: flex; align-items: center; background: #1a1d26; border: 1px solid #2d323e; border-radius: 6px; padding: 6px 10px; overflow: hidden; cursor: pointer;");
 #pragma warning disable BL0007
-                __builder.AddAttribute(349, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => { OpenInBrowser($"http://localhost:{ProfileManager.CurrentProfile.Port}"); return; }));
+                __builder.AddAttribute(349, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => { OpenInBrowser($"http://localhost:{ProfileManager.CurrentProfile.Port}"); return; }));
 #pragma warning restore BL0007
                 __builder.AddAttribute(350, "title", "Click to open in browser");
                 __builder.OpenElement(351, "span");
@@ -1426,7 +1426,7 @@ namespace Elnotia.UI.Pages
                 __builder.AddAttribute(357, "class", "elnotia-btn-secondary");
                 __builder.AddAttribute(358, "style", "padding: 6px 12px; font-size: 12px; white-space: nowrap;");
 #pragma warning disable BL0007
-                __builder.AddAttribute(359, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => { OpenInBrowser($"http://localhost:{ProfileManager.CurrentProfile.Port}"); return; }));
+                __builder.AddAttribute(359, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => { OpenInBrowser($"http://localhost:{ProfileManager.CurrentProfile.Port}"); return; }));
 #pragma warning restore BL0007
                 __builder.AddAttribute(360, "title", "Open in default browser");
                 __builder.AddMarkupContent(361, "\n                            Open ↗\n                        ");
@@ -1436,7 +1436,7 @@ namespace Elnotia.UI.Pages
                 __builder.AddAttribute(364, "class", "elnotia-btn-primary");
                 __builder.AddAttribute(365, "style", "padding: 6px 14px; font-size: 12px; white-space: nowrap;");
 #pragma warning disable BL0007
-                __builder.AddAttribute(366, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => { CopyUrl($"http://localhost:{ProfileManager.CurrentProfile.Port}", "Localhost"); return; }));
+                __builder.AddAttribute(366, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => { CopyUrl($"http://localhost:{ProfileManager.CurrentProfile.Port}", "Localhost"); return; }));
 #pragma warning restore BL0007
                 // CopiedUrlTarget holds which row was last copied, so only that row's button reads
                 // "Copied!"; the tags Localhost, LAN, WAN and VLC must match between CopyUrl and
@@ -1456,7 +1456,7 @@ namespace Elnotia.UI.Pages
                 __builder.OpenElement(374, "div");
                 __builder.AddAttribute(375, "style", "flex: 1; display: flex; align-items: center; background: #1a1d26; border: 1px solid #2d323e; border-radius: 6px; padding: 6px 10px; overflow: hidden; cursor: pointer;");
 #pragma warning disable BL0007
-                __builder.AddAttribute(376, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => { OpenInBrowser(GetLocalNetworkUrl()); return; }));
+                __builder.AddAttribute(376, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => { OpenInBrowser(GetLocalNetworkUrl()); return; }));
 #pragma warning restore BL0007
                 __builder.AddAttribute(377, "title", "Click to open in browser");
                 __builder.OpenElement(378, "span");
@@ -1469,7 +1469,7 @@ namespace Elnotia.UI.Pages
                 __builder.AddAttribute(383, "class", "elnotia-btn-secondary");
                 __builder.AddAttribute(384, "style", "padding: 6px 12px; font-size: 12px; white-space: nowrap;");
 #pragma warning disable BL0007
-                __builder.AddAttribute(385, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => { OpenInBrowser(GetLocalNetworkUrl()); return; }));
+                __builder.AddAttribute(385, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => { OpenInBrowser(GetLocalNetworkUrl()); return; }));
 #pragma warning restore BL0007
                 __builder.AddAttribute(386, "title", "Open in default browser");
                 __builder.AddMarkupContent(387, "\n                            Open ↗\n                        ");
@@ -1479,7 +1479,7 @@ namespace Elnotia.UI.Pages
                 __builder.AddAttribute(390, "class", "elnotia-btn-primary");
                 __builder.AddAttribute(391, "style", "padding: 6px 14px; font-size: 12px; white-space: nowrap;");
 #pragma warning disable BL0007
-                __builder.AddAttribute(392, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => { CopyUrl(GetLocalNetworkUrl(), "LAN"); return; }));
+                __builder.AddAttribute(392, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => { CopyUrl(GetLocalNetworkUrl(), "LAN"); return; }));
 #pragma warning restore BL0007
                 __builder.AddContent(393, CopiedUrlTarget == "LAN" ? "✓ Copied!" : "Copy");
                 __builder.CloseElement();
@@ -1496,7 +1496,7 @@ namespace Elnotia.UI.Pages
                 __builder.OpenElement(400, "div");
                 __builder.AddAttribute(401, "style", "flex: 1; display: flex; align-items: center; background: #1a1d26; border: 1px solid #2d323e; border-radius: 6px; padding: 6px 10px; overflow: hidden; cursor: pointer;");
 #pragma warning disable BL0007
-                __builder.AddAttribute(402, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => { OpenInBrowser(GetOutsideNetworkUrl()); return; }));
+                __builder.AddAttribute(402, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => { OpenInBrowser(GetOutsideNetworkUrl()); return; }));
 #pragma warning restore BL0007
                 __builder.AddAttribute(403, "title", "Click to open in browser");
                 __builder.OpenElement(404, "span");
@@ -1509,7 +1509,7 @@ namespace Elnotia.UI.Pages
                 __builder.AddAttribute(409, "class", "elnotia-btn-secondary");
                 __builder.AddAttribute(410, "style", "padding: 6px 12px; font-size: 12px; white-space: nowrap;");
 #pragma warning disable BL0007
-                __builder.AddAttribute(411, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => { OpenInBrowser(GetOutsideNetworkUrl()); return; }));
+                __builder.AddAttribute(411, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => { OpenInBrowser(GetOutsideNetworkUrl()); return; }));
 #pragma warning restore BL0007
                 __builder.AddAttribute(412, "title", "Open in default browser");
                 __builder.AddMarkupContent(413, "\n                            Open ↗\n                        ");
@@ -1519,7 +1519,7 @@ namespace Elnotia.UI.Pages
                 __builder.AddAttribute(416, "class", "elnotia-btn-primary");
                 __builder.AddAttribute(417, "style", "padding: 6px 14px; font-size: 12px; white-space: nowrap;");
 #pragma warning disable BL0007
-                __builder.AddAttribute(418, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => { CopyUrl(GetOutsideNetworkUrl(), "WAN"); return; }));
+                __builder.AddAttribute(418, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => { CopyUrl(GetOutsideNetworkUrl(), "WAN"); return; }));
 #pragma warning restore BL0007
                 __builder.AddContent(419, CopiedUrlTarget == "WAN" ? "✓ Copied!" : "Copy");
                 __builder.CloseElement();
@@ -1540,7 +1540,7 @@ namespace Elnotia.UI.Pages
                 __builder.AddAttribute(428, "class", "pill-option");
                 __builder.AddAttribute(429, "style", "padding: 2px 8px; font-size: 10px;");
 #pragma warning disable BL0007
-                __builder.AddAttribute(430, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, RefreshNetworkStatus));
+                __builder.AddAttribute(430, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, RefreshNetworkStatus));
 #pragma warning restore BL0007
                 __builder.AddMarkupContent(431, "↻ Refresh");
                 __builder.CloseElement();
@@ -1580,7 +1580,7 @@ namespace Elnotia.UI.Pages
                 __builder.AddAttribute(455, "class", "elnotia-btn-primary");
                 __builder.AddAttribute(456, "style", "padding: 6px 14px; font-size: 12px; white-space: nowrap; background: #f59e0b; border-color: #f59e0b;");
 #pragma warning disable BL0007
-                __builder.AddAttribute(457, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => { CopyUrl(GetLocalNetworkUrl() + "/" + GetNormalizedMount(), "VLC"); return; }));
+                __builder.AddAttribute(457, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => { CopyUrl(GetLocalNetworkUrl() + "/" + GetNormalizedMount(), "VLC"); return; }));
 #pragma warning restore BL0007
                 __builder.AddContent(458, CopiedUrlTarget == "VLC" ? "✓ Copied!" : "Copy Stream URL");
                 __builder.CloseElement();
@@ -1598,7 +1598,7 @@ namespace Elnotia.UI.Pages
                 __builder.AddAttribute(465, "class", "elnotia-btn-secondary");
                 __builder.AddAttribute(466, "style", "padding: 6px 16px; font-size: 12px;");
 #pragma warning disable BL0007
-                __builder.AddAttribute(467, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => { ShowShareModal = false; return; }));
+                __builder.AddAttribute(467, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => { ShowShareModal = false; return; }));
 #pragma warning restore BL0007
                 __builder.AddContent(468, "Close");
                 __builder.CloseElement();
@@ -1614,7 +1614,7 @@ namespace Elnotia.UI.Pages
                 __builder.OpenElement(469, "div");
                 __builder.AddAttribute(470, "style", "position: fixed; inset: 0; background: rgba(0,0,0,0.8); display: flex; align-items: center; justify-content: center; z-index: 999;");
 #pragma warning disable BL0007
-                __builder.AddAttribute(471, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => { ShowPluginsModal = false; return; }));
+                __builder.AddAttribute(471, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => { ShowPluginsModal = false; return; }));
 #pragma warning restore BL0007
                 __builder.OpenElement(472, "div");
                 __builder.AddAttribute(473, "style", "background: #181b22; border: 1px solid #2d323e; border-radius: 14px; padding: 24px; max-width: 680px; width: 92%; max-height: 85vh; display: flex; flex-direction: column; box-shadow: 0 20px 50px rgba(0,0,0,0.9);");
@@ -1626,7 +1626,7 @@ namespace Elnotia.UI.Pages
                 __builder.OpenElement(478, "button");
                 __builder.AddAttribute(479, "class", "elnotia-dots-btn");
 #pragma warning disable BL0007
-                __builder.AddAttribute(480, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => { ShowPluginsModal = false; return; }));
+                __builder.AddAttribute(480, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => { ShowPluginsModal = false; return; }));
 #pragma warning restore BL0007
                 __builder.AddMarkupContent(481, "✕");
                 __builder.CloseElement();
@@ -1696,7 +1696,7 @@ namespace Elnotia.UI.Pages
                         __builder.AddAttribute(511, "style", "padding: 6px 14px; font-size: 12px; border-radius: 20px; font-weight: 600; min-width: 72px; text-align: center; cursor: pointer;");
 #pragma warning disable BL0007
                         // TogglePlugin is keyed by plugin id, not by list position.
-                        __builder.AddAttribute(512, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => { TogglePlugin(plugin.Id); return; }));
+                        __builder.AddAttribute(512, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => { TogglePlugin(plugin.Id); return; }));
 #pragma warning restore BL0007
                         __builder.AddContent(513, plugin.IsEnabled ? "ON" : "OFF");
                         __builder.CloseElement();
@@ -1715,7 +1715,7 @@ namespace Elnotia.UI.Pages
                 __builder.AddAttribute(520, "class", "elnotia-btn-secondary");
                 __builder.AddAttribute(521, "style", "padding: 6px 14px; font-size: 12px; display: flex; align-items: center; gap: 6px;");
 #pragma warning disable BL0007
-                __builder.AddAttribute(522, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, OpenPluginsFolder));
+                __builder.AddAttribute(522, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, OpenPluginsFolder));
 #pragma warning restore BL0007
                 __builder.AddMarkupContent(523, "<span>📁 Open Plugins Folder</span>");
                 __builder.CloseElement();
@@ -1724,7 +1724,7 @@ namespace Elnotia.UI.Pages
                 __builder.AddAttribute(526, "class", "elnotia-btn-secondary");
                 __builder.AddAttribute(527, "style", "padding: 6px 14px; font-size: 12px; display: flex; align-items: center; gap: 6px;");
 #pragma warning disable BL0007
-                __builder.AddAttribute(528, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, ReloadPlugins));
+                __builder.AddAttribute(528, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, ReloadPlugins));
 #pragma warning restore BL0007
                 __builder.AddMarkupContent(529, "<span>🔄 Rescan</span>");
                 __builder.CloseElement();
@@ -1734,7 +1734,7 @@ namespace Elnotia.UI.Pages
                 __builder.AddAttribute(532, "class", "elnotia-btn-primary");
                 __builder.AddAttribute(533, "style", "padding: 6px 18px; font-size: 12px;");
 #pragma warning disable BL0007
-                __builder.AddAttribute(534, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => { ShowPluginsModal = false; return; }));
+                __builder.AddAttribute(534, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => { ShowPluginsModal = false; return; }));
 #pragma warning restore BL0007
                 __builder.AddContent(535, "Done");
                 __builder.CloseElement();
@@ -1751,7 +1751,7 @@ namespace Elnotia.UI.Pages
                 // z-index 1000 puts the FFmpeg dialog above the other modals at 999.
                 __builder.AddAttribute(537, "style", "position: fixed; inset: 0; background: rgba(0,0,0,0.8); display: flex; align-items: center; justify-content: center; z-index: 1000;");
 #pragma warning disable BL0007
-                __builder.AddAttribute(538, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => { ShowFFmpegModal = false; return; }));
+                __builder.AddAttribute(538, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => { ShowFFmpegModal = false; return; }));
 #pragma warning restore BL0007
                 __builder.OpenElement(539, "div");
                 __builder.AddAttribute(540, "style", "background: #181b22; border: 1px solid #ef4444; border-radius: 12px; padding: 24px; max-width: 580px; width: 92%; box-shadow: 0 16px 40px rgba(0,0,0,0.9);");
@@ -1763,7 +1763,7 @@ namespace Elnotia.UI.Pages
                 __builder.OpenElement(545, "button");
                 __builder.AddAttribute(546, "class", "elnotia-dots-btn");
 #pragma warning disable BL0007
-                __builder.AddAttribute(547, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => { ShowFFmpegModal = false; return; }));
+                __builder.AddAttribute(547, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => { ShowFFmpegModal = false; return; }));
 #pragma warning restore BL0007
                 __builder.AddMarkupContent(548, "✕");
                 __builder.CloseElement();
@@ -1791,7 +1791,7 @@ namespace Elnotia.UI.Pages
                 __builder.AddAttribute(564, "class", "elnotia-btn-primary");
                 __builder.AddAttribute(565, "style", "padding: 8px 16px; font-size: 12px; white-space: nowrap;");
 #pragma warning disable BL0007
-                __builder.AddAttribute(566, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, CopyWingetCommand));
+                __builder.AddAttribute(566, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, CopyWingetCommand));
 #pragma warning restore BL0007
                 __builder.AddContent(567, CopiedWinget ? "✓ Copied!" : "Copy Command");
                 __builder.CloseElement();
@@ -1803,7 +1803,7 @@ namespace Elnotia.UI.Pages
                 __builder.AddAttribute(572, "class", "elnotia-btn-secondary");
                 __builder.AddAttribute(573, "style", "font-size: 11px; padding: 4px 10px;");
 #pragma warning disable BL0007
-                __builder.AddAttribute(574, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, LaunchPowerShellWinget));
+                __builder.AddAttribute(574, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, LaunchPowerShellWinget));
 #pragma warning restore BL0007
                 __builder.AddAttribute(575, "title", "Launch a PowerShell window with the winget install command");
                 __builder.AddMarkupContent(576, "\n                            ⚡ Open PowerShell with Command\n                        ");
@@ -1823,7 +1823,7 @@ namespace Elnotia.UI.Pages
                 __builder.AddAttribute(585, "class", "elnotia-btn-secondary");
                 __builder.AddAttribute(586, "style", "padding: 6px 12px; font-size: 11px; white-space: nowrap;");
 #pragma warning disable BL0007
-                __builder.AddAttribute(587, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => { OpenInBrowser("https://ffmpeg.org/download.html"); return; }));
+                __builder.AddAttribute(587, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => { OpenInBrowser("https://ffmpeg.org/download.html"); return; }));
 #pragma warning restore BL0007
                 __builder.AddMarkupContent(588, "\n                            ffmpeg.org ↗\n                        ");
                 __builder.CloseElement();
@@ -1848,7 +1848,7 @@ namespace Elnotia.UI.Pages
                 __builder.AddAttribute(595, "class", "elnotia-btn-primary");
                 __builder.AddAttribute(596, "style", "background: #10b981; border-color: #10b981; padding: 8px 18px; font-size: 12px; display: flex; align-items: center; gap: 6px;");
 #pragma warning disable BL0007
-                __builder.AddAttribute(597, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, CheckFFmpegStatus));
+                __builder.AddAttribute(597, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, CheckFFmpegStatus));
 #pragma warning restore BL0007
                 __builder.AddMarkupContent(598, "<span>🔍 Check Again</span>");
                 __builder.CloseElement();
@@ -1857,7 +1857,7 @@ namespace Elnotia.UI.Pages
                 __builder.AddAttribute(601, "class", "elnotia-btn-secondary");
                 __builder.AddAttribute(602, "style", "padding: 8px 16px; font-size: 12px;");
 #pragma warning disable BL0007
-                __builder.AddAttribute(603, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => { ShowFFmpegModal = false; return; }));
+                __builder.AddAttribute(603, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => { ShowFFmpegModal = false; return; }));
 #pragma warning restore BL0007
                 __builder.AddMarkupContent(604, "\n                    Dismiss\n                ");
                 __builder.CloseElement();
@@ -1888,7 +1888,7 @@ namespace Elnotia.UI.Pages
 #pragma warning disable BL0007
                 // Opening the plugin manager also closes this menu so the two panels are not shown
                 // together.
-                __builder.AddAttribute(615, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => { ShowPluginsModal = true; ShowAddCardMenu = false; return; }));
+                __builder.AddAttribute(615, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => { ShowPluginsModal = true; ShowAddCardMenu = false; return; }));
 #pragma warning restore BL0007
                 __builder.AddAttribute(616, "title", "Open Plugin Manager");
                 __builder.AddMarkupContent(617, "\n                    🔌 Plugin Manager\n                ");
@@ -1899,7 +1899,7 @@ namespace Elnotia.UI.Pages
                 __builder.AddAttribute(620, "class", "elnotia-btn-secondary");
                 __builder.AddAttribute(621, "style", "padding: 4px 10px; font-size: 11px;");
 #pragma warning disable BL0007
-                __builder.AddAttribute(622, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, ResetLayoutToDefault));
+                __builder.AddAttribute(622, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, ResetLayoutToDefault));
 #pragma warning restore BL0007
                 __builder.AddContent(623, "Reset to Default");
                 __builder.CloseElement();
@@ -1907,7 +1907,7 @@ namespace Elnotia.UI.Pages
                 __builder.OpenElement(625, "button");
                 __builder.AddAttribute(626, "class", "elnotia-dots-btn");
 #pragma warning disable BL0007
-                __builder.AddAttribute(627, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => { ShowAddCardMenu = false; return; }));
+                __builder.AddAttribute(627, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => { ShowAddCardMenu = false; return; }));
 #pragma warning restore BL0007
                 __builder.AddMarkupContent(628, "✕");
                 __builder.CloseElement();
@@ -1932,7 +1932,7 @@ namespace Elnotia.UI.Pages
                         __builder.AddAttribute(634, "class", "pill-option");
                         __builder.AddAttribute(635, "style", "background: #252830; border-color: #3b4150; color: #00d2ff;");
 #pragma warning disable BL0007
-                        __builder.AddAttribute(636, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => { AddCard(kvp.Key); return; }));
+                        __builder.AddAttribute(636, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => { AddCard(kvp.Key); return; }));
 #pragma warning restore BL0007
                         __builder.AddMarkupContent(637, "\n                        + Add ");
                         __builder.AddContent(638, kvp.Value);
@@ -1955,7 +1955,7 @@ namespace Elnotia.UI.Pages
                         __builder.AddAttribute(644, "class", "pill-option");
                         __builder.AddAttribute(645, "style", "background: rgba(139, 92, 246, 0.12); border-color: rgba(139, 92, 246, 0.35); color: #c084fc; display: flex; align-items: center; gap: 6px;");
 #pragma warning disable BL0007
-                        __builder.AddAttribute(646, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => { AddCard(kvp.Key); return; }));
+                        __builder.AddAttribute(646, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => { AddCard(kvp.Key); return; }));
 #pragma warning restore BL0007
                         __builder.OpenElement(647, "span");
                         __builder.AddContent(648, "+ Add ");
@@ -2004,7 +2004,7 @@ namespace Elnotia.UI.Pages
                 __builder.AddAttribute(670, "style", "padding: 2px 8px; font-size: 11px; font-weight: 700; color: " + (ConsoleColumns.Count > 2 ? "#ef4444" : "#475569") + "; border: 1px solid " + (ConsoleColumns.Count > 2 ? "rgba(239, 68, 68, 0.4)" : "#1e293b") + "; cursor: " + (ConsoleColumns.Count > 2 ? "pointer" : "not-allowed") + ";");
                 __builder.AddAttribute(671, "disabled", ConsoleColumns.Count <= 2);
 #pragma warning disable BL0007
-                __builder.AddAttribute(672, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, RemoveLastColumn));
+                __builder.AddAttribute(672, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, RemoveLastColumn));
 #pragma warning restore BL0007
                 __builder.AddAttribute(673, "title", "Remove column (minimum 2 columns)");
                 __builder.AddMarkupContent(674, "\n                        − Remove Column\n                    ");
@@ -2019,7 +2019,7 @@ namespace Elnotia.UI.Pages
                 __builder.AddAttribute(681, "class", "elnotia-btn-primary");
                 __builder.AddAttribute(682, "style", "padding: 2px 8px; font-size: 11px; font-weight: 700;");
 #pragma warning disable BL0007
-                __builder.AddAttribute(683, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, AddColumn));
+                __builder.AddAttribute(683, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, AddColumn));
 #pragma warning restore BL0007
                 __builder.AddAttribute(684, "title", "Add a new column (ideal for ultra-widescreen monitors)");
                 __builder.AddMarkupContent(685, "\n                        + Add Column\n                    ");
@@ -2037,7 +2037,7 @@ namespace Elnotia.UI.Pages
                 __builder.OpenElement(690, "button");
                 __builder.AddAttribute(691, "class", "pill-option " + (ConsoleColumns.Count == 2 ? "active" : ""));
 #pragma warning disable BL0007
-                __builder.AddAttribute(692, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => { SetColumnCount(2); return; }));
+                __builder.AddAttribute(692, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => { SetColumnCount(2); return; }));
 #pragma warning restore BL0007
                 __builder.AddAttribute(693, "title", "Two equal columns (50% / 50%) for compact or dual views");
                 __builder.AddMarkupContent(694, "\n                    🔲 2 Columns (Dual)\n                ");
@@ -2051,7 +2051,7 @@ namespace Elnotia.UI.Pages
                 // layout mode match.
                 __builder.AddAttribute(697, "class", "pill-option " + (ConsoleColumns.Count == 3 && ProfileManager.CurrentProfile.ColumnLayoutMode == "Studio" ? "active" : ""));
 #pragma warning disable BL0007
-                __builder.AddAttribute(698, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => { SetColumnCount(3); SetColumnLayoutMode("Studio"); return; }));
+                __builder.AddAttribute(698, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => { SetColumnCount(3); SetColumnLayoutMode("Studio"); return; }));
 #pragma warning restore BL0007
                 __builder.AddAttribute(699, "title", "Classic 3-column radio studio console (310px - 1fr - 340px)");
                 __builder.AddMarkupContent(700, "\n                    📻 3 Columns (Studio)\n                ");
@@ -2063,7 +2063,7 @@ namespace Elnotia.UI.Pages
                 __builder.OpenElement(702, "button");
                 __builder.AddAttribute(703, "class", "pill-option " + (ConsoleColumns.Count == 3 && ProfileManager.CurrentProfile.ColumnLayoutMode == "Equal" ? "active" : ""));
 #pragma warning disable BL0007
-                __builder.AddAttribute(704, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => { SetColumnCount(3); SetColumnLayoutMode("Equal"); return; }));
+                __builder.AddAttribute(704, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => { SetColumnCount(3); SetColumnLayoutMode("Equal"); return; }));
 #pragma warning restore BL0007
                 __builder.AddAttribute(705, "title", "Three balanced columns (1:1:1)");
                 __builder.AddMarkupContent(706, "\n                    ⚖️ 3 Columns (Equal)\n                ");
@@ -2075,7 +2075,7 @@ namespace Elnotia.UI.Pages
                 __builder.OpenElement(708, "button");
                 __builder.AddAttribute(709, "class", "pill-option " + (ConsoleColumns.Count == 4 ? "active" : ""));
 #pragma warning disable BL0007
-                __builder.AddAttribute(710, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => { SetColumnCount(4); return; }));
+                __builder.AddAttribute(710, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => { SetColumnCount(4); return; }));
 #pragma warning restore BL0007
                 __builder.AddAttribute(711, "title", "4 Columns for 21:9 Widescreen & Ultrawide displays");
                 __builder.AddMarkupContent(712, "\n                    🖥️ 4 Columns (Ultrawide)\n                ");
@@ -2087,7 +2087,7 @@ namespace Elnotia.UI.Pages
                 __builder.OpenElement(714, "button");
                 __builder.AddAttribute(715, "class", "pill-option " + (ConsoleColumns.Count == 5 ? "active" : ""));
 #pragma warning disable BL0007
-                __builder.AddAttribute(716, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => { SetColumnCount(5); return; }));
+                __builder.AddAttribute(716, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => { SetColumnCount(5); return; }));
 #pragma warning restore BL0007
                 __builder.AddAttribute(717, "title", "5 Columns for 34\" or 38\" Ultrawide monitors");
                 __builder.AddMarkupContent(722, "\n                    🌐 5 Columns (Panoramic)\n                ");
@@ -2099,7 +2099,7 @@ namespace Elnotia.UI.Pages
                 // The six-column pill also counts as active for more than six columns.
                 __builder.AddAttribute(725, "class", "pill-option " + (ConsoleColumns.Count >= 6 ? "active" : ""));
 #pragma warning disable BL0007
-                __builder.AddAttribute(726, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => { SetColumnCount(6); return; }));
+                __builder.AddAttribute(726, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => { SetColumnCount(6); return; }));
 #pragma warning restore BL0007
                 __builder.AddAttribute(727, "title", "6 Columns for 49\" 32:9 Super Ultrawide monitors");
                 __builder.AddMarkupContent(732, "\n                    🚀 6 Columns (Super Ultrawide)\n                ");
@@ -2118,7 +2118,7 @@ namespace Elnotia.UI.Pages
                     __builder.OpenElement(736, "button");
                     __builder.AddAttribute(737, "class", "pill-option " + (ProfileManager.CurrentProfile.ColumnLayoutMode == "Studio" ? "active" : ""));
 #pragma warning disable BL0007
-                    __builder.AddAttribute(738, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => SetColumnLayoutMode("Studio")));
+                    __builder.AddAttribute(738, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => SetColumnLayoutMode("Studio")));
 #pragma warning restore BL0007
                     __builder.AddAttribute(739, "title", "Little, Big, Little (310px - 1fr - 340px) - Classic Studio Layout");
                     __builder.AddMarkupContent(740, "\n                        📻 Little-Big-Little\n                    ");
@@ -2129,7 +2129,7 @@ namespace Elnotia.UI.Pages
                     __builder.OpenElement(742, "button");
                     __builder.AddAttribute(743, "class", "pill-option " + (ProfileManager.CurrentProfile.ColumnLayoutMode == "WideLeft" ? "active" : ""));
 #pragma warning disable BL0007
-                    __builder.AddAttribute(744, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => SetColumnLayoutMode("WideLeft")));
+                    __builder.AddAttribute(744, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => SetColumnLayoutMode("WideLeft")));
 #pragma warning restore BL0007
                     __builder.AddAttribute(745, "title", "Expanded left sidebar (420px - 1fr - 310px)");
                     __builder.AddMarkupContent(746, "\n                        ⬅️ Wide Left\n                    ");
@@ -2140,7 +2140,7 @@ namespace Elnotia.UI.Pages
                     __builder.OpenElement(748, "button");
                     __builder.AddAttribute(749, "class", "pill-option " + (ProfileManager.CurrentProfile.ColumnLayoutMode == "WideRight" ? "active" : ""));
 #pragma warning disable BL0007
-                    __builder.AddAttribute(750, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => SetColumnLayoutMode("WideRight")));
+                    __builder.AddAttribute(750, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => SetColumnLayoutMode("WideRight")));
 #pragma warning restore BL0007
                     __builder.AddAttribute(751, "title", "Expanded right console (310px - 1fr - 440px)");
                     __builder.AddMarkupContent(752, "\n                        ➡️ Wide Right\n                    ");
@@ -2151,7 +2151,7 @@ namespace Elnotia.UI.Pages
                     __builder.OpenElement(754, "button");
                     __builder.AddAttribute(755, "class", "pill-option " + (ProfileManager.CurrentProfile.ColumnLayoutMode == "CenterStage" ? "active" : ""));
 #pragma warning disable BL0007
-                    __builder.AddAttribute(756, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => SetColumnLayoutMode("CenterStage")));
+                    __builder.AddAttribute(756, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => SetColumnLayoutMode("CenterStage")));
 #pragma warning restore BL0007
                     __builder.AddAttribute(757, "title", "Center Stage (260px - 1fr - 280px)");
                     __builder.AddMarkupContent(758, "\n                        🎯 Center Stage\n                    ");
@@ -2162,7 +2162,7 @@ namespace Elnotia.UI.Pages
                     __builder.OpenElement(760, "button");
                     __builder.AddAttribute(761, "class", "pill-option " + (ProfileManager.CurrentProfile.ColumnLayoutMode == "Custom" ? "active" : ""));
 #pragma warning disable BL0007
-                    __builder.AddAttribute(762, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => SetColumnLayoutMode("Custom")));
+                    __builder.AddAttribute(762, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => SetColumnLayoutMode("Custom")));
 #pragma warning restore BL0007
                     __builder.AddAttribute(763, "title", "Custom pixel sliders");
                     __builder.AddMarkupContent(764, "\n                        🎛️ Custom Sliders\n                    ");
@@ -2198,7 +2198,7 @@ namespace Elnotia.UI.Pages
 #pragma warning disable BL0007
                     // int.Parse throws on a non-number; the range input normally sends whole
                     // numbers from 200 to 550 in steps of 10, and a null value falls back to 320.
-                    __builder.AddAttribute(784, "oninput", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.ChangeEventArgs>(this, (Microsoft.AspNetCore.Components.ChangeEventArgs e) => OnCustomWidthChanged(int.Parse(e.Value?.ToString() ?? "320"), ProfileManager.CurrentProfile.CustomRightWidth)));
+                    __builder.AddAttribute(784, "oninput", EventCallback.Factory.Create<ChangeEventArgs>(this, (ChangeEventArgs e) => OnCustomWidthChanged(int.Parse(e.Value?.ToString() ?? "320"), ProfileManager.CurrentProfile.CustomRightWidth)));
 #pragma warning restore BL0007
                     __builder.CloseElement();
                     __builder.CloseElement();
@@ -2227,7 +2227,7 @@ namespace Elnotia.UI.Pages
 #pragma warning disable BL0007
                     // Same parsing as the left slider, with 340 as the null fallback; each slider
                     // passes the other side's stored width unchanged.
-                    __builder.AddAttribute(803, "oninput", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.ChangeEventArgs>(this, (Microsoft.AspNetCore.Components.ChangeEventArgs e) => OnCustomWidthChanged(ProfileManager.CurrentProfile.CustomLeftWidth, int.Parse(e.Value?.ToString() ?? "340"))));
+                    __builder.AddAttribute(803, "oninput", EventCallback.Factory.Create<ChangeEventArgs>(this, (ChangeEventArgs e) => OnCustomWidthChanged(ProfileManager.CurrentProfile.CustomLeftWidth, int.Parse(e.Value?.ToString() ?? "340"))));
 #pragma warning restore BL0007
                     __builder.CloseElement();
                     __builder.CloseElement();
@@ -2264,7 +2264,7 @@ namespace Elnotia.UI.Pages
 #pragma warning disable BL0007
                     // Saves on change, not each keystroke; a null value is passed through to
                     // SaveColumnName.
-                    __builder.AddAttribute(823, "onchange", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.ChangeEventArgs>(this, (Microsoft.AspNetCore.Components.ChangeEventArgs e) => SaveColumnName(colIdx, e.Value?.ToString())));
+                    __builder.AddAttribute(823, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, (ChangeEventArgs e) => SaveColumnName(colIdx, e.Value?.ToString())));
 #pragma warning restore BL0007
                     __builder.CloseElement();
                     __builder.CloseElement();
@@ -2317,9 +2317,9 @@ namespace Elnotia.UI.Pages
 #pragma warning disable BL0007
                     // A changed name is saved and editing ends; blur, Enter or Escape end editing
                     // too, and blur or Escape alone save nothing.
-                    __builder.AddAttribute(839, "onchange", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.ChangeEventArgs>(this, (Microsoft.AspNetCore.Components.ChangeEventArgs e) => { SaveColumnName(cIndex, e.Value?.ToString()); _editingColumnIndex = -1; }));
-                    __builder.AddAttribute(840, "onblur", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.FocusEventArgs>(this, () => { _editingColumnIndex = -1; }));
-                    __builder.AddAttribute(841, "onkeydown", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.KeyboardEventArgs>(this, (Microsoft.AspNetCore.Components.Web.KeyboardEventArgs e) => { if (e.Key == "Enter" || e.Key == "Escape") _editingColumnIndex = -1; }));
+                    __builder.AddAttribute(839, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, (ChangeEventArgs e) => { SaveColumnName(cIndex, e.Value?.ToString()); _editingColumnIndex = -1; }));
+                    __builder.AddAttribute(840, "onblur", EventCallback.Factory.Create<FocusEventArgs>(this, () => { _editingColumnIndex = -1; }));
+                    __builder.AddAttribute(841, "onkeydown", EventCallback.Factory.Create<KeyboardEventArgs>(this, (KeyboardEventArgs e) => { if (e.Key == "Enter" || e.Key == "Escape") _editingColumnIndex = -1; }));
 #pragma warning restore BL0007
                     __builder.AddAttribute(842, "autofocus");
                     __builder.CloseElement();
@@ -2329,7 +2329,7 @@ namespace Elnotia.UI.Pages
                     __builder.OpenElement(843, "span");
                     __builder.AddAttribute(844, "style", "cursor: pointer; display: inline-flex; align-items: center; gap: 4px; overflow: hidden; text-overflow: ellipsis; white-space: nowrap;");
 #pragma warning disable BL0007
-                    __builder.AddAttribute(845, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => { _editingColumnIndex = cIndex; }));
+                    __builder.AddAttribute(845, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => { _editingColumnIndex = cIndex; }));
 #pragma warning restore BL0007
                     __builder.AddAttribute(846, "title", "Click to rename column");
                     __builder.OpenElement(847, "span");
@@ -2357,7 +2357,7 @@ namespace Elnotia.UI.Pages
                     __builder.AddAttribute(859, "class", "elnotia-dots-btn");
                     __builder.AddAttribute(860, "style", "padding: 1px 4px; font-size: 9px; color: #ef4444;");
 #pragma warning disable BL0007
-                    __builder.AddAttribute(861, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => RemoveSpecificColumn(cIndex)));
+                    __builder.AddAttribute(861, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => RemoveSpecificColumn(cIndex)));
 #pragma warning restore BL0007
                     __builder.AddAttribute(862, "title", "Remove this column (cards will move to adjacent column)");
                     __builder.AddMarkupContent(863, "\n                        ✕\n                    ");
@@ -2390,7 +2390,7 @@ namespace Elnotia.UI.Pages
                 __builder.AddAttribute(875, "style", "background: transparent; border: 1px dashed #2f3442; color: #727988; border-radius: 12px; padding: 10px; font-size: 12px; cursor: pointer; transition: all 0.2s ease; margin-top: 4px;");
 #pragma warning disable BL0007
                 // The dashed button at each column foot opens the same add-card menu.
-                __builder.AddAttribute(876, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => { ShowAddCardMenu = true; }));
+                __builder.AddAttribute(876, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => { ShowAddCardMenu = true; }));
 #pragma warning restore BL0007
                 __builder.AddContent(877, "+ Add Card");
                 __builder.CloseElement();
