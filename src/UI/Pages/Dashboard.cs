@@ -104,7 +104,7 @@ namespace Elnotia.UI.Pages
                 if (dialog.ShowDialog() == true)
                 {
                     ProfileManager.ExportProfile(ProfileManager.CurrentProfile.ProfileName, dialog.FileName);
-                    ProfileModalMessage = $"Exported profile to {System.IO.Path.GetFileName(dialog.FileName)}!";
+                    ProfileModalMessage = $"Exported profile to {Path.GetFileName(dialog.FileName)}!";
                 }
             }
             catch (Exception ex)
@@ -479,13 +479,13 @@ namespace Elnotia.UI.Pages
                 // Real-time OBS lyrics overlay sync
                 try
                 {
-                    var lpath = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".elnotia", "obs", "lyrics.txt");
-                    if (System.IO.File.Exists(lpath))
+                    var lyricsPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".elnotia", "obs", "lyrics.txt");
+                    if (File.Exists(lyricsPath))
                     {
-                        var text = System.IO.File.ReadAllText(lpath).Trim();
-                        if (_currentLiveLyric != text)
+                        var lyric = File.ReadAllText(lyricsPath).Trim();
+                        if (_currentLiveLyric != lyric)
                         {
-                            _currentLiveLyric = text;
+                            _currentLiveLyric = lyric;
                         }
                     }
                 }
