@@ -157,10 +157,10 @@ namespace Elnotia.UI.Pages
                 else
                 {
                     // Lists are identical, update titles of existing ones just to be safe
-                    var switchDict = newWindows.ToDictionary(w => w.ProcessId);
+                    var newWindowsById = newWindows.ToDictionary(w => w.ProcessId);
                     foreach (var win in Windows)
                     {
-                        if (switchDict.TryGetValue(win.ProcessId, out var newWin))
+                        if (newWindowsById.TryGetValue(win.ProcessId, out var newWin))
                         {
                             if (win.Title != newWin.Title)
                             {
@@ -587,18 +587,16 @@ namespace Elnotia.UI.Pages
                 StateHasChanged();
 
                 var result = await VirtualDeviceService.InstallVirtualCableAsync();
-                // The install result is a tuple: Item1 is success, Item2 the status message, Item3
-                // the device id.
-                if (!result.Item1)
+                if (!result.Success)
                 {
                     IsInstallingVirtualCable = false;
-                    VirtualCableInstallStatus = result.Item2;
+                    VirtualCableInstallStatus = result.Message;
                     StateHasChanged();
                     return;
                 }
                 // The install result carries no device name, so the name may stay null and the
                 // status text falls back to "CABLE Input".
-                targetDeviceId = result.Item3;
+                targetDeviceId = result.DeviceId;
             }
 
             // Refresh audio detection
