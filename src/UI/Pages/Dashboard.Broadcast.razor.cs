@@ -247,15 +247,15 @@ namespace Elnotia.UI.Pages
             StationManager.GetStationById(ProfileManager.CurrentProfile.ActiveStationId) ?? StationManager.GetActiveStation();
             
         private Elnotia.Configuration.StationConfig ActiveStationConfig => ActiveStationPipeline.Config;
-        private Elnotia.Audio.AudioDuckingMixer ActiveMixer => ActiveStationPipeline.Mixer;
+        private AudioDuckingMixer ActiveMixer => ActiveStationPipeline.Mixer;
         private Elnotia.Server.BroadcastHub ActiveHub => ActiveStationPipeline.Hub;
-        private Elnotia.Encoding.MultiFormatTranscoder ActiveTranscoder => ActiveStationPipeline.Transcoder;
+        private MultiFormatTranscoder ActiveTranscoder => ActiveStationPipeline.Transcoder;
         private Elnotia.Metadata.SongRequestController ActiveRequestController => ActiveStationPipeline.RequestController;
         private Elnotia.Metadata.ILiveChatService ActiveChatService => ActiveStationPipeline.ChatService;
         private Elnotia.Metadata.ISongReactionService ActiveReactionService => ActiveStationPipeline.ReactionService;
         private Elnotia.Metadata.ISongHistoryService ActiveHistoryService => ActiveStationPipeline.HistoryService;
         private Elnotia.Metadata.IMetadataService ActiveMetadataService => ActiveStationPipeline.MetadataService ?? MetadataService;
-        private Elnotia.Audio.LocalMusicPlayerService ActivePlayer => ActiveStationPipeline.Player;
+        private LocalMusicPlayerService ActivePlayer => ActiveStationPipeline.Player;
         private string ActiveDjEqPreset => ProfileManager.CurrentProfile.DjEq?.ActivePreset ?? "Flat / Bypass";
 
         // === STREAM ENDPOINT HELPERS ===
