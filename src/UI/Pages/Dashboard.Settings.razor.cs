@@ -143,9 +143,9 @@ namespace Elnotia.UI.Pages
 
         private void OnAppStreamVolumeInput(ChangeEventArgs e)
         {
-            if (int.TryParse(e.Value?.ToString(), out int val))
+            if (int.TryParse(e.Value?.ToString(), out int volume))
             {
-                SetAppStreamVolume(val);
+                SetAppStreamVolume(volume);
             }
         }
 
@@ -463,9 +463,9 @@ namespace Elnotia.UI.Pages
 
         private void ToggleSyncConsoleTheme(ChangeEventArgs e)
         {
-            if (bool.TryParse(e.Value?.ToString(), out bool val))
+            if (bool.TryParse(e.Value?.ToString(), out bool enabled))
             {
-                ProfileManager.CurrentProfile.SyncConsoleThemeWithWeb = val;
+                ProfileManager.CurrentProfile.SyncConsoleThemeWithWeb = enabled;
                 ProfileManager.SaveProfile(ProfileManager.CurrentProfile);
                 StateHasChanged();
             }
@@ -473,9 +473,9 @@ namespace Elnotia.UI.Pages
 
         private void ToggleDynamicBackdrop(ChangeEventArgs e)
         {
-            if (bool.TryParse(e.Value?.ToString(), out bool val))
+            if (bool.TryParse(e.Value?.ToString(), out bool enabled))
             {
-                ProfileManager.CurrentProfile.EnableDynamicBackdrop = val;
+                ProfileManager.CurrentProfile.EnableDynamicBackdrop = enabled;
                 SaveBranding();
                 StateHasChanged();
             }
@@ -528,9 +528,9 @@ namespace Elnotia.UI.Pages
 
         private void ToggleBroadcastOnOpen(ChangeEventArgs e)
         {
-            if (bool.TryParse(e.Value?.ToString(), out bool val))
+            if (bool.TryParse(e.Value?.ToString(), out bool enabled))
             {
-                ProfileManager.CurrentProfile.BroadcastOnOpen = val;
+                ProfileManager.CurrentProfile.BroadcastOnOpen = enabled;
                 ProfileManager.SaveProfile(ProfileManager.CurrentProfile);
                 StateHasChanged();
             }
@@ -679,7 +679,7 @@ namespace Elnotia.UI.Pages
             // streams without a length.
             if (CurrentTrackDuration <= TimeSpan.Zero) return 0;
 
-            TimeSpan track = CurrentTrackPosition;
+            TimeSpan position = CurrentTrackPosition;
             // The last reported position is extrapolated by wall-clock time since the update, but
             // only within 10 seconds, so a stalled or paused source does not make the bar run on.
             // Example: position 1:00 reported 3 s ago while playing shows as 1:03.
@@ -688,12 +688,12 @@ namespace Elnotia.UI.Pages
                 var timeSinceUpdate = DateTimeOffset.UtcNow - LastPositionUpdate;
                 if (timeSinceUpdate > TimeSpan.Zero && timeSinceUpdate < TimeSpan.FromSeconds(10))
                 {
-                    track += timeSinceUpdate;
-                    if (track > CurrentTrackDuration) track = CurrentTrackDuration;
+                    position += timeSinceUpdate;
+                    if (position > CurrentTrackDuration) position = CurrentTrackDuration;
                 }
             }
 
-            return Math.Clamp((track.TotalSeconds / CurrentTrackDuration.TotalSeconds) * 100.0, 0, 100);
+            return Math.Clamp((position.TotalSeconds / CurrentTrackDuration.TotalSeconds) * 100.0, 0, 100);
         }
 
         private string GetTimeDisplay()
