@@ -481,7 +481,7 @@ namespace Elnotia.UI.Pages
             }
         }
 
-        private void OnPollChanged(object? sender, Elnotia.Server.PollState? poll)
+        private void OnPollChanged(object? sender, PollState? poll)
         {
             // Trigger UI re-render to show real-time poll results
             InvokeAsync(StateHasChanged);
