@@ -157,10 +157,10 @@ namespace Elnotia.UI.Pages
                 else
                 {
                     // Lists are identical, update titles of existing ones just to be safe
-                    var switchDict = newWindows.ToDictionary(w => w.ProcessId);
+                    var newWindowsById = newWindows.ToDictionary(w => w.ProcessId);
                     foreach (var win in Windows)
                     {
-                        if (switchDict.TryGetValue(win.ProcessId, out var newWin))
+                        if (newWindowsById.TryGetValue(win.ProcessId, out var newWin))
                         {
                             if (win.Title != newWin.Title)
                             {
@@ -247,15 +247,15 @@ namespace Elnotia.UI.Pages
             StationManager.GetStationById(ProfileManager.CurrentProfile.ActiveStationId) ?? StationManager.GetActiveStation();
             
         private Elnotia.Configuration.StationConfig ActiveStationConfig => ActiveStationPipeline.Config;
-        private Elnotia.Audio.AudioDuckingMixer ActiveMixer => ActiveStationPipeline.Mixer;
+        private AudioDuckingMixer ActiveMixer => ActiveStationPipeline.Mixer;
         private Elnotia.Server.BroadcastHub ActiveHub => ActiveStationPipeline.Hub;
-        private Elnotia.Encoding.MultiFormatTranscoder ActiveTranscoder => ActiveStationPipeline.Transcoder;
+        private MultiFormatTranscoder ActiveTranscoder => ActiveStationPipeline.Transcoder;
         private Elnotia.Metadata.SongRequestController ActiveRequestController => ActiveStationPipeline.RequestController;
         private Elnotia.Metadata.ILiveChatService ActiveChatService => ActiveStationPipeline.ChatService;
         private Elnotia.Metadata.ISongReactionService ActiveReactionService => ActiveStationPipeline.ReactionService;
         private Elnotia.Metadata.ISongHistoryService ActiveHistoryService => ActiveStationPipeline.HistoryService;
         private Elnotia.Metadata.IMetadataService ActiveMetadataService => ActiveStationPipeline.MetadataService ?? MetadataService;
-        private Elnotia.Audio.LocalMusicPlayerService ActivePlayer => ActiveStationPipeline.Player;
+        private LocalMusicPlayerService ActivePlayer => ActiveStationPipeline.Player;
         private string ActiveDjEqPreset => ProfileManager.CurrentProfile.DjEq?.ActivePreset ?? "Flat / Bypass";
 
         // === STREAM ENDPOINT HELPERS ===
@@ -587,18 +587,16 @@ namespace Elnotia.UI.Pages
                 StateHasChanged();
 
                 var result = await VirtualDeviceService.InstallVirtualCableAsync();
-                // The install result is a tuple: Item1 is success, Item2 the status message, Item3
-                // the device id.
-                if (!result.Item1)
+                if (!result.Success)
                 {
                     IsInstallingVirtualCable = false;
-                    VirtualCableInstallStatus = result.Item2;
+                    VirtualCableInstallStatus = result.Message;
                     StateHasChanged();
                     return;
                 }
                 // The install result carries no device name, so the name may stay null and the
                 // status text falls back to "CABLE Input".
-                targetDeviceId = result.Item3;
+                targetDeviceId = result.DeviceId;
             }
 
             // Refresh audio detection
