@@ -11,7 +11,7 @@ using Microsoft.JSInterop;
 
 namespace Elnotia.UI.Pages;
 
-public partial class Dashboard : Microsoft.AspNetCore.Components.ComponentBase, IDisposable
+public partial class Dashboard : ComponentBase, IDisposable
 {
     // --- Relay System Event Handlers ---
     private void AddNewRelayStream()
@@ -58,7 +58,7 @@ public partial class Dashboard : Microsoft.AspNetCore.Components.ComponentBase, 
         _ = InvokeAsync(StateHasChanged);
     }
 
-    private void OnGreenRoomMessagePosted(Elnotia.Metadata.ChatMessage msg)
+    private void OnGreenRoomMessagePosted(ChatMessage msg)
     {
         // Dedupe by Id. The same green-room message can arrive both from the local server event
         // and from a remote relay, and it must show only once.
@@ -86,7 +86,7 @@ public partial class Dashboard : Microsoft.AspNetCore.Components.ComponentBase, 
     /// Same dedupe and 50-entry cap as the local handler. Unlike that handler, it re-renders only
     /// when a message was actually added, so repeated remote echoes cause no extra renders.
     /// </summary>
-    private void OnRemoteGreenRoomMessageReceived(string streamId, Elnotia.Metadata.ChatMessage msg)
+    private void OnRemoteGreenRoomMessageReceived(string streamId, ChatMessage msg)
     {
         if (!_greenRoomMessages.Any(m => m.Id == msg.Id))
         {
@@ -259,12 +259,12 @@ public partial class Dashboard : Microsoft.AspNetCore.Components.ComponentBase, 
         
         // An action or trigger name that does not parse falls back to the enum's default value
         // instead of rejecting the event.
-        Elnotia.Audio.ScheduledActionType actType = Enum.TryParse<Elnotia.Audio.ScheduledActionType>(_newSchedulerAction, out var tempAct) ? tempAct : default;
-        Elnotia.Audio.EventTriggerType trigType = Enum.TryParse<Elnotia.Audio.EventTriggerType>(_newSchedulerType, out var tempTrig) ? tempTrig : default;
+        ScheduledActionType actType = Enum.TryParse<ScheduledActionType>(_newSchedulerAction, out var tempAct) ? tempAct : default;
+        EventTriggerType trigType = Enum.TryParse<EventTriggerType>(_newSchedulerType, out var tempTrig) ? tempTrig : default;
         
         // New events always start at Minute 0. Only name, action, trigger type and payload come
         // from the form.
-        SchedulerService.AddEvent(new Elnotia.Audio.ScheduledEvent
+        SchedulerService.AddEvent(new ScheduledEvent
         {
             Name = _newSchedulerName,
             ActionType = actType,
@@ -287,14 +287,14 @@ public partial class Dashboard : Microsoft.AspNetCore.Components.ComponentBase, 
     {
         switch (ev.ActionType)
         {
-            case Elnotia.Audio.ScheduledActionType.PostChatMessage:
+            case ScheduledActionType.PostChatMessage:
                 if (!string.IsNullOrWhiteSpace(ev.ActionPayload))
                 {
                     ChatService.AddMessage("Radio Host", ev.ActionPayload, true);
                 }
                 break;
 
-            case Elnotia.Audio.ScheduledActionType.SwitchTheme:
+            case ScheduledActionType.SwitchTheme:
                 if (!string.IsNullOrWhiteSpace(ev.ActionPayload))
                 {
                     ProfileManager.CurrentProfile.WebTheme = ev.ActionPayload;
@@ -302,16 +302,16 @@ public partial class Dashboard : Microsoft.AspNetCore.Components.ComponentBase, 
                 }
                 break;
 
-            case Elnotia.Audio.ScheduledActionType.TriggerPoll:
+            case ScheduledActionType.TriggerPoll:
                 if (!string.IsNullOrWhiteSpace(ev.ActionPayload))
                 {
                     // Scheduled polls always get the same two fixed options. The payload supplies
                     // only the question.
-                    StreamServer.CreatePoll(ev.ActionPayload, new global::System.Collections.Generic.List<string> { "Yes / Fire 🔥", "No / Skip ⏭\uFE0F" });
+                    StreamServer.CreatePoll(ev.ActionPayload, new List<string> { "Yes / Fire 🔥", "No / Skip ⏭\uFE0F" });
                 }
                 break;
 
-            case Elnotia.Audio.ScheduledActionType.PlayJingle:
+            case ScheduledActionType.PlayJingle:
                 TriggerJingle(ev.ActionPayload);
                 break;
         }
@@ -410,7 +410,7 @@ public partial class Dashboard : Microsoft.AspNetCore.Components.ComponentBase, 
 
     private string GetActiveBinTitle() => GetBinTitle(_activeCategoryBin);
 
-    private void OnActiveBinTitleChanged(Microsoft.AspNetCore.Components.ChangeEventArgs e)
+    private void OnActiveBinTitleChanged(ChangeEventArgs e)
     {
         var newTitle = e.Value?.ToString() ?? "";
         var rules = ProfileManager.CurrentProfile.RotationRules;
@@ -428,7 +428,7 @@ public partial class Dashboard : Microsoft.AspNetCore.Components.ComponentBase, 
 
     private string GetBinDisplayName(string binKey) => GetBinTitle(binKey);
 
-    private global::System.Collections.Generic.List<string> GetSelectedBinTracks()
+    private List<string> GetSelectedBinTracks()
     {
         return _activeCategoryBin switch
         {
@@ -446,7 +446,7 @@ public partial class Dashboard : Microsoft.AspNetCore.Components.ComponentBase, 
         SaveRotationRules();
     }
 
-    private void OnArtistSeparationChanged(Microsoft.AspNetCore.Components.ChangeEventArgs e)
+    private void OnArtistSeparationChanged(ChangeEventArgs e)
     {
         if (int.TryParse(e.Value?.ToString(), out int val))
         {
@@ -457,7 +457,7 @@ public partial class Dashboard : Microsoft.AspNetCore.Components.ComponentBase, 
         }
     }
 
-    private void OnTrackSeparationChanged(Microsoft.AspNetCore.Components.ChangeEventArgs e)
+    private void OnTrackSeparationChanged(ChangeEventArgs e)
     {
         if (int.TryParse(e.Value?.ToString(), out int val))
         {
@@ -569,7 +569,7 @@ public partial class Dashboard : Microsoft.AspNetCore.Components.ComponentBase, 
 
             if (sourceBin != null && sourceBin.Count > 0)
             {
-                int index = global::System.Random.Shared.Next(0, sourceBin.Count);
+                int index = Random.Shared.Next(0, sourceBin.Count);
                 var parsedStr = sourceBin[index];
                 if (parsedStr.Contains(" - "))
                 {
@@ -732,7 +732,7 @@ public partial class Dashboard : Microsoft.AspNetCore.Components.ComponentBase, 
         }
     }
 
-    private void OnChatMessageReceived(Elnotia.Metadata.ChatMessage msg)
+    private void OnChatMessageReceived(ChatMessage msg)
     {
         _ = InvokeAsync(async () =>
         {
@@ -798,7 +798,7 @@ public partial class Dashboard : Microsoft.AspNetCore.Components.ComponentBase, 
         });
     }
 
-    private void DeleteChatMessage(Elnotia.Metadata.ChatMessage msg)
+    private void DeleteChatMessage(ChatMessage msg)
     {
         if (msg == null || string.IsNullOrWhiteSpace(msg.Id)) return;
         ActiveChatService.RemoveMessage(msg.Id);
@@ -824,7 +824,7 @@ public partial class Dashboard : Microsoft.AspNetCore.Components.ComponentBase, 
         });
     }
 
-    private void BanUserFromMessage(Elnotia.Metadata.ChatMessage msg)
+    private void BanUserFromMessage(ChatMessage msg)
     {
         if (msg == null || msg.IsHost) return;
         // Falls back to the sender name as the ban key when the message has no UserId. Host
@@ -869,17 +869,17 @@ public partial class Dashboard : Microsoft.AspNetCore.Components.ComponentBase, 
         _ = InvokeAsync(StateHasChanged);
     }
 
-    private void OnReactionReceived(string reaction, Elnotia.Metadata.ReactionCounts counts)
+    private void OnReactionReceived(string reaction, ReactionCounts counts)
     {
         _ = InvokeAsync(StateHasChanged);
     }
 
-    private void OnReactionCountsReset(Elnotia.Metadata.ReactionCounts counts)
+    private void OnReactionCountsReset(ReactionCounts counts)
     {
         _ = InvokeAsync(StateHasChanged);
     }
 
-    private void OnHistoryChanged(global::System.Collections.Generic.IReadOnlyList<Elnotia.Metadata.SongHistoryItem> items)
+    private void OnHistoryChanged(IReadOnlyList<SongHistoryItem> items)
     {
         _ = InvokeAsync(StateHasChanged);
     }
