@@ -448,21 +448,21 @@ public partial class Dashboard : ComponentBase, IDisposable
 
     private void OnArtistSeparationChanged(ChangeEventArgs e)
     {
-        if (int.TryParse(e.Value?.ToString(), out int val))
+        if (int.TryParse(e.Value?.ToString(), out int minutes))
         {
             // Artist separation is kept within 15–180 minutes. For example, 5 is stored as 15.
             // Input that is not numeric is ignored and not saved.
-            ProfileManager.CurrentProfile.RotationRules.ArtistSeparationMinutes = Math.Clamp(val, 15, 180);
+            ProfileManager.CurrentProfile.RotationRules.ArtistSeparationMinutes = Math.Clamp(minutes, 15, 180);
             SaveRotationRules();
         }
     }
 
     private void OnTrackSeparationChanged(ChangeEventArgs e)
     {
-        if (int.TryParse(e.Value?.ToString(), out int val))
+        if (int.TryParse(e.Value?.ToString(), out int minutes))
         {
             // Track separation is kept within 30–360 minutes. For example, 500 is stored as 360.
-            ProfileManager.CurrentProfile.RotationRules.TrackSeparationMinutes = Math.Clamp(val, 30, 360);
+            ProfileManager.CurrentProfile.RotationRules.TrackSeparationMinutes = Math.Clamp(minutes, 30, 360);
             SaveRotationRules();
         }
     }

@@ -686,11 +686,11 @@ public partial class Dashboard
         int trackIdx = GetTrackIndex(track);
         if (trackIdx < 0) return;
 
-        int nextIdx = ActivePlayer.CurrentIndex;
+        int currentIdx = ActivePlayer.CurrentIndex;
         // The requested track goes right after the current one, clamped to the playlist bounds.
         // A track above the current one is removed first, which moves the current one up a place.
         // With CurrentIndex -1 (nothing playing) it goes to the top.
-        int target = Math.Min(ActivePlayer.Playlist.Count - 1, Math.Max(0, trackIdx < nextIdx ? nextIdx : nextIdx + 1));
+        int target = Math.Min(ActivePlayer.Playlist.Count - 1, Math.Max(0, trackIdx < currentIdx ? currentIdx : currentIdx + 1));
         ActivePlayer.MoveTrack(trackIdx, target);
         
         // The request ID set is cleared when another playlist is loaded, because the IDs belong to
@@ -793,9 +793,9 @@ public partial class Dashboard
 
     private void OnLocalSeekChanged(ChangeEventArgs e)
     {
-        if (double.TryParse(e.Value?.ToString(), out double val))
+        if (double.TryParse(e.Value?.ToString(), out double seconds))
         {
-            ActivePlayer.Seek(TimeSpan.FromSeconds(val));
+            ActivePlayer.Seek(TimeSpan.FromSeconds(seconds));
         }
     }
 
@@ -925,9 +925,9 @@ public partial class Dashboard
 
     private void OnStationSourceTypeChanged(ChangeEventArgs e)
     {
-        if (Enum.TryParse<Elnotia.Configuration.AudioSourceType>(e.Value?.ToString(), out var val))
+        if (Enum.TryParse<Elnotia.Configuration.AudioSourceType>(e.Value?.ToString(), out var sourceType))
         {
-            ActiveStationConfig.SourceType = val;
+            ActiveStationConfig.SourceType = sourceType;
             SaveStationSettings();
         }
     }
