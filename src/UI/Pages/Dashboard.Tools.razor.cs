@@ -109,8 +109,8 @@ namespace Elnotia.UI.Pages
 
         private void OnHostChatMessageInput(ChangeEventArgs e)
         {
-            var val = e.Value?.ToString() ?? "";
-            HostChatMessage = LiveChatService.ConvertEmoticons(val);
+            var text = e.Value?.ToString() ?? "";
+            HostChatMessage = LiveChatService.ConvertEmoticons(text);
         }
 
         private void ToggleHostEmojiPicker()
@@ -251,9 +251,9 @@ namespace Elnotia.UI.Pages
 
         private void OnCustomPublicUrlChanged(ChangeEventArgs e)
         {
-            string val = e.Value?.ToString()?.Trim() ?? "";
+            string url = e.Value?.ToString()?.Trim() ?? "";
             var profile = ProfileManager.CurrentProfile;
-            profile.CustomPublicUrl = val;
+            profile.CustomPublicUrl = url;
             ProfileManager.SaveProfile(profile);
             StateHasChanged();
         }
@@ -292,8 +292,8 @@ namespace Elnotia.UI.Pages
         {
             // Spaces and any leading or trailing slashes are stripped, so "/live/" becomes "live".
             // An empty result falls back to "stream" so the mount is never blank.
-            string val = e.Value?.ToString()?.Trim().Trim('/') ?? "";
-            string sanitized = string.IsNullOrEmpty(val) ? "stream" : val;
+            string mount = e.Value?.ToString()?.Trim().Trim('/') ?? "";
+            string sanitized = string.IsNullOrEmpty(mount) ? "stream" : mount;
             var profile = ProfileManager.CurrentProfile;
             profile.StreamMountPoint = sanitized;
             ProfileManager.SaveProfile(profile);
@@ -881,90 +881,90 @@ namespace Elnotia.UI.Pages
             SaveDjEqToProfile();
         }
 
-        private void OnMusicTrimChanged(float val)
+        private void OnMusicTrimChanged(float trimDb)
         {
-            ActiveMixer.DjEq.MusicTrimDb = val;
+            ActiveMixer.DjEq.MusicTrimDb = trimDb;
             SaveDjEqToProfile();
         }
 
-        private void OnMusicPanChanged(float val)
+        private void OnMusicPanChanged(float pan)
         {
-            ActiveMixer.DjEq.MusicPan = val;
+            ActiveMixer.DjEq.MusicPan = pan;
             SaveDjEqToProfile();
         }
 
-        private void OnMusicWidthChanged(float val)
+        private void OnMusicWidthChanged(float width)
         {
-            ActiveMixer.DjEq.MusicStereoWidth = val;
+            ActiveMixer.DjEq.MusicStereoWidth = width;
             SaveDjEqToProfile();
         }
 
-        private void OnMicGainChanged(float val)
+        private void OnMicGainChanged(float gainDb)
         {
-            ActiveMixer.DjEq.MicGainDb = val;
+            ActiveMixer.DjEq.MicGainDb = gainDb;
             SaveDjEqToProfile();
         }
 
-        private void OnMicPanChanged(float val)
+        private void OnMicPanChanged(float pan)
         {
-            ActiveMixer.DjEq.MicPan = val;
+            ActiveMixer.DjEq.MicPan = pan;
             SaveDjEqToProfile();
         }
 
         /// <summary>
         /// Moving a band's gain cancels that band's kill, so the new gain takes effect.
         /// </summary>
-        private void OnHighGainChanged(float val)
+        private void OnHighGainChanged(float gainDb)
         {
-            ActiveMixer.DjEq.HighGainDb = val;
+            ActiveMixer.DjEq.HighGainDb = gainDb;
             ActiveMixer.DjEq.HighKill = false;
             ActiveMixer.DjEq.RecalculateFilters();
             SaveDjEqToProfile();
         }
 
-        private void OnMidGainChanged(float val)
+        private void OnMidGainChanged(float gainDb)
         {
-            ActiveMixer.DjEq.MidGainDb = val;
+            ActiveMixer.DjEq.MidGainDb = gainDb;
             ActiveMixer.DjEq.MidKill = false;
             ActiveMixer.DjEq.RecalculateFilters();
             SaveDjEqToProfile();
         }
 
-        private void OnLowGainChanged(float val)
+        private void OnLowGainChanged(float gainDb)
         {
-            ActiveMixer.DjEq.LowGainDb = val;
+            ActiveMixer.DjEq.LowGainDb = gainDb;
             ActiveMixer.DjEq.LowKill = false;
             ActiveMixer.DjEq.RecalculateFilters();
             SaveDjEqToProfile();
         }
 
-        private void OnColorFilterChanged(float val)
+        private void OnColorFilterChanged(float knob)
         {
-            ActiveMixer.DjEq.ColorFilterKnob = val;
+            ActiveMixer.DjEq.ColorFilterKnob = knob;
             ActiveMixer.DjEq.RecalculateFilters();
             SaveDjEqToProfile();
         }
 
-        private void OnBand10Changed(int bandIndex, float val)
+        private void OnBand10Changed(int bandIndex, float gainDb)
         {
             // Indexes outside 0..9 are ignored and nothing is saved.
             if (bandIndex >= 0 && bandIndex < 10)
             {
-                ActiveMixer.DjEq.Bands10Db[bandIndex] = val;
+                ActiveMixer.DjEq.Bands10Db[bandIndex] = gainDb;
                 ActiveMixer.DjEq.RecalculateFilters();
                 SaveDjEqToProfile();
             }
         }
 
-        private void OnMasterGainChanged(float val)
+        private void OnMasterGainChanged(float gainDb)
         {
-            ActiveMixer.DjEq.MasterGainDb = val;
+            ActiveMixer.DjEq.MasterGainDb = gainDb;
             SaveDjEqToProfile();
         }
 
-        private void OnMasterBalanceChanged(float val)
+        private void OnMasterBalanceChanged(float balance)
         {
-            ActiveMixer.DjEq.MasterBalance = val;
+            ActiveMixer.DjEq.MasterBalance = balance;
             SaveDjEqToProfile();
         }
 
