@@ -143,7 +143,7 @@ public partial class Dashboard
     {
         try
         {
-            using FileStream fs = System.IO.File.OpenRead(filePath);
+            using FileStream fs = File.OpenRead(filePath);
             using BinaryReader br = new BinaryReader(fs);
             
             string riff = new string(br.ReadChars(4));
@@ -352,7 +352,7 @@ public partial class Dashboard
                 // The previous scan's token source is replaced, so CancelLibraryScan only ever
                 // cancels the most recent scan.
                 _scanCts?.Dispose();
-                _scanCts = new System.Threading.CancellationTokenSource();
+                _scanCts = new CancellationTokenSource();
 
                 // Progress<T> posts back to the context it was created on. InvokeAsync makes sure
                 // the render runs on the renderer's dispatcher either way.
@@ -660,8 +660,8 @@ public partial class Dashboard
 
     private void RefreshConsoleSavedPlaylists()
     {
-        try { _savedPlaylistsList = Elnotia.Audio.LocalMusicPlayerService.ListSavedPlaylists(); }
-        catch { _savedPlaylistsList = new System.Collections.Generic.List<string>(); }
+        try { _savedPlaylistsList = LocalMusicPlayerService.ListSavedPlaylists(); }
+        catch { _savedPlaylistsList = new List<string>(); }
     }
 
     private void OnConsolePlaylistSelected(string filename)
@@ -672,8 +672,8 @@ public partial class Dashboard
             return;
         }
         _consoleSelectedPlaylist = filename;
-        var path = System.IO.Path.Combine(Elnotia.Audio.LocalMusicPlayerService.GetPlaylistsDirectory(), filename);
-        if (System.IO.File.Exists(path))
+        var path = Path.Combine(LocalMusicPlayerService.GetPlaylistsDirectory(), filename);
+        if (File.Exists(path))
         {
             ActivePlayer.LoadPlaylist(path);
             _requestedTrackIds.Clear();
@@ -742,11 +742,11 @@ public partial class Dashboard
         try
         {
             var profilePath = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
-            var elnotiaPath = System.IO.Path.Combine(profilePath, ".elnotia", "playlists");
+            var elnotiaPath = Path.Combine(profilePath, ".elnotia", "playlists");
             var dialog = new Microsoft.Win32.SaveFileDialog
             {
                 Title = "Save Playlist",
-                InitialDirectory = System.IO.Directory.Exists(elnotiaPath) ? elnotiaPath : profilePath,
+                InitialDirectory = Directory.Exists(elnotiaPath) ? elnotiaPath : profilePath,
                 Filter = "M3U Playlist (*.m3u)|*.m3u|JSON Playlist (*.json)|*.json",
                 DefaultExt = ".m3u",
                 FileName = $"Playlist_{DateTime.Now:yyyyMMdd_HHmm}.m3u"
@@ -755,7 +755,7 @@ public partial class Dashboard
             if (dialog.ShowDialog() == true)
             {
                 ActivePlayer.SavePlaylist(dialog.FileName);
-                _consoleSelectedPlaylist = System.IO.Path.GetFileName(dialog.FileName);
+                _consoleSelectedPlaylist = Path.GetFileName(dialog.FileName);
                 RefreshConsoleSavedPlaylists();
             }
         }
@@ -770,18 +770,18 @@ public partial class Dashboard
         try
         {
             var profilePath = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
-            var elnotiaPath = System.IO.Path.Combine(profilePath, ".elnotia", "playlists");
+            var elnotiaPath = Path.Combine(profilePath, ".elnotia", "playlists");
             var dialog = new Microsoft.Win32.OpenFileDialog
             {
                 Title = "Load Playlist",
-                InitialDirectory = System.IO.Directory.Exists(elnotiaPath) ? elnotiaPath : profilePath,
+                InitialDirectory = Directory.Exists(elnotiaPath) ? elnotiaPath : profilePath,
                 Filter = "Playlists (*.m3u;*.m3u8;*.json)|*.m3u;*.m3u8;*.json|All Files (*.*)|*.*"
             };
 
             if (dialog.ShowDialog() == true)
             {
                 ActivePlayer.LoadPlaylist(dialog.FileName);
-                _consoleSelectedPlaylist = System.IO.Path.GetFileName(dialog.FileName);
+                _consoleSelectedPlaylist = Path.GetFileName(dialog.FileName);
                 RefreshConsoleSavedPlaylists();
             }
         }
