@@ -50,8 +50,8 @@ public class AdminSettingsModal : ComponentBase, IDisposable
         
         // Both voice services share one handler, because all it does is ask for a re-render.
         // Download progress and install state then refresh while the dialog is open.
-        PiperService.OnStatusChanged += HandlePiperStatusChanged;
-        KokoroService.OnStatusChanged += HandlePiperStatusChanged;
+        PiperService.OnStatusChanged += HandleVoiceStatusChanged;
+        KokoroService.OnStatusChanged += HandleVoiceStatusChanged;
         
         // The crash log is read once at start-up; after that it is only re-read by the Refresh
         // button.
@@ -63,7 +63,7 @@ public class AdminSettingsModal : ComponentBase, IDisposable
     /// through InvokeAsync. The returned task is discarded on purpose, so the service raising the
     /// event does not wait for the UI.
     /// </summary>
-    private void HandlePiperStatusChanged()
+    private void HandleVoiceStatusChanged()
     {
         _ = InvokeAsync(StateHasChanged);
     }
@@ -74,8 +74,8 @@ public class AdminSettingsModal : ComponentBase, IDisposable
     /// </summary>
     public void Dispose()
     {
-        PiperService.OnStatusChanged -= HandlePiperStatusChanged;
-        KokoroService.OnStatusChanged -= HandlePiperStatusChanged;
+        PiperService.OnStatusChanged -= HandleVoiceStatusChanged;
+        KokoroService.OnStatusChanged -= HandleVoiceStatusChanged;
     }
 
     /// <summary>
@@ -134,9 +134,9 @@ public class AdminSettingsModal : ComponentBase, IDisposable
     /// </summary>
     private void ToggleBroadcastOnOpen(ChangeEventArgs e)
     {
-        if (bool.TryParse(e.Value?.ToString(), out bool val))
+        if (bool.TryParse(e.Value?.ToString(), out bool enabled))
         {
-            ProfileManager.CurrentProfile.BroadcastOnOpen = val;
+            ProfileManager.CurrentProfile.BroadcastOnOpen = enabled;
             ProfileManager.SaveProfile(ProfileManager.CurrentProfile);
         }
     }
