@@ -22,8 +22,8 @@ public class AdminSettingsModal : ComponentBase, IDisposable
     [Inject] private PiperVoiceService PiperService { get; set; } = null!;
     [Inject] private AiDjBrainService BrainService { get; set; } = null!;
     [Inject] private VirtualAudioDeviceService VirtualDeviceService { get; set; } = null!;
-    [Inject] private Updates.IUpdateService UpdateService { get; set; } = null!;
-    [Inject] private Configuration.IProfileManager ProfileManager { get; set; } = null!;
+    [Inject] private IUpdateService UpdateService { get; set; } = null!;
+    [Inject] private IProfileManager ProfileManager { get; set; } = null!;
 
     private string ActiveTab = "general";
     private string UpdateCheckMessage = "";
@@ -238,10 +238,10 @@ public class AdminSettingsModal : ComponentBase, IDisposable
     {
         try
         {
-            var logPath = System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.UserProfile), ".elnotia", "crash.log");
-            if (System.IO.File.Exists(logPath))
+            var logPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".elnotia", "crash.log");
+            if (File.Exists(logPath))
             {
-                var content = System.IO.File.ReadAllText(logPath);
+                var content = File.ReadAllText(logPath);
                 LogContent = string.IsNullOrWhiteSpace(content) ? "No crash events logged." : content;
             }
             else
@@ -263,10 +263,10 @@ public class AdminSettingsModal : ComponentBase, IDisposable
     {
         try
         {
-            var logPath = System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.UserProfile), ".elnotia", "crash.log");
-            if (System.IO.File.Exists(logPath))
+            var logPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".elnotia", "crash.log");
+            if (File.Exists(logPath))
             {
-                System.IO.File.Delete(logPath);
+                File.Delete(logPath);
             }
             LogContent = "Logs cleared.";
         }
