@@ -28,7 +28,7 @@ public class AdminSettingsModal : ComponentBase, IDisposable
     private string ActiveTab = "general";
     private string UpdateCheckMessage = "";
     private bool IsCheckingUpdates;
-    private bool UpdateHasAvailable;
+    private bool IsUpdateAvailable;
     private UpdateResponse? AvailableUpdateInfo;
     private string AudioStatusMessage = "";
     private string LogContent = "No crashes logged. System healthy.";
@@ -155,7 +155,7 @@ public class AdminSettingsModal : ComponentBase, IDisposable
     {
         IsCheckingUpdates = true;
         UpdateCheckMessage = "Checking for releases on GitHub...";
-        UpdateHasAvailable = false;
+        IsUpdateAvailable = false;
         AvailableUpdateInfo = null;
         StateHasChanged();
 
@@ -167,7 +167,7 @@ public class AdminSettingsModal : ComponentBase, IDisposable
             var res = await UpdateService.CheckForUpdatesAsync(null);
             if (res.Status == UpdateStatus.UpdateAvailable && res.UpdateInfo != null)
             {
-                UpdateHasAvailable = true;
+                IsUpdateAvailable = true;
                 AvailableUpdateInfo = res.UpdateInfo;
                 UpdateCheckMessage = $"Update available: v{res.UpdateInfo.LatestVersion}";
             }
@@ -991,12 +991,12 @@ public class AdminSettingsModal : ComponentBase, IDisposable
         if (!string.IsNullOrEmpty(UpdateCheckMessage))
         {
             builder.OpenElement(18, "div");
-            builder.AddAttribute(19, "style", "background: " + (UpdateHasAvailable ? "rgba(0, 210, 255, 0.1)" : "rgba(34, 197, 94, 0.1)") + "; border: 1px solid " + (UpdateHasAvailable ? "rgba(0, 210, 255, 0.3)" : "rgba(34, 197, 94, 0.3)") + "; border-radius: 8px; padding: 12px; margin-bottom: 14px;");
+            builder.AddAttribute(19, "style", "background: " + (IsUpdateAvailable ? "rgba(0, 210, 255, 0.1)" : "rgba(34, 197, 94, 0.1)") + "; border: 1px solid " + (IsUpdateAvailable ? "rgba(0, 210, 255, 0.3)" : "rgba(34, 197, 94, 0.3)") + "; border-radius: 8px; padding: 12px; margin-bottom: 14px;");
             builder.OpenElement(20, "div");
-            builder.AddAttribute(21, "style", "font-size: 13px; font-weight: 600; color: " + (UpdateHasAvailable ? "#00d2ff" : "#44ff44") + ";");
+            builder.AddAttribute(21, "style", "font-size: 13px; font-weight: 600; color: " + (IsUpdateAvailable ? "#00d2ff" : "#44ff44") + ";");
             builder.AddContent(22, UpdateCheckMessage);
             builder.CloseElement();
-            if (UpdateHasAvailable && AvailableUpdateInfo != null)
+            if (IsUpdateAvailable && AvailableUpdateInfo != null)
             {
                 builder.OpenElement(23, "div");
                 builder.AddAttribute(24, "style", "margin-top: 8px; font-size: 12px; color: #ccc;");
