@@ -22,13 +22,13 @@ public class AdminSettingsModal : ComponentBase, IDisposable
     [Inject] private PiperVoiceService PiperService { get; set; } = null!;
     [Inject] private AiDjBrainService BrainService { get; set; } = null!;
     [Inject] private VirtualAudioDeviceService VirtualDeviceService { get; set; } = null!;
-    [Inject] private Updates.IUpdateService UpdateService { get; set; } = null!;
-    [Inject] private Configuration.IProfileManager ProfileManager { get; set; } = null!;
+    [Inject] private IUpdateService UpdateService { get; set; } = null!;
+    [Inject] private IProfileManager ProfileManager { get; set; } = null!;
 
     private string ActiveTab = "general";
     private string UpdateCheckMessage = "";
     private bool IsCheckingUpdates;
-    private bool UpdateHasAvailable;
+    private bool IsUpdateAvailable;
     private UpdateResponse? AvailableUpdateInfo;
     private string AudioStatusMessage = "";
     private string LogContent = "No crashes logged. System healthy.";
@@ -50,8 +50,8 @@ public class AdminSettingsModal : ComponentBase, IDisposable
         
         // Both voice services share one handler, because all it does is ask for a re-render.
         // Download progress and install state then refresh while the dialog is open.
-        PiperService.OnStatusChanged += HandlePiperStatusChanged;
-        KokoroService.OnStatusChanged += HandlePiperStatusChanged;
+        PiperService.OnStatusChanged += HandleVoiceStatusChanged;
+        KokoroService.OnStatusChanged += HandleVoiceStatusChanged;
         
         // The crash log is read once at start-up; after that it is only re-read by the Refresh
         // button.
@@ -63,7 +63,7 @@ public class AdminSettingsModal : ComponentBase, IDisposable
     /// through InvokeAsync. The returned task is discarded on purpose, so the service raising the
     /// event does not wait for the UI.
     /// </summary>
-    private void HandlePiperStatusChanged()
+    private void HandleVoiceStatusChanged()
     {
         _ = InvokeAsync(StateHasChanged);
     }
@@ -74,8 +74,8 @@ public class AdminSettingsModal : ComponentBase, IDisposable
     /// </summary>
     public void Dispose()
     {
-        PiperService.OnStatusChanged -= HandlePiperStatusChanged;
-        KokoroService.OnStatusChanged -= HandlePiperStatusChanged;
+        PiperService.OnStatusChanged -= HandleVoiceStatusChanged;
+        KokoroService.OnStatusChanged -= HandleVoiceStatusChanged;
     }
 
     /// <summary>
@@ -134,9 +134,9 @@ public class AdminSettingsModal : ComponentBase, IDisposable
     /// </summary>
     private void ToggleBroadcastOnOpen(ChangeEventArgs e)
     {
-        if (bool.TryParse(e.Value?.ToString(), out bool val))
+        if (bool.TryParse(e.Value?.ToString(), out bool enabled))
         {
-            ProfileManager.CurrentProfile.BroadcastOnOpen = val;
+            ProfileManager.CurrentProfile.BroadcastOnOpen = enabled;
             ProfileManager.SaveProfile(ProfileManager.CurrentProfile);
         }
     }
@@ -155,7 +155,7 @@ public class AdminSettingsModal : ComponentBase, IDisposable
     {
         IsCheckingUpdates = true;
         UpdateCheckMessage = "Checking for releases on GitHub...";
-        UpdateHasAvailable = false;
+        IsUpdateAvailable = false;
         AvailableUpdateInfo = null;
         StateHasChanged();
 
@@ -167,7 +167,7 @@ public class AdminSettingsModal : ComponentBase, IDisposable
             var res = await UpdateService.CheckForUpdatesAsync(null);
             if (res.Status == UpdateStatus.UpdateAvailable && res.UpdateInfo != null)
             {
-                UpdateHasAvailable = true;
+                IsUpdateAvailable = true;
                 AvailableUpdateInfo = res.UpdateInfo;
                 UpdateCheckMessage = $"Update available: v{res.UpdateInfo.LatestVersion}";
             }
@@ -238,10 +238,10 @@ public class AdminSettingsModal : ComponentBase, IDisposable
     {
         try
         {
-            var logPath = System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.UserProfile), ".elnotia", "crash.log");
-            if (System.IO.File.Exists(logPath))
+            var logPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".elnotia", "crash.log");
+            if (File.Exists(logPath))
             {
-                var content = System.IO.File.ReadAllText(logPath);
+                var content = File.ReadAllText(logPath);
                 LogContent = string.IsNullOrWhiteSpace(content) ? "No crash events logged." : content;
             }
             else
@@ -263,10 +263,10 @@ public class AdminSettingsModal : ComponentBase, IDisposable
     {
         try
         {
-            var logPath = System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.UserProfile), ".elnotia", "crash.log");
-            if (System.IO.File.Exists(logPath))
+            var logPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".elnotia", "crash.log");
+            if (File.Exists(logPath))
             {
-                System.IO.File.Delete(logPath);
+                File.Delete(logPath);
             }
             LogContent = "Logs cleared.";
         }
@@ -991,12 +991,12 @@ public class AdminSettingsModal : ComponentBase, IDisposable
         if (!string.IsNullOrEmpty(UpdateCheckMessage))
         {
             builder.OpenElement(18, "div");
-            builder.AddAttribute(19, "style", "background: " + (UpdateHasAvailable ? "rgba(0, 210, 255, 0.1)" : "rgba(34, 197, 94, 0.1)") + "; border: 1px solid " + (UpdateHasAvailable ? "rgba(0, 210, 255, 0.3)" : "rgba(34, 197, 94, 0.3)") + "; border-radius: 8px; padding: 12px; margin-bottom: 14px;");
+            builder.AddAttribute(19, "style", "background: " + (IsUpdateAvailable ? "rgba(0, 210, 255, 0.1)" : "rgba(34, 197, 94, 0.1)") + "; border: 1px solid " + (IsUpdateAvailable ? "rgba(0, 210, 255, 0.3)" : "rgba(34, 197, 94, 0.3)") + "; border-radius: 8px; padding: 12px; margin-bottom: 14px;");
             builder.OpenElement(20, "div");
-            builder.AddAttribute(21, "style", "font-size: 13px; font-weight: 600; color: " + (UpdateHasAvailable ? "#00d2ff" : "#44ff44") + ";");
+            builder.AddAttribute(21, "style", "font-size: 13px; font-weight: 600; color: " + (IsUpdateAvailable ? "#00d2ff" : "#44ff44") + ";");
             builder.AddContent(22, UpdateCheckMessage);
             builder.CloseElement();
-            if (UpdateHasAvailable && AvailableUpdateInfo != null)
+            if (IsUpdateAvailable && AvailableUpdateInfo != null)
             {
                 builder.OpenElement(23, "div");
                 builder.AddAttribute(24, "style", "margin-top: 8px; font-size: 12px; color: #ccc;");
