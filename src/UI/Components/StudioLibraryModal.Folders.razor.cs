@@ -13,7 +13,7 @@ namespace Elnotia.UI.Components
     public partial class StudioLibraryModal : ComponentBase, IDisposable
     {
         // ==========================================
-        // 1. Parameters
+        // Parameters
         // ==========================================
         [Parameter] public bool IsOpen { get; set; }
         [Parameter] public EventCallback<bool> IsOpenChanged { get; set; }
@@ -153,7 +153,7 @@ namespace Elnotia.UI.Components
         private void OnPageSizeChanged(ChangeEventArgs e) { if (int.TryParse(e.Value?.ToString(), out int val) && val > 0) { PageSize = val; CurrentPage = 1; StateHasChanged(); } }
 
         // ==========================================
-        // 4. Data Projections & Computed UI Properties
+        // Data Projections & Computed UI Properties
         // ==========================================
         private bool IsScanningLibrary => LibraryScanner.IsScanning;
         private int ScanScannedCount => LibraryScanner.ScannedCount;
@@ -193,7 +193,7 @@ namespace Elnotia.UI.Components
         }
 
         // ==========================================
-        // 5. Persistence & Path Helpers
+        // Persistence & Path Helpers
         // ==========================================
         private static string GetConfiguredFoldersFilePath()
         {
@@ -283,7 +283,7 @@ namespace Elnotia.UI.Components
         }
 
         // ==========================================
-        // 6. Background Lazy Loaders & Scanner Orchestration
+        // Background Lazy Loaders & Scanner Orchestration
         // ==========================================
         private async Task LoadSavedPlaylistsAsync()
         {
@@ -458,7 +458,7 @@ namespace Elnotia.UI.Components
         };
 
         // ==========================================
-        // 7. DiscJockey Automation Tools
+        // DiscJockey Automation Tools
         // ==========================================
         private void DeduplicatePlaylist()
         {
