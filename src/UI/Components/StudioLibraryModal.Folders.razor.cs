@@ -150,7 +150,7 @@ namespace Elnotia.UI.Components
         /// Non-numeric, zero or negative page sizes are ignored. A valid size resets paging to page
         /// 1, so the current page cannot point past the new last page.
         /// </summary>
-        private void OnPageSizeChanged(ChangeEventArgs e) { if (int.TryParse(e.Value?.ToString(), out int val) && val > 0) { PageSize = val; CurrentPage = 1; StateHasChanged(); } }
+        private void OnPageSizeChanged(ChangeEventArgs e) { if (int.TryParse(e.Value?.ToString(), out int pageSize) && pageSize > 0) { PageSize = pageSize; CurrentPage = 1; StateHasChanged(); } }
 
         // ==========================================
         // Data Projections & Computed UI Properties
@@ -539,40 +539,40 @@ namespace Elnotia.UI.Components
 
         private void ReshufflePlaylistOrder()
         {
-            var t = CurrentPlayer.Playlist.ToList();
+            var tracks = CurrentPlayer.Playlist.ToList();
             // Lists of zero or one track have nothing to shuffle.
-            if (t.Count <= 1) return;
+            if (tracks.Count <= 1) return;
 
             var rng = new Random();
             // Fisher–Yates shuffle: each position n swaps with a random index in [0, n], which
             // gives every ordering equal probability.
-            int n = t.Count;
+            int n = tracks.Count;
             while (n > 1)
             {
                 n--;
                 int k = rng.Next(n + 1);
-                var temp = t[k];
-                t[k] = t[n];
-                t[n] = temp;
+                var temp = tracks[k];
+                tracks[k] = tracks[n];
+                tracks[n] = temp;
             }
 
-            CurrentPlayer.LoadTracksToActive(t, false);
+            CurrentPlayer.LoadTracksToActive(tracks, false);
             ShowToast("🔀 Playlist order permanently reshuffled in-place.");
         }
 
         private void ApplyArtistSeparation()
         {
-            var t = CurrentPlayer.Playlist.ToList();
+            var tracks = CurrentPlayer.Playlist.ToList();
             // With two or fewer tracks there is nothing to space out, and the order is left as is.
-            if (t.Count <= 2) return;
+            if (tracks.Count <= 2) return;
 
-            var groups = t.GroupBy(x => x.Artist?.Trim().ToLowerInvariant() ?? "")
+            var groups = tracks.GroupBy(x => x.Artist?.Trim().ToLowerInvariant() ?? "")
                           .OrderByDescending(g => g.Count())
                           .Select(g => new Queue<LocalPlaylistTrack>(g))
                           .ToList();
 
-            var spaced = new List<LocalPlaylistTrack>(t.Count);
-            int totalNeeded = t.Count;
+            var spaced = new List<LocalPlaylistTrack>(tracks.Count);
+            int totalNeeded = tracks.Count;
             var lastUsedArtists = new Queue<string>();
             // The window is at most 4 recent artists and at most one fewer than the number of
             // distinct artists. With 3 artists, for example, the window is 2, so a full rotation

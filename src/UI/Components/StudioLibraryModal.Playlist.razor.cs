@@ -511,10 +511,10 @@ public partial class StudioLibraryModal : ComponentBase, IDisposable
 
     private void OnStationChanged(ChangeEventArgs e)
     {
-        var val = e.Value?.ToString();
-        if (!string.IsNullOrEmpty(val))
+        var stationId = e.Value?.ToString();
+        if (!string.IsNullOrEmpty(stationId))
         {
-            SwitchStation(val);
+            SwitchStation(stationId);
         }
     }
 
