@@ -200,12 +200,12 @@ namespace Elnotia.UI.Components
             // The folder list lives in a ".elnotia" folder under the user profile. A failure to
             // create the folder is swallowed, and the later write then fails and is logged
             // instead.
-            var dir = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".elnotia");
-            if (!System.IO.Directory.Exists(dir))
+            var dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".elnotia");
+            if (!Directory.Exists(dir))
             {
-                try { System.IO.Directory.CreateDirectory(dir); } catch { }
+                try { Directory.CreateDirectory(dir); } catch { }
             }
-            return System.IO.Path.Combine(dir, "music_folders.json");
+            return Path.Combine(dir, "music_folders.json");
         }
 
         private List<string> LoadConfiguredFolders()
@@ -213,9 +213,9 @@ namespace Elnotia.UI.Components
             try
             {
                 var foldersPath = GetConfiguredFoldersFilePath();
-                if (System.IO.File.Exists(foldersPath))
+                if (File.Exists(foldersPath))
                 {
-                    var json = System.IO.File.ReadAllText(foldersPath);
+                    var json = File.ReadAllText(foldersPath);
                     var folders = System.Text.Json.JsonSerializer.Deserialize<List<string>>(json);
                     if (folders != null)
                         return folders.Where(f => !string.IsNullOrWhiteSpace(f)).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
@@ -232,7 +232,7 @@ namespace Elnotia.UI.Components
             {
                 var foldersPath = GetConfiguredFoldersFilePath();
                 var json = System.Text.Json.JsonSerializer.Serialize(folders, new System.Text.Json.JsonSerializerOptions { WriteIndented = true });
-                System.IO.File.WriteAllText(foldersPath, json);
+                File.WriteAllText(foldersPath, json);
             }
             catch (Exception ex) { Console.WriteLine($"[StudioLibrary] Error saving folders: {ex.Message}"); }
         }
@@ -244,7 +244,7 @@ namespace Elnotia.UI.Components
                 var dialog = new Microsoft.Win32.OpenFolderDialog
                 {
                     Title = "Change Music Folder Location",
-                    InitialDirectory = System.IO.Directory.Exists(oldFolder) ? oldFolder : null
+                    InitialDirectory = Directory.Exists(oldFolder) ? oldFolder : null
                 };
                 if (dialog.ShowDialog() == true && !string.IsNullOrWhiteSpace(dialog.FolderName))
                 {
@@ -269,7 +269,7 @@ namespace Elnotia.UI.Components
 
             // Matching is a case-insensitive prefix that ends at a folder separator, so tracks in
             // sibling folders whose names share the prefix stay.
-            var prefix = System.IO.Path.TrimEndingDirectorySeparator(folder) + System.IO.Path.DirectorySeparatorChar;
+            var prefix = Path.TrimEndingDirectorySeparator(folder) + Path.DirectorySeparatorChar;
             var itemsToRemove = CurrentPlayer.Playlist.Where(t => t.FilePath.StartsWith(prefix, StringComparison.OrdinalIgnoreCase)).ToList();
             foreach (var item in itemsToRemove)
             {
@@ -299,13 +299,13 @@ namespace Elnotia.UI.Components
 
         private List<string> ScanSavedPlaylistsFast()
         {
-            var dir = Elnotia.Audio.LocalMusicPlayerService.GetPlaylistsDirectory();
-            if (!System.IO.Directory.Exists(dir)) return new List<string>();
+            var dir = LocalMusicPlayerService.GetPlaylistsDirectory();
+            if (!Directory.Exists(dir)) return new List<string>();
             var validExts = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { ".m3u", ".m3u8", ".json" };
-            var dirInfo = new System.IO.DirectoryInfo(dir);
+            var dirInfo = new DirectoryInfo(dir);
             // Only top-level files are listed, newest first by last write time, and only their
             // file names are returned.
-            return dirInfo.EnumerateFiles("*.*", System.IO.SearchOption.TopDirectoryOnly)
+            return dirInfo.EnumerateFiles("*.*", SearchOption.TopDirectoryOnly)
                 .Where(f => validExts.Contains(f.Extension))
                 .OrderByDescending(f => f.LastWriteTimeUtc)
                 .Select(f => f.Name)
@@ -393,7 +393,7 @@ namespace Elnotia.UI.Components
                 {
                     var playlistTracks = tracks.Select(t => t.ToPlaylistTrack()).ToList();
                     CurrentPlayer.EnqueueTracks(playlistTracks);
-                    ShowToast($"✓ Added {playlistTracks.Count} tracks from {System.IO.Path.GetFileName(subfolderPath)} to active channel queue.");
+                    ShowToast($"✓ Added {playlistTracks.Count} tracks from {Path.GetFileName(subfolderPath)} to active channel queue.");
                 }
                 else
                 {
@@ -516,7 +516,7 @@ namespace Elnotia.UI.Components
             {
                 foreach (var t in existing)
                 {
-                    if (!System.IO.File.Exists(t.FilePath)) missingIds.Add(t.Id);
+                    if (!File.Exists(t.FilePath)) missingIds.Add(t.Id);
                 }
             });
 
@@ -577,7 +577,7 @@ namespace Elnotia.UI.Components
             // The window is at most 4 recent artists and at most one fewer than the number of
             // distinct artists. With 3 artists, for example, the window is 2, so a full rotation
             // stays possible.
-            int minSeparation = Math.Min(4, groups.ToList().Count - 1);
+            int minSeparation = Math.Min(4, groups.Count - 1);
 
             while (spaced.Count < totalNeeded)
             {
