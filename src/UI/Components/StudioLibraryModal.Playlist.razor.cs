@@ -58,7 +58,7 @@ public partial class StudioLibraryModal : ComponentBase, IDisposable
         var jingle = LocalMusicPlayerService.ExtractTrackMetadata(_jingleFilePath);
         // Only the clones' titles carry this prefix. The metadata read from the jingle file itself
         // is used just as a template.
-        jingle.Title = $"[Station ID] " + jingle.Title;
+        jingle.Title = "[Station ID] " + jingle.Title;
 
         var newPlaylist = new List<LocalPlaylistTrack>();
         int songsSinceLastJingle = 0;
@@ -555,8 +555,8 @@ public partial class StudioLibraryModal : ComponentBase, IDisposable
             // same device.
             _auditionOut = new WasapiOut(NAudio.CoreAudioApi.AudioClientShareMode.Shared, 100);
             // The volume slider sets this chain's volume while it plays.
-            var volumeSample = _auditionVolumeSample = new VolumeSampleProvider(_auditionReader.ToSampleProvider()) { Volume = _auditionVolume };
-            _auditionOut.Init(volumeSample);
+            _auditionVolumeSample = new VolumeSampleProvider(_auditionReader.ToSampleProvider()) { Volume = _auditionVolume };
+            _auditionOut.Init(_auditionVolumeSample);
             _auditionOut.Play();
 
             _isAuditionPlaying = true;
