@@ -114,17 +114,17 @@ namespace Elnotia.Audio
                     int pcmBytesCount = readSamplesCount * 2;
 
                     // Allocate a byte array sized to the samples read
-                    byte[] frameToEmit = pcmBytesCount == _pcmBuffer.Length ? new byte[pcmBytesCount] : new byte[pcmBytesCount];
+                    byte[] frameToEmit = new byte[pcmBytesCount];
 
                     // Scaling uses 32767, so -1.0 becomes -32767. Mixed or resampled values beyond
                     // ±1.0 are clamped, and the int cast truncates toward zero.
                     for (int i = 0; i < readSamplesCount; i++)
                     {
                         // Clamp float sample [-1.0, 1.0] to signed 16-bit PCM [-32768, 32767]
-                        short val = (short)Math.Clamp((int)(_sampleBuffer[i] * short.MaxValue), short.MinValue, short.MaxValue);
+                        short pcmSample = (short)Math.Clamp((int)(_sampleBuffer[i] * short.MaxValue), short.MinValue, short.MaxValue);
                         // Bytes are written little-endian, low byte first.
-                        frameToEmit[i * 2] = (byte)(val & 0xFF);        // Low byte (LSB)
-                        frameToEmit[(i * 2) + 1] = (byte)((val >> 8) & 0xFF); // High byte (MSB)
+                        frameToEmit[i * 2] = (byte)(pcmSample & 0xFF);        // Low byte (LSB)
+                        frameToEmit[(i * 2) + 1] = (byte)((pcmSample >> 8) & 0xFF); // High byte (MSB)
                     }
 
                     onPcmFrame(frameToEmit);
