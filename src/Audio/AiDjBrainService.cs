@@ -124,7 +124,7 @@ namespace Elnotia.Audio
                 // A short 3-second limit, since this is called from the constructor. It keeps an
                 // absent local server from holding the background task for the full client
                 // timeout.
-                using var cts = new System.Threading.CancellationTokenSource(TimeSpan.FromSeconds(3));
+                using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(3));
                 var res = await _httpClient.GetAsync(url, cts.Token);
                 if (res.IsSuccessStatusCode)
                 {
@@ -205,7 +205,7 @@ namespace Elnotia.Audio
                 options = new { temperature = 0.7, num_predict = 60 }
             };
 
-            using var cts = new System.Threading.CancellationTokenSource(TimeSpan.FromSeconds(45));
+            using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(45));
             var response = await _httpClient.PostAsJsonAsync(endpoint, reqBody, cts.Token);
             if (!response.IsSuccessStatusCode)
             {
@@ -248,7 +248,7 @@ namespace Elnotia.Audio
             req.Content = JsonContent.Create(reqBody);
             // The cloud call gets only 8 seconds, while local generation gets 45. The 60-second
             // client timeout is an outer cap that neither request reaches.
-            using var cts = new System.Threading.CancellationTokenSource(TimeSpan.FromSeconds(8));
+            using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(8));
             var response = await _httpClient.SendAsync(req, cts.Token);
 
             if (!response.IsSuccessStatusCode)

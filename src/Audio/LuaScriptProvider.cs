@@ -13,7 +13,7 @@ namespace Elnotia.Audio
         public string Name { get; }
         
         private readonly Lua _lua;
-        private readonly NLua.LuaFunction? _processFunc;
+        private readonly LuaFunction? _processFunc;
         
         public LuaScriptProvider(string id, string filePath)
         {
@@ -38,7 +38,7 @@ namespace Elnotia.Audio
             }
             
             // Extract exposed callbacks
-            _processFunc = _lua["processBuffer"] as NLua.LuaFunction;
+            _processFunc = _lua["processBuffer"] as LuaFunction;
             
             // Update name if specified inside the script
             var scriptName = _lua["name"] as string;

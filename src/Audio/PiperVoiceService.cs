@@ -324,7 +324,7 @@ namespace Elnotia.Audio
                 process.BeginErrorReadLine();
 
                 // Wait with 25s timeout; past it piper is stopped rather than left running.
-                using var cts = new System.Threading.CancellationTokenSource(TimeSpan.FromSeconds(25));
+                using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(25));
                 try
                 {
                     await process.WaitForExitAsync(cts.Token);
