@@ -29,7 +29,7 @@ public class MultiStationManager : IMultiStationManager
     private readonly IProfileManager _profiles;
     private readonly StationPipeline _shared;
     private readonly object _lock = new();
-    private List<StationPipeline> _list = new();
+    private List<StationPipeline> _pipelines = new();
     private ElnotiaProfile? _profile;
 
     public MultiStationManager(IProfileManager profiles, LocalMusicPlayerService player, AudioDuckingMixer mixer, BroadcastHub hub,
@@ -51,7 +51,7 @@ public class MultiStationManager : IMultiStationManager
     public StationPipeline GetActiveStation()
     {
         lock (_lock)
-            return Find(_profiles.CurrentProfile.ActiveStationId) ?? Stations().FirstOrDefault(p => p.Config.IsPrimary) ?? _list[0];
+            return Find(_profiles.CurrentProfile.ActiveStationId) ?? Stations().FirstOrDefault(p => p.Config.IsPrimary) ?? _pipelines[0];
     }
 
     public StationPipeline? GetStationById(string? stationId)
@@ -77,7 +77,7 @@ public class MultiStationManager : IMultiStationManager
             Stations();
             _profile!.Stations.Add(config);
             pipeline = Create(config);
-            _list.Add(pipeline);
+            _pipelines.Add(pipeline);
             _profiles.SaveProfile(_profile);
         }
         StationsChanged?.Invoke();
@@ -95,10 +95,10 @@ public class MultiStationManager : IMultiStationManager
             var pipeline = Find(stationId);
             if (pipeline == null || pipeline == _shared || pipeline.Config.IsPrimary) return false;
             Drop(pipeline);
-            _list.Remove(pipeline);
+            _pipelines.Remove(pipeline);
             _profile!.Stations.Remove(pipeline.Config);
             if (_profile.ActiveStationId == stationId)
-                _profile.ActiveStationId = _list.First(p => p.Config.IsPrimary).Config.Id;
+                _profile.ActiveStationId = _pipelines.First(p => p.Config.IsPrimary).Config.Id;
             _profiles.SaveProfile(_profile);
         }
         StationsChanged?.Invoke();
@@ -110,7 +110,7 @@ public class MultiStationManager : IMultiStationManager
         lock (_lock)
         {
             if (Find(stationId) == null) return;
-            foreach (var p in _list) p.Config.IsPrimary = p.Config.Id == stationId;
+            foreach (var p in _pipelines) p.Config.IsPrimary = p.Config.Id == stationId;
             _profiles.SaveProfile(_profile!);
         }
         StationsChanged?.Invoke();
@@ -123,7 +123,7 @@ public class MultiStationManager : IMultiStationManager
     private List<StationPipeline> Stations()
     {
         var profile = _profiles.CurrentProfile;
-        if (profile == _profile) return _list;
+        if (profile == _profile) return _pipelines;
         _profile = profile;
         if (profile.Stations.Count == 0)
             profile.Stations.Add(new StationConfig
@@ -133,15 +133,15 @@ public class MultiStationManager : IMultiStationManager
             });
         var primary = profile.Stations.FirstOrDefault(s => s.IsPrimary) ?? profile.Stations[0];
         primary.IsPrimary = true;
-        var old = _list;
-        _list = profile.Stations.Select(config =>
+        var old = _pipelines;
+        _pipelines = profile.Stations.Select(config =>
         {
             var pipeline = config == primary ? _shared : old.FirstOrDefault(p => p != _shared && p.Config.Id == config.Id) ?? Create(config);
             pipeline.ApplyConfig(config);
             return pipeline;
         }).ToList();
-        foreach (var gone in old.Except(_list)) Drop(gone);
-        return _list;
+        foreach (var gone in old.Except(_pipelines)) Drop(gone);
+        return _pipelines;
     }
 
     private StationPipeline Create(StationConfig config)
