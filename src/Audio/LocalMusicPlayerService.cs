@@ -538,13 +538,13 @@ public class LocalMusicPlayerService : IDisposable
         if (_outgoing != null)
         {
             int count = (int)Math.Min(frames - outFrom, _outFadeLeft);
-            var tmp = new float[count * 2];
-            int got = _outgoing.Samples.Read(tmp) / 2;
+            var outgoingSamples = new float[count * 2];
+            int got = _outgoing.Samples.Read(outgoingSamples) / 2;
             for (int i = 0; i < got; i++, _outFadeLeft--)
             {
                 float g = (float)_outFadeLeft / _outFadeFrames;
-                mix[2 * (outFrom + i)] += tmp[2 * i] * g;
-                mix[2 * (outFrom + i) + 1] += tmp[2 * i + 1] * g;
+                mix[2 * (outFrom + i)] += outgoingSamples[2 * i] * g;
+                mix[2 * (outFrom + i) + 1] += outgoingSamples[2 * i + 1] * g;
             }
             if (got < count || _outFadeLeft <= 0)
             {
