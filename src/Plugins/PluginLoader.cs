@@ -79,13 +79,13 @@ public class PluginLoader
     private static PluginInfo ReadAssembly(string file)
     {
         // The assembly's version resource: product name, file version and company.
-        var v = FileVersionInfo.GetVersionInfo(file);
+        var versionInfo = FileVersionInfo.GetVersionInfo(file);
         return new PluginInfo
         {
             Id = Path.GetFileName(file),
-            Name = string.IsNullOrWhiteSpace(v.ProductName) ? Path.GetFileNameWithoutExtension(file) : v.ProductName,
-            Version = string.IsNullOrWhiteSpace(v.FileVersion) ? "0.0" : v.FileVersion,
-            Author = v.CompanyName ?? "",
+            Name = string.IsNullOrWhiteSpace(versionInfo.ProductName) ? Path.GetFileNameWithoutExtension(file) : versionInfo.ProductName,
+            Version = string.IsNullOrWhiteSpace(versionInfo.FileVersion) ? "0.0" : versionInfo.FileVersion,
+            Author = versionInfo.CompanyName ?? "",
             PluginType = "Assembly"
         };
     }
