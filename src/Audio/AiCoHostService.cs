@@ -35,7 +35,7 @@ public class AiCoHostService
     public string SelectedVoiceName { get; set; }
     /// <summary>Spoken at the next track start instead of a generated liner, then cleared.</summary>
     public string? PendingNextTrackLiner { get; set; }
-    public Func<(string Key, string Artist)>? OnGetLiveTrackInfo { get; set; }
+    public Func<(string Title, string Artist)>? OnGetLiveTrackInfo { get; set; }
     public Func<string>? OnGetStationName { get; set; }
 
     public AiCoHostService(AiDjBrainService brain, PiperVoiceService piper, KokoroVoiceService kokoro,
@@ -125,7 +125,7 @@ public class AiCoHostService
                 return "";
             }
             // A liner made for a track that is no longer on air is dropped.
-            if (OnGetLiveTrackInfo?.Invoke() is { } live && !string.IsNullOrWhiteSpace(live.Key) && !string.Equals(live.Key, title, StringComparison.OrdinalIgnoreCase))
+            if (OnGetLiveTrackInfo?.Invoke() is { } live && !string.IsNullOrWhiteSpace(live.Title) && !string.Equals(live.Title, title, StringComparison.OrdinalIgnoreCase))
             {
                 Console.WriteLine($"[AiCoHostService] '{title}' is no longer on air; liner dropped");
                 return "";

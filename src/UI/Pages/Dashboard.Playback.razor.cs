@@ -467,7 +467,7 @@ public partial class Dashboard
     /// then UI fields, then media metadata, then window title. The pair is never empty:
     /// placeholders become generic phrases the presenter can speak.
     /// </summary>
-    private (string Key, string Artist) GetLiveOnAirTrackInfo()
+    private (string Title, string Artist) GetLiveOnAirTrackInfo()
     {
         string title = "";
         string artist = "";
