@@ -35,7 +35,7 @@ public class LibraryTests
 
         var first = await Scan(root);
         Assert.Equal((3, 3, 0), (first.TotalIndexed, first.NewlyIndexed, first.CacheHits));
-        Assert.Contains(progress, p => p.ScannedCount == 3 && p.TotalCount == 3);
+        lock (progress) Assert.Contains(progress, p => p.ScannedCount == 3 && p.TotalCount == 3);
         PlayerTests.WriteWav(Path.Combine(rock, "Beta - Two.wav"), 2000, seconds: 0.2); // changed file is read again
         var second = await Scan(root);
         Assert.Equal((3, 1, 2), (second.TotalIndexed, second.NewlyIndexed, second.CacheHits));
